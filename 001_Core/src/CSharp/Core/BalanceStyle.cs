@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum BalanceStyle { Money, Percentage, Point, Hide }
+}

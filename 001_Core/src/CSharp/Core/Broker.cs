@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum Broker { Capital, KGI, Sino, Simulation, Yuanta, JSun, Trader999, Unknow }
+}

@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum Currency { AUD, EUR, GBP, HKD, JPY, NTD, NZD, RMB, USD, ZAR }
+}

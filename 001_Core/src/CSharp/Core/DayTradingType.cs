@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum DayTradingType { Available, Unavailable, BuyThanSell }
+}

@@ -1,0 +1,10 @@
+namespace Core
+{
+    public enum Margin
+    {
+        None,
+        MarginTrading,
+        ShortSelling,
+        MarginDayTrade = 5
+    }
+}

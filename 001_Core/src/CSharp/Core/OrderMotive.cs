@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum OrderMotive { Ordinary, PreOrder, PreBenefitOrder }
+}

@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum OrderRespondType { Accept, Sold, Cancel, Error }
+}

@@ -1,0 +1,4 @@
+namespace Core
+{
+    public enum PipeStatusEnum { Success, Failure }
+}

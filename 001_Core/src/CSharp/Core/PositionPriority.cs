@@ -1,0 +1,8 @@
+namespace Core
+{
+    public enum PositionPriority
+    {
+        High = 3,
+        Normal = 1
+    }
+}

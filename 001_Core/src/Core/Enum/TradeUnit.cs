@@ -1,0 +1,9 @@
+namespace Core
+{
+    public enum TradeUnit
+    {
+        張數,
+        口數,
+        萬
+    }
+}

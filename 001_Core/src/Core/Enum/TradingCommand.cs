@@ -1,0 +1,11 @@
+namespace Core
+{
+    public enum TradingCommand
+    {
+        Long,
+        Short,
+        CoverLong,
+        CoverShort,
+        Unknow
+    }
+}

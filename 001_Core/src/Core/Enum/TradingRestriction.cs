@@ -1,0 +1,10 @@
+namespace Core
+{
+    public enum TradingRestriction
+    {
+        MarketPrice,
+        LimitPrice,
+        MarketPriceDayTrade,
+        LimitPriceDayTrade
+    }
+}

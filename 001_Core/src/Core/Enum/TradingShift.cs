@@ -1,0 +1,9 @@
+namespace Core
+{
+    public enum TradingShift
+    {
+        OFF,
+        AM,
+        PM
+    }
+}

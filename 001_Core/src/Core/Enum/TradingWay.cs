@@ -1,0 +1,9 @@
+namespace Core
+{
+    // 單子方向
+    public enum TradingWay
+    {
+        Buy,
+        Sell
+    }
+}

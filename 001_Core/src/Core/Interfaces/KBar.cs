@@ -1,0 +1,44 @@
+using System;
+
+namespace Core.Interfaces
+{
+    public class KBar : iKBar
+    {
+        public decimal Open { get; set; }
+        public decimal High { get; set; }
+        public decimal Low { get; set; }
+        public decimal Close { get; set; }
+        public TimeSpan TimeSpan { get; set; }
+
+        public KBar(decimal open, decimal high, decimal low, decimal close, TimeSpan aTimeSpan)
+        {
+            Open = open;
+            High = high;
+            Low = low;
+            Close = close;
+            TimeSpan = aTimeSpan;
+        }
+
+        public override bool Equals(object aIKBar)
+        {
+            var obj = aIKBar as iKBar;
+            if (obj != null)
+            {
+                if (obj.Open == this.Open && obj.High == this.High && obj.Low == this.Low && obj.Close == this.Close)
+                {
+                    if (obj.TimeSpan.Hours == this.TimeSpan.Hours && obj.TimeSpan.Minutes == this.TimeSpan.Minutes && obj.TimeSpan.Seconds == this.TimeSpan.Seconds)
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
+            return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return (int)Math.Round(this.Open + this.High + this.Low + this.Close + (decimal)this.TimeSpan.TotalSeconds);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Core
+{
+    public class OrderServiceYuanta : OrderServiceSimulation
+    {
+        public OrderServiceYuanta(AuthInformation aAccountInformation)
+            : base(aAccountInformation)
+        { 
+        }
+    }
+}

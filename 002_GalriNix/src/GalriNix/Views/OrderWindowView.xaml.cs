@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace TeldeVio.Views
+{
+	public partial class OrderWindowView : Window
+	{
+		public OrderWindowView()
+		{
+			InitializeComponent();
+		}
+
+		public void ClickMinimize(object sender, MouseButtonEventArgs e)
+		{
+			WindowState = WindowState.Minimized;
+		}
+	}
+}

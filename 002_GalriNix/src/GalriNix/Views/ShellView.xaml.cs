@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace TeldeVio.Views
+{
+	public partial class ShellView : Window
+	{
+		public ShellView()
+		{
+			InitializeComponent();
+		}
+		public void ClickMinimize(object sender, MouseButtonEventArgs e)
+		{
+			WindowState = WindowState.Minimized;
+		}
+
+
+	}
+}
