@@ -190,8 +190,8 @@ namespace Core
                 case ProductType.期貨:
                 case ProductType.選擇權:
                 case ProductType.股票:
-                case ProductType.證券:
-                case ProductType.外匯:
+                case ProductType.海期:
+                case ProductType.海選:
                     break;
                 case ProductType.Unknow:
                     return retVal;
@@ -219,7 +219,7 @@ namespace Core
 
             switch (aTradingOrder.Command)
             {
-                case TradingCommand.NewOrder:
+                case TradingCommand.Long:
                     break;
                 case TradingCommand.ModifyOrder:
                     break;

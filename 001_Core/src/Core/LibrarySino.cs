@@ -946,12 +946,12 @@ namespace Core
 
                     switch (tl_TradingOrder.Command)
                     {
-                        case TradingCommand.New:
-                        case TradingCommand.NewSilence:
+                        case TradingCommand.Long:
+                        case TradingCommand.Short:
                             para[8] = " ";
                             break;
-                        case TradingCommand.Close:
-                        case TradingCommand.CloseSilence:
+                        case TradingCommand.CoverLong:
+                        case TradingCommand.CoverShort:
                             para[8] = " ";
                             break;
                     }
@@ -1015,12 +1015,12 @@ namespace Core
 
                     switch (tl_TradingOrder.Command)
                     {
-                        case TradingCommand.New:
-                        case TradingCommand.NewSilence:
+                        case TradingCommand.Long:
+                        case TradingCommand.Short:
                             para[8] = " ";
                             break;
-                        case TradingCommand.Close:
-                        case TradingCommand.CloseSilence:
+                        case TradingCommand.CoverLong:
+                        case TradingCommand.CoverShort:
                             para[8] = " ";
                             break;
                     }

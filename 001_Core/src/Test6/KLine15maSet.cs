@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using TradeCom;
-using QuoteCom;
 
 namespace Core
 { 

@@ -4,6 +4,7 @@ namespace Core
     {
         張數,
         口數,
-        萬
+        萬,
+        千
     }
 }

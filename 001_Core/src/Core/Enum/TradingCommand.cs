@@ -6,6 +6,8 @@ namespace Core
         Short,
         CoverLong,
         CoverShort,
-        Unknow
+        Unknow,
+        ModifyOrder,
+        CancelOrder
     }
 }

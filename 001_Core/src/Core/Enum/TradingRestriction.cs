@@ -5,6 +5,7 @@ namespace Core
         MarketPrice,
         LimitPrice,
         MarketPriceDayTrade,
-        LimitPriceDayTrade
+        LimitPriceDayTrade,
+        None
     }
 }

@@ -1,4 +1,3 @@
-using Core.Utilities.Network;
 using System.Collections.Generic;
 
 namespace Core

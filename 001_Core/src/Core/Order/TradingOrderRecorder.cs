@@ -1,4 +1,3 @@
-using QuoteCom;
 using System;
 using System.Collections.Generic;
 

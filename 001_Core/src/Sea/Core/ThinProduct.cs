@@ -45,7 +45,7 @@ namespace Core
         public static String GetMarginString(iTradingProduct aTradingProduct)
         {
             String aHouHuanMargin = String.Empty;
-            if (aTradingProduct.ProductType == ProductType.Stock)
+            if (aTradingProduct.ProductType == ProductType.股票)
             {
                 switch (aTradingProduct.Margin)
                 {

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using System.Runtime.Remoting;
 
 namespace Core
 {
