@@ -24,6 +24,12 @@ namespace Core
         ReloadSino,
         ReloadKGI,
         CloseWindow = 91,
-        Connection = 101
+        Connection = 101,
+        Init,
+        Deinit,
+        Done,
+        Premium,
+        GetOpenInterest,
+        DoneMsg
     }
 }

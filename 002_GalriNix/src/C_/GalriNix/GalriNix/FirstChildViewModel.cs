@@ -276,16 +276,16 @@ namespace TeldeVio.ViewModels
 			Core.Broker tBroker = Core.Broker.Simulation;
 			switch(aCommandStructure.Action)
 			{
-				case Core.CommandEnum.Trade_Capital:
+				case Core.CommandEnum.NewCaptial:
 					tBroker = Core.Broker.Capital;
 					break;
-				case Core.CommandEnum.Trade_Simulation:
+				case Core.CommandEnum.NewSimulator:
 					tBroker = Core.Broker.Simulation;
 					break;
-				case Core.CommandEnum.Trade_Sino:
+				case Core.CommandEnum.NewSino:
 					tBroker = Core.Broker.Sino;
 					break;
-				case Core.CommandEnum.Trade_KGI:
+				case Core.CommandEnum.NewKGI:
 					tBroker = Core.Broker.KGI;
 					break;
 				default:
@@ -335,16 +335,16 @@ namespace TeldeVio.ViewModels
 				switch(tOrderRespondType)
 				{
 					case Core.OrderRespondType.DealDone:
-						tCommandPipe.Action = Core.CommandEnum.DealDoneMsg;
+						tCommandPipe.Action = Core.CommandEnum.OrderSold;
 						break;
 					case Core.OrderRespondType.Order:
-						tCommandPipe.Action = Core.CommandEnum.OrderMsg;
+						tCommandPipe.Action = Core.CommandEnum.OrderAccept;
 						break;
 					case Core.OrderRespondType.PremiumDone:
 						tCommandPipe.Action = Core.CommandEnum.DoneMsg;
 						break;
 					case Core.OrderRespondType.Cancel:
-						tCommandPipe.Action = Core.CommandEnum.CancelReplyMsg;
+						tCommandPipe.Action = Core.CommandEnum.OrderCancel;
 						break;
 				}
 				tCommandPipe.Payload = Newtonsoft.Json.JsonConvert.SerializeObject(tOrderResult);
@@ -657,8 +657,8 @@ namespace TeldeVio.ViewModels
 						}
 						tResult = true;
 						break;
-					case Core.CommandEnum.Demand:
-						tCommandPipe.Action = Core.CommandEnum.DemandReply;
+					case Core.CommandEnum.Ping:
+						tCommandPipe.Action = Core.CommandEnum.Pong;
 						tCommandPipe.Status = Core.PipeStatusEnum.Success;
 						tCommandPipe.Payload = $"{iAPName}{Summary()}                        \r\nAlive";
 						iWPFProcessHost.Publish(tCommandPipe);
@@ -673,10 +673,10 @@ namespace TeldeVio.ViewModels
 						OrderWindowViewModel tOrderWindowViewModel = null;
 						switch(tCommandStructure.Action)
 						{
-							case Core.CommandEnum.Trade_Capital:
-							case Core.CommandEnum.Trade_Simulation:
-							case Core.CommandEnum.Trade_Sino:
-							case Core.CommandEnum.Trade_KGI:
+							case Core.CommandEnum.NewCaptial:
+							case Core.CommandEnum.NewSimulator:
+							case Core.CommandEnum.NewSino:
+							case Core.CommandEnum.NewKGI:
 								if(tCommandStructure.Account.Length < 7)
 								{
 									throw new Exception("帳號長度小於7");
@@ -709,7 +709,7 @@ namespace TeldeVio.ViewModels
 								break;
 						}
 						tCommandPipe.Action = Core.CommandEnum.Done;
-						tCommandPipe.Status = tResult? Core.PipeStatusEnum.Success : Core.PipeStatusEnum.Failed;
+						tCommandPipe.Status = tResult? Core.PipeStatusEnum.Success : Core.PipeStatusEnum.Failure;
 						tCommandPipe.Payload = $"{iAPName} {tCommandPipe.Status}";
 						iWPFProcessHost.Publish(tCommandPipe);
 						tResult = true;
