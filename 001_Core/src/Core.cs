@@ -174,7 +174,7 @@ namespace Core
         public static TradingCommand ShortInRangeAB(decimal aParameterA, decimal aParameterB, decimal aParameterC, decimal aParameterD, decimal aCheckValue)
         {
             TradingCommand lResult = LongInRangeAB(aParameterA, aParameterB, aParameterC, aParameterD, aCheckValue);
-            if (lResult == TradingCommand.Unknow) lResult = TradingCommand.Short;
+            if (lResult == TradingCommand.Long) lResult = TradingCommand.Short;
 
             return lResult;
         }
