@@ -111,7 +111,7 @@ namespace Core
                                 string stockId = keyValues["商品"] ?? "";
                                 if (tStatusArray[0].Equals("2") && keyValues["商品"].Contains("MXF"))
                                 {
-                                    var contractCode = tStatusArray[3].Split('F');
+                                    var contractCode = tStatusArray[3].Split(new[] { 'F' }, 2);
                                     if (contractCode.Length == 2)
                                     {
                                         int iMonth = OrderResultModel.LetterToMonth(contractCode[1].Substring(0, 1));
@@ -126,6 +126,7 @@ namespace Core
                                             Quantity = int.Parse(keyValues["已成交"]),
                                             TradingWay = keyValues["買賣別"].Contains("買") ? TradingWay.Buy : TradingWay.Sell,
                                         };
+                                        stockId = tOrderResultModel.StockId;
                                         if (iOrderResultsTemp.ContainsKey(stockId))
                                         {
                                             OrderResultModel tOrderResult = iOrderResultsTemp[stockId];
@@ -904,6 +905,7 @@ namespace Core
             }
             System.Console.WriteLine(string.Format("{0} Handle: {1}", GetType(), WindowHandle));
             iFirstStrOfQuery = string.Empty;
+            iOrderResultsTemp.Clear();
             if (iOpenBalanceTimer == null)
             {
                 iOpenBalanceTimer = new Timer(new TimerCallback(OpenBalanceTimeHandle), iOpenBalanceEvent, 500, 6000);
