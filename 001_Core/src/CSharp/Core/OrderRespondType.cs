@@ -1,4 +1,4 @@
 namespace Core
 {
-    public enum OrderRespondType { Accept, Sold, Cancel, Error }
+    public enum OrderRespondType { Accept, Sold, Cancel, Error, PremiumDone }
 }

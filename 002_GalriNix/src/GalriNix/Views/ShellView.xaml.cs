@@ -14,6 +14,11 @@ namespace TeldeVio.Views
 			WindowState = WindowState.Minimized;
 		}
 
+		public void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+		{
+			(DataContext as TeldeVio.ViewModels.ShellViewModel)?.WindowClosing(e);
+		}
+
 
 	}
 }

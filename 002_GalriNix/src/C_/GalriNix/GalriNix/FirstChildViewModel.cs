@@ -307,8 +307,8 @@ namespace TeldeVio.ViewModels
 				tResult += "\r\n❇" + eleOrder.OrderServiceInfo();
 				foreach(KeyValuePair<string, Core.OrderResultModel> eleResult in eleOrder.iOrderResults)
 				{
-					var tDirection = (eleResult.Value.TradingWay == Core.TradingWay.BuyIn)? "多":"空";
-					var tUnit = (eleResult.Value.ProductType == Core.ProductType.Stock)? "張":"口";
+					var tDirection = (eleResult.Value.TradingWay == Core.TradingWay.Buy)? "多":"空";
+					var tUnit = (eleResult.Value.ProductType == Core.ProductType.股票)? "張":"口";
 					tResult = $"{tResult}\r\n{eleResult.Key}{eleResult.Value.DisplayName}：{tDirection}{eleResult.Value.Quantity}{tUnit}";
 				}
 			}
@@ -334,10 +334,10 @@ namespace TeldeVio.ViewModels
         			Core.CommandPipe tCommandPipe = new Core.CommandPipe();
 				switch(tOrderRespondType)
 				{
-					case Core.OrderRespondType.DealDone:
+					case Core.OrderRespondType.Sold:
 						tCommandPipe.Action = Core.CommandEnum.DealDoneMsg;
 						break;
-					case Core.OrderRespondType.Order:
+					case Core.OrderRespondType.Accept:
 						tCommandPipe.Action = Core.CommandEnum.OrderMsg;
 						break;
 					case Core.OrderRespondType.PremiumDone:
@@ -384,6 +384,15 @@ namespace TeldeVio.ViewModels
 				iQueryService.Message += OnMessage;
 				Task.Factory.StartNew(Login, TaskCreationOptions.LongRunning);
 			}
+		}
+
+		private void Login()
+		{
+			if(iQueryService.Broker == Core.Broker.Capital)
+			{
+				Core.LibraryCapital.ConnectingQuoteLib();
+			}
+			EnableTradingUI();
 		}
 		#endregion
 
@@ -433,7 +442,7 @@ namespace TeldeVio.ViewModels
 					// Stock
 					try
 					{
-						List<Core.AccountDetail> tAccountDetailStock = eleOrderService.AccountInfoList.FindAll(x => x.ProductType == Core.ProductType.Stock);
+						List<Core.AccountDetail> tAccountDetailStock = eleOrderService.AccountInfoList.FindAll(x => x.ProductType == Core.ProductType.股票);
 						switch (tAccountDetailStock.Count)
 						{
 							case 1:
@@ -489,7 +498,7 @@ namespace TeldeVio.ViewModels
 					// Future / Option
 					try
 					{
-						List<Core.AccountDetail> tAccountDetailFuture = eleOrderService.AccountInfoList.FindAll(x => x.ProductType == Core.ProductType.Future);
+						List<Core.AccountDetail> tAccountDetailFuture = eleOrderService.AccountInfoList.FindAll(x => x.ProductType == Core.ProductType.期貨);
 						Core.AccountDetail tFutureAccount = null;
 						switch (tAccountDetailFuture.Count)
 						{
@@ -497,7 +506,7 @@ namespace TeldeVio.ViewModels
 								tFutureAccount = tAccountDetailFuture[0];
 								tAccountDetailList.Add(tFutureAccount);
 								tFutureAccount = tFutureAccount.Clone() as Core.AccountDetail;
-								tFutureAccount.ProductType = Core.ProductType.Option;
+								tFutureAccount.ProductType = Core.ProductType.選擇權;
 								tAccountDetailList.Add(tFutureAccount);
 								break;
 							case 2:
@@ -511,7 +520,7 @@ namespace TeldeVio.ViewModels
 							            {
 							                tAccountDetailList.Add(tFutureAccount);
 							                tFutureAccount = tFutureAccount.Clone() as Core.AccountDetail;
-											tFutureAccount.ProductType = Core.ProductType.Option;
+											tFutureAccount.ProductType = Core.ProductType.選擇權;
 											tAccountDetailList.Add(tFutureAccount);
 							                tFindAccount = true;
 							                break;
@@ -531,7 +540,7 @@ namespace TeldeVio.ViewModels
 							            {
 						                    tAccountDetailList.Add(tFutureAccount);
 											tFutureAccount = tFutureAccount.Clone() as Core.AccountDetail;
-											tFutureAccount.ProductType = Core.ProductType.Option;
+											tFutureAccount.ProductType = Core.ProductType.選擇權;
 											tAccountDetailList.Add(tFutureAccount);
 											break;
 							            }
@@ -541,7 +550,7 @@ namespace TeldeVio.ViewModels
 							            OnMessage($"使用{tFutureAccount.ProductType}帳號 {tFutureAccount.AccountNo}", tFutureAccount.ProductType.ToString());
 						                tAccountDetailList.Add(tFutureAccount);
 										tFutureAccount = tFutureAccount.Clone() as Core.AccountDetail;
-										tFutureAccount.ProductType = Core.ProductType.Option;
+										tFutureAccount.ProductType = Core.ProductType.選擇權;
 										tAccountDetailList.Add(tFutureAccount);
 						                break;
 							        }
@@ -709,7 +718,7 @@ namespace TeldeVio.ViewModels
 								break;
 						}
 						tCommandPipe.Action = Core.CommandEnum.Done;
-						tCommandPipe.Status = tResult? Core.PipeStatusEnum.Success : Core.PipeStatusEnum.Failed;
+						tCommandPipe.Status = tResult? Core.PipeStatusEnum.Success : Core.PipeStatusEnum.Failure;
 						tCommandPipe.Payload = $"{iAPName} {tCommandPipe.Status}";
 						iWPFProcessHost.Publish(tCommandPipe);
 						tResult = true;
@@ -766,6 +775,18 @@ namespace TeldeVio.ViewModels
 			}
 			iQueryService?.Dispose();
 			this.CloseItem(this);
+		}
+	}
+
+	public class FirstChildViewModel : Screen
+	{
+		private readonly IWindowManager iWindowManager;
+		private readonly ShellViewModel iShellViewModel;
+
+		public FirstChildViewModel(IWindowManager aWindowManager, ShellViewModel aShellViewModel)
+		{
+			iWindowManager = aWindowManager;
+			iShellViewModel = aShellViewModel;
 		}
 	}
 }
