@@ -35,7 +35,7 @@ namespace Caliburn.Micro
 
         /// <summary>The window for the view model: its view, in a window of its own unless the view is one;
         /// then the settings (window property name and value) are applied.</summary>
-        protected virtual Window CreateWindow(object rootModel, bool isDialog, IDictionary<string, object> settings)
+        private Window CreateWindow(object rootModel, bool isDialog, IDictionary<string, object> settings)
         {
             var tWindow = EnsureWindow(rootModel, ViewLocator.LocateForModel(rootModel), isDialog);
             foreach (var eleSetting in settings ?? new Dictionary<string, object>())
