@@ -382,6 +382,7 @@ namespace TeldeVio.ViewModels
 			if(iQueryService != null)
 			{
 				iQueryService.Message += OnMessage;
+				iOrderServiceList.ForEach(ele => ele.FindTradingProductByKeyWord += iQueryService.OnFindTradingProductByKeyWord);
 				Task.Factory.StartNew(Login, TaskCreationOptions.LongRunning);
 			}
 		}
