@@ -397,7 +397,7 @@ namespace Core
                         OrderNo = p2010.OrderNo,
                         Quantity = int.Parse(p2010.AfterQty),
                         Price = decimal.Parse(p2010.Price),
-                        TradingWay = (p2010.Side == 'B') ? TradingWay.Long : TradingWay.Short,
+                        TradingWay = (p2010.Side == 'B') ? TradingWay.Buy : TradingWay.Sell,
                         AccountNo = p2010.Account,
                         CreateTime = aMsgTime,
                         TradeDate = aMsgTime,
@@ -457,7 +457,7 @@ namespace Core
                         OrderNo = p2011.OrderNo,
                         Quantity = int.Parse(p2011.DealQty),
                         Price = decimal.Parse(p2011.DealPrice),
-                        TradingWay = (p2011.Side == 'B') ? TradingWay.Long : TradingWay.Short,
+                        TradingWay = (p2011.Side == 'B') ? TradingWay.Buy : TradingWay.Sell,
                         AccountNo = p2011.Account,
                         CreateTime = aMsgTime,
                         TradeDate = aMsgTime,
@@ -564,7 +564,7 @@ namespace Core
                         OrderNo = p4010.OrderNo,
                         Quantity = int.Parse(p4010.Qty),
                         Price = decimal.Parse(p4010.Price),
-                        TradingWay = (p4010.Side == 'B') ? TradingWay.Long : TradingWay.Short,
+                        TradingWay = (p4010.Side == 'B') ? TradingWay.Buy : TradingWay.Sell,
                         Margin = margin,
                         AccountNo = p4010.Account,
                         CreateTime = aMsgTime,
@@ -636,7 +636,7 @@ namespace Core
                         OrderNo = p4011.OrderNo,
                         Quantity = int.Parse(p4011.DealQty),
                         Price = decimal.Parse(p4011.Price),
-                        TradingWay = (p4011.Side == 'B') ? TradingWay.Long : TradingWay.Short,
+                        TradingWay = (p4011.Side == 'B') ? TradingWay.Buy : TradingWay.Sell,
                         Margin = margin,
                         AccountNo = p4011.Account,
                         CreateTime = aMsgTime,
@@ -909,7 +909,7 @@ namespace Core
             Security_Class aClass = Security_Class.CLASS_CASH;						//*  現股、融資、融券、先賣後買、無券借賣
             Security_PriceFlag aPriceFlag = Security_PriceFlag.Limit_Price;			//*  一般、當盤成交價格、平盤下限價格、平盤下限價格(漲跌停)、平盤下限價格(開盤前競價用)、跌停價格(開盤前競價用)
 
-            SIDE_FLAG aSide = aTradingOrder.TradingWay;	                            //*  買賣別 (1.買 2.賣)
+            SIDE_FLAG aSide = aTradingOrder.TradingWay == TradingWay.Buy ? SIDE_FLAG.SIDE_BUY : SIDE_FLAG.SIDE_SELL;	                            //*  買賣別 (1.買 2.賣)
             TIME_IN_FORCE aTimeInForce = TIME_IN_FORCE.TIME_IN_FORCE_COMMON;		//*  ROD IOC FOK
             string aOrdProp = string.Empty;
 
@@ -1010,7 +1010,7 @@ namespace Core
             MARKET_FLAG aMarketFlag = MARKET_FLAG.PIT; //*只看交易所傳回來的契約資訊
             if (aConvertedTradingOrder.ProductType == ProductType.選擇權)
                 aMarketFlag = MARKET_FLAG.AIT;         //*只看交易所傳回來的契約資訊
-            SIDE_FLAG aSide = aConvertedTradingOrder.TradingWay;	               //*  買賣別 (1.買 2.賣)
+            SIDE_FLAG aSide = aConvertedTradingOrder.TradingWay == TradingWay.Buy ? SIDE_FLAG.SIDE_BUY : SIDE_FLAG.SIDE_SELL;	               //*  買賣別 (1.買 2.賣)
             PRICE_FLAG aPriceFlag = PRICE_FLAG.NORMAL_PRICE;       //價格欄位 (1一般、2平盤下限價格、3平盤下限價格(漲跌停)、4當盤成交價格、5平盤下限價格(開盤前競價用)、6跌停價格(開盤前競價用)  
             decimal aPrice = aConvertedTradingOrder.Price;                    //價格
             TIME_IN_FORCE aTimeInForce = TIME_IN_FORCE.INFORCE_TYPE_ROD;   //有效天期

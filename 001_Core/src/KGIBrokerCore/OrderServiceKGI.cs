@@ -77,7 +77,7 @@ namespace Core
             string tStockId = string.Empty;
             switch (aDT)
             {
-                case DT.複式單委託回報:
+                case DT.p004308:
 
                     this.iOpenInterestReportTime++;
                     foreach (PT04308_1 tPT040308In4308 in LibraryKGI.list4308)
@@ -123,9 +123,7 @@ namespace Core
                     }
 
                     break;
-                case DT.複式單成交回報:
-                    return;
-                case DT.期貨未平倉回報:
+                case DT.p001616:
                     this.iOpenInterestReportTime++;
                     foreach (P001616_2 tPT041618In1618 in LibraryKGI.list1616)
                     {

@@ -69,7 +69,7 @@ namespace Core
                 iPegeNumberStackOS.Push(i);
             }
 
-            if (AuthInformation.Features.Find(x => x == AppFeature.Tick2File) != AppFeature.Unknow)
+            if (AuthInformation.Features.Find(x => x == AppFeature.Tick2File) != AppFeature.None)
             {
                 iTick2FileEnable = true;
             }

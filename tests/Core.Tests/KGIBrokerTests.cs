@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using Core.Interfaces;
+using Xunit;
+
+namespace Core.Tests
+{
+    /// <summary>
+    /// The test user's own KGI certificate (CN = user id, OU = KGI), self-signed, put where CertUtility looks for it
+    /// (CurrentUser\My) and trusted by the user (CurrentUser\Root) so that it verifies; removed again on Dispose.
+    /// </summary>
+    internal sealed class KGICertificate : IDisposable
+    {
+        private readonly X509Certificate2 iCertificate;
+
+        public KGICertificate(string aUserId, DateTimeOffset aNotBefore, DateTimeOffset aNotAfter)
+        {
+            using (RSA tKey = RSA.Create(2048))
+            {
+                var tRequest = new CertificateRequest($"CN={aUserId}, OU=KGI", tKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                tRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                iCertificate = tRequest.CreateSelfSigned(aNotBefore, aNotAfter);
+            }
+            Change(StoreName.My, aStore => aStore.Add(iCertificate));
+            Change(StoreName.Root, aStore => aStore.Add(iCertificate));
+        }
+
+        public void Dispose()
+        {
+            Change(StoreName.My, aStore => aStore.Remove(iCertificate));
+            Change(StoreName.Root, aStore => aStore.Remove(iCertificate));
+        }
+
+        private static void Change(StoreName aStoreName, Action<X509Store> aChange)
+        {
+            using (var tStore = new X509Store(aStoreName, StoreLocation.CurrentUser))
+            {
+                tStore.Open(OpenFlags.ReadWrite);
+                aChange(tStore);
+            }
+        }
+    }
+
+    /// <summary>Logs the test user in to KGI the way the login window does: quotes first, then trading.</summary>
+    public sealed class KGILogin : IDisposable
+    {
+        public const string UserId = "K123456789";
+        public const string AccountNo = "3456789";
+        private readonly KGICertificate iCertificate;
+        public readonly AuthInformation iAuth = new AuthInformation("Best5");
+
+        public KGILogin()
+        {
+            iCertificate = new KGICertificate(UserId, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            LibraryKGIQuote.Initialize(UserId, "0000");
+            LibraryKGI.Initialize(UserId, "0000");
+            iAuth.iLoginInfoList.Add(new LoginInfo(Broker.KGI, UserId, "0000"));
+        }
+
+        public void Dispose()
+        {
+            LibraryKGI.Dispose();
+            LibraryKGIQuote.Dispose();
+            iCertificate.Dispose();
+        }
+    }
+
+    public class KGIBrokerTests : IClassFixture<KGILogin>
+    {
+        private static readonly TimeSpan iTimeout = TimeSpan.FromSeconds(10);
+        private readonly KGILogin iLogin;
+        private readonly OrderServiceKGI iService;
+        private readonly ConcurrentQueue<OrderResponseArgs> iResponses = new ConcurrentQueue<OrderResponseArgs>();
+
+        public KGIBrokerTests(KGILogin aLogin)
+        {
+            iLogin = aLogin;
+            iService = new OrderServiceKGI(aLogin.iAuth);
+            iService.ActiveAccounts.AddRange(iService.AccountInfoList.Where(x => x.ProductType != ProductType.選擇權));
+            iService.OrderResponse += iResponses.Enqueue;
+        }
+
+        private static string FutureId(string aContract)
+        {
+            return aContract + DateTime.Now.AddMonths(1).Month.ToString("D2");
+        }
+
+        private static TradingOrder Order(string aStockId, ProductType aProductType, TradingWay aWay, decimal aPrice, int aQuantity,
+            TradingRestriction aRestriction = TradingRestriction.LimitPrice, Margin aMargin = Margin.None)
+        {
+            TradingProduct tProduct = LibraryKGIQuote.GetTradingProductById(aStockId, aProductType);
+            return new TradingOrder(tProduct)
+            {
+                TradingWay = aWay, Price = aPrice, Quantity = aQuantity, Restriction = aRestriction, Margin = aMargin,
+                Command = aWay == TradingWay.Buy ? TradingCommand.Long : TradingCommand.Short,
+            };
+        }
+
+        private OrderResponseArgs WaitFor(OrderRespondType aType, string aStockId)
+        {
+            OrderResponseArgs tFound = null;
+            Assert.True(SpinWait.SpinUntil(() => (tFound = iResponses.FirstOrDefault(x => x.OrderRespondType == aType && x.OrderResultModel.StockId == aStockId)) != null, iTimeout),
+                $"no {aType} for {aStockId}; got {string.Join(" | ", iResponses)}");
+            return tFound;
+        }
+
+        private OrderResultModel WaitForPosition(string aRecordId)
+        {
+            OrderResultModel tPosition = null;
+            Assert.True(SpinWait.SpinUntil(() => iService.iOrderResults.TryGetValue(aRecordId, out tPosition), iTimeout), "no position " + aRecordId);
+            return tPosition;
+        }
+
+        [Fact]
+        public void LoginWithCertificateListsStockFutureAndOptionAccounts()
+        {
+            Assert.Equal(new[] { ProductType.股票, ProductType.期貨, ProductType.選擇權 }, iService.AccountInfoList.Select(x => x.ProductType));
+            Assert.All(iService.AccountInfoList, x => Assert.Equal((Broker.KGI, KGILogin.AccountNo), (x.Broker, x.AccountNo)));
+            Assert.Equal(iService.AccountInfoList[0].BranchID, LibraryKGI.StockBranchID);
+            Assert.NotEqual(iService.AccountInfoList[0].BranchID, iService.AccountInfoList[1].BranchID);
+        }
+
+        [Fact]
+        public void LoginIsRefusedWithoutTheUsersValidCertificate()
+        {
+            var tMissing = Assert.ThrowsAny<Exception>(() => LibraryKGI.Initialize("K200000001", "0000"));
+            Assert.StartsWith("無KGI憑證", tMissing.Message);
+
+            using (new KGICertificate("K200000002", DateTimeOffset.Now.AddDays(-30), DateTimeOffset.Now.AddDays(-1)))
+            {
+                var tExpired = Assert.ThrowsAny<Exception>(() => LibraryKGI.Initialize("K200000002", "0000"));
+                Assert.StartsWith("KGI憑證已過期", tExpired.Message);
+            }
+            Assert.Equal(KGILogin.AccountNo, LibraryKGI.GetAccounts()[0].AccountNo);
+        }
+
+        [Fact]
+        public void StockOrderIsAcceptedThenSoldAndMergedIntoPositions()
+        {
+            TradingResponse tResponse = iService.SendOrder(Order("2330", ProductType.股票, TradingWay.Buy, 1055m, 2), iService.ActiveAccounts);
+            Assert.Equal(0, tResponse.StatusCode);
+
+            OrderResponseArgs tAccept = WaitFor(OrderRespondType.Accept, "2330");
+            OrderResponseArgs tSold = WaitFor(OrderRespondType.Sold, "2330");
+            Assert.Equal(tAccept.OrderResultModel.OrderKey, tSold.OrderResultModel.OrderKey);
+            Assert.True(SpinWait.SpinUntil(() => iService.iOrderResponseQueue.FindKeyNo(tSold.OrderResultModel.OrderKey) == tResponse.SeqNumber, iTimeout));
+            Assert.Equal((TradingWay.Buy, 2, 1055m, KGILogin.AccountNo), (tSold.OrderResultModel.TradingWay, tSold.OrderResultModel.Quantity, tSold.OrderResultModel.Price, tSold.OrderResultModel.AccountNo));
+
+            OrderResultModel tPosition = WaitForPosition("2330");
+            Assert.Equal((TradingWay.Buy, 2), (tPosition.TradingWay, tPosition.Quantity));
+        }
+
+        [Fact]
+        public void FutureOrderIsAcceptedThenSoldAndMergedIntoPositions()
+        {
+            string tStockId = FutureId("TX");
+            TradingResponse tResponse = iService.SendOrder(Order(tStockId, ProductType.期貨, TradingWay.Sell, 0m, 3, TradingRestriction.MarketPrice), iService.ActiveAccounts);
+            Assert.Equal(0, tResponse.StatusCode);
+
+            OrderResponseArgs tAccept = WaitFor(OrderRespondType.Accept, tStockId);
+            OrderResponseArgs tSold = WaitFor(OrderRespondType.Sold, tStockId);
+            Assert.Equal(tAccept.OrderResultModel.OrderKey, tSold.OrderResultModel.OrderKey);
+            Assert.Equal((TradingWay.Sell, 3, 22000m, ProductType.期貨), (tSold.OrderResultModel.TradingWay, tSold.OrderResultModel.Quantity, tSold.OrderResultModel.Price, tSold.OrderResultModel.ProductType));
+
+            OrderResultModel tPosition = WaitForPosition(tStockId);
+            Assert.Equal((TradingWay.Sell, 3), (tPosition.TradingWay, tPosition.Quantity));
+        }
+
+        [Fact]
+        public void CancelOfRestingStockAndFutureOrdersBringsCancel()
+        {
+            foreach (string tStockId in new[] { "2317", FutureId("MTX") })
+            {
+                TradingOrder tOrder = tStockId == "2317" ? Order(tStockId, ProductType.股票, TradingWay.Buy, 170m, 1) : Order(tStockId, ProductType.期貨, TradingWay.Buy, 21000m, 2);
+                string tSeqNo = iService.SendOrder(tOrder, iService.ActiveAccounts).SeqNumber;
+                OrderResponseArgs tAccept = WaitFor(OrderRespondType.Accept, tStockId);
+                Assert.True(SpinWait.SpinUntil(() => iService.iOrderResponseQueue.FindRequestNo(tSeqNo) != null, iTimeout));
+
+                Assert.Equal(0, iService.CancelOrderByKeyNo(tOrder, tSeqNo, iService.ActiveAccounts).StatusCode);
+                OrderResponseArgs tCancel = WaitFor(OrderRespondType.Cancel, tStockId);
+                Assert.Equal(tAccept.OrderResultModel.OrderKey, tCancel.OrderResultModel.OrderKey);
+                Assert.Equal(0, tCancel.TradingResponse.StatusCode);
+                Assert.DoesNotContain(iResponses, x => x.OrderRespondType == OrderRespondType.Sold && x.OrderResultModel.StockId == tStockId);
+            }
+            Assert.Throws<TradingResponse>(() => iService.CancelOrderByKeyNo(null, "no-such-order", iService.ActiveAccounts));
+        }
+
+        [Fact]
+        public void GetOpenInterestRaisesPositionsReadyWithStockAndFuturePositions()
+        {
+            var tQueryService = new QueryServiceKGI(iLogin.iAuth);
+            iService.FindTradingProductByKeyWord += tQueryService.OnFindTradingProductByKeyWord;
+            string tFuture = FutureId("MTX");
+            iService.SendOrder(Order("2603", ProductType.股票, TradingWay.Buy, 200m, 3, aMargin: Margin.MarginTrading), iService.ActiveAccounts);
+            iService.SendOrder(Order(tFuture, ProductType.期貨, TradingWay.Buy, 22000m, 2), iService.ActiveAccounts);
+            WaitFor(OrderRespondType.Sold, "2603");
+            WaitFor(OrderRespondType.Sold, tFuture);
+
+            var tReady = new ManualResetEventSlim();
+            iService.OpenPositionsReadyEvent += aPriority => { if (aPriority == PositionPriority.Normal) tReady.Set(); };
+            iService.iOrderResults.Clear();
+            iService.GetOpenInterest(iService.ActiveAccounts);
+
+            Assert.True(tReady.Wait(iTimeout));
+            // 今日的融資部位視為資券沖
+            OrderResultModel tStock = iService.iOrderResults["2603_MarginDayTrade"];
+            Assert.Equal(("長榮", TradingWay.Buy, 3, 200m), (tStock.DisplayName, tStock.TradingWay, tStock.Quantity, tStock.Price));
+            OrderResultModel tFutures = iService.iOrderResults[tFuture];
+            Assert.Equal((TradingWay.Buy, 2, 22000m, ProductType.期貨), (tFutures.TradingWay, tFutures.Quantity, tFutures.Price, tFutures.ProductType));
+        }
+
+        [Fact]
+        public void MarginQtyInfoRaisesMarginInfoAndDayTradingType()
+        {
+            var tQueryService = new QueryServiceKGI(iLogin.iAuth);
+            var tMargins = new BlockingCollection<StockMarginInfo>();
+            var tDayTrading = new BlockingCollection<DayTradingTypeNotify>();
+            iService.OnMarginQtyInfoEvent += tMargins.Add;
+            tQueryService.DayTradingTypeNotify += tDayTrading.Add;
+
+            Assert.True(iService.MarginQtyInfo(new ThinProduct { StockId = "2330", ProductType = ProductType.股票 }, iService.ActiveAccounts));
+            Assert.True(tMargins.TryTake(out StockMarginInfo tInfo, iTimeout));
+            Assert.Equal(("2330", "台積電", "∞", "320"), (tInfo.StockId, tInfo.DisplayName, tInfo.MarginQty, tInfo.ShortQty));
+            Assert.True(tDayTrading.TryTake(out DayTradingTypeNotify tNotify, iTimeout));
+            Assert.Equal(("2330", DayTradingType.Available), (tNotify.StockId, tNotify.DayTradingType));
+
+            Assert.False(iService.MarginQtyInfo(new ThinProduct { StockId = "9999", ProductType = ProductType.股票 }, iService.ActiveAccounts));
+        }
+
+        [Fact]
+        public void QueryServiceFindsProductsAndRaisesQuoteUpdatesFromMatchPackets()
+        {
+            var tQueryService = new QueryServiceKGI(iLogin.iAuth);
+            var tNotifies = new BlockingCollection<TradingPriceNotify>();
+            tQueryService.QueryStockUpdateEvent += (aNotify, aTickMode) => { if (aTickMode) tNotifies.Add(aNotify); };
+
+            TradingProduct tFuture = tQueryService.OnFindTradingProductByKeyWord(FutureId("TX"), ProductType.期貨);
+            Assert.Equal(("臺股期貨" + FutureId("TX").Substring(2), 24200m, 19800m), (tFuture.DisplayName, tFuture.UpLimit, tFuture.DownLimit));
+
+            TradingProduct tStock = tQueryService.OnFindTradingProductByKeyWord("6488", ProductType.股票);
+            Assert.Equal(("環球晶", 440m, 360m), (tStock.DisplayName, tStock.UpLimit, tStock.DownLimit));
+            tQueryService.SubscribingStocks(tStock, 1, null);
+            Assert.True(tNotifies.TryTake(out TradingPriceNotify tFirst, iTimeout));
+            Assert.Equal(("6488", 400m, false), (tFirst.Product.StockId, tFirst.Close, tFirst.Simulative));
+
+            iService.SendOrder(Order("6488", ProductType.股票, TradingWay.Sell, 398m, 4), iService.ActiveAccounts);
+            Assert.True(tNotifies.TryTake(out TradingPriceNotify tMatch, iTimeout));
+            Assert.Equal((398m, 4), (tMatch.Close, tMatch.Quantity));
+
+            tQueryService.SubscribingStocks(null, 1, null);
+            iService.SendOrder(Order("6488", ProductType.股票, TradingWay.Buy, 398m, 4), iService.ActiveAccounts);
+            WaitFor(OrderRespondType.Sold, "6488");
+            Assert.False(tNotifies.TryTake(out _, TimeSpan.FromMilliseconds(300)));
+        }
+    }
+}
