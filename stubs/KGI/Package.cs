@@ -32,7 +32,7 @@ namespace Package
         public virtual string ToLog()
         {
             return "[" + DT + "] " + string.Join(",", GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
-                .Where(f => f.Name != "DT" && f.Name != "TOPIC").Select(f => f.Name + "=" + f.GetValue(this)));
+                .Where(f => f.Name != "DT" && f.Name != "TOPIC").Select(f => f.Name + "=" + (f.GetValue(this) is char c && c == '\0' ? "" : f.GetValue(this))));
         }
     }
 

@@ -20,7 +20,7 @@ namespace Smart
     public enum Security_Lot { LOT_TYPE_COMMON_LOT = '0' }
     public enum Security_Class { CLASS_CASH = '0', CLASS_MARGIN = '3', CLASS_SHORT = '4', COVERED_SHORT = 'S' }
     public enum Security_PriceFlag { Limit_Price = '2', Last_Price = '1' }
-    public enum SIDE_FLAG { SIDE_BUY = 'B', SIDE_SELL = 'S' }
+    public enum SIDE_FLAG { SIDE_BUY = 1, SIDE_SELL = 2 }
     public enum TIME_IN_FORCE { INFORCE_TYPE_ROD = 'R', INFORCE_TYPE_FOK = 'F', TIME_IN_FORCE_COMMON = INFORCE_TYPE_ROD, TIME_IN_FORCE_FOK = INFORCE_TYPE_FOK }
     public enum MARKET_FLAG { PIT = 'F', AIT = 'O' }
     public enum PRICE_FLAG { NORMAL_PRICE = 'L', MARKET_PRICE = 'M' }
@@ -124,7 +124,7 @@ namespace Smart
             if (Market.Find(aStockId) == null || Market.Find(aStockId).Kind == 'F') return NO_PRODUCT;
             tOrder = OrderBook.Add(new OrderBook.Order
             {
-                Branch = aBranchId, Account = aAccount, Symbol = aStockId, WebID = iSourceId, Side = (char)aSide, Class = (char)aClass,
+                Branch = aBranchId, Account = aAccount, Symbol = aStockId, WebID = iSourceId, Side = aSide == SIDE_FLAG.SIDE_BUY ? 'B' : 'S', Class = (char)aClass,
                 Price = aPrice, MarketPrice = aPriceFlag == Security_PriceFlag.Last_Price, Qty = aQty,
             });
             Post(new PT04002 { CNT = tOrder.CNT, RequestId = aRequestId });
@@ -182,7 +182,7 @@ namespace Smart
             if (Market.Find(aSymbol)?.Kind != 'F') return NO_PRODUCT;
             tOrder = OrderBook.Add(new OrderBook.Order
             {
-                Branch = aBranchId, Account = aAccount, Symbol = aSymbol, WebID = iSourceId, Side = (char)aSide, Class = ' ',
+                Branch = aBranchId, Account = aAccount, Symbol = aSymbol, WebID = iSourceId, Side = aSide == SIDE_FLAG.SIDE_BUY ? 'B' : 'S', Class = ' ',
                 Price = aPrice, MarketPrice = aPriceFlag == PRICE_FLAG.MARKET_PRICE, Qty = aQty,
             });
             Post(new PT02002 { CNT = tOrder.CNT, RequestId = aRequestId });

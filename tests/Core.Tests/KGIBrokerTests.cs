@@ -80,6 +80,7 @@ namespace Core.Tests
         public KGIBrokerTests(KGILogin aLogin)
         {
             iLogin = aLogin;
+            QueryService.iTradingProducts.Clear(); // products found through other brokers' stand-ins
             iService = new OrderServiceKGI(aLogin.iAuth);
             iService.ActiveAccounts.AddRange(iService.AccountInfoList.Where(x => x.ProductType != ProductType.選擇權));
             iService.OrderResponse += iResponses.Enqueue;
