@@ -33,7 +33,7 @@ namespace Core
 
             if (!this.OrderQueueSet.ContainsKey(tOrderKey))
             {
-                while (!this.OrderQueueSet.TryAdd(tOrderKey, new ConcurrentQueue<OrderResponseArgs>())) { }
+                this.OrderQueueSet.TryAdd(tOrderKey, new ConcurrentQueue<OrderResponseArgs>());
             }
             this.OrderQueueSet[tOrderKey].Enqueue(aOrderResponseArgs);
 
