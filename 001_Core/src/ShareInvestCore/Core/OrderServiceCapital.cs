@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using SKCOMLib;
 using Core;
-using Core.Helper;
 using Core.Interfaces;
 using Currency = Core.Currency;
 
@@ -25,6 +24,33 @@ namespace Core
 
         public override event Action<StockMarginInfo> OnMarginQtyInfoEvent;
         protected override NLog.Logger iLogger { get; set; }
+
+        public OrderServiceCapital(AuthInformation aAccountInformation) : base(aAccountInformation)
+        {
+            iLogger = NLog.LogManager.GetLogger("Capital");
+            this.Broker = Broker.Capital;
+            iOrderResultsTemp = new List<OrderResultModel>();
+            iGetOpenInterestLocker = new object();
+            iAutoResetEvent = new AutoResetEvent(false);
+
+            SKOrderLib tSKOrderLib = LibraryCapital.SKOrderLib;
+            tSKOrderLib.OnAsyncOrder += AsyncOrderDispatcher_OnAsyncOrder;
+            tSKOrderLib.OnOpenInterest += OnOpenInterest;
+            tSKOrderLib.OnOverseaFutureOpenInterest += OnOverseaFutureOpenInterest;
+            tSKOrderLib.OnProfitLossGWReport += OnProfitLossGWReport;
+            tSKOrderLib.OnRealBalanceReport += OnRealBalanceReport;
+            tSKOrderLib.OnRequestProfitReport += OnRequestProfitReport;
+            tSKOrderLib.OnOverSeaFutureRight += OnOverSeaFutureRight;
+            tSKOrderLib.OnStopLossReport += OnStopLossReport;
+            tSKOrderLib.OnOverseaFuture += OnOverseaFuture;
+            tSKOrderLib.OnOverseaOption += OnOverseaOption;
+            tSKOrderLib.OnMarginPurchaseAmountLimit += OnMarginPurchaseAmountLimit;
+
+            LibraryCapital.SKReplyHandler.OrderResponse += OnOrderResponseHandler;
+
+            this.AccountInfoList.Clear();
+            this.AccountInfoList.AddRange(LibraryCapital.iAccountInfoList);
+        }
 
         public override void OnOpenPositionsReadyEvent(PositionPriority aPositionPriority)
         {

@@ -1,5 +1,4 @@
 using NLog;
-using Quote;
 using SKCOMLib;
 using System;
 using System.Collections.Generic;
@@ -59,7 +58,7 @@ namespace Core
             LibraryCapital.QueryStockUpdateEvent += OnQueryStockUpdateEvent;
             LibraryCapital.DayTradingTypeNotify += OnDayTradingTypeNotify;
 
-            if (AuthInformation.Features.Find(x => x == AppFeature.Tick2File) != AppFeature.Unknow)
+            if (AuthInformation.Features.Find(x => x == AppFeature.Tick2File) != AppFeature.None)
             {
                 iTick2FileEnable = true;
             }
