@@ -257,18 +257,9 @@ namespace SKCOMLib
         public int SendOverseaFutureOrder(string bstrLogInID, bool bAsyncOrder, ref OVERSEAFUTUREORDER pOrder, out string bstrMessage) =>
             Refuse(bstrLogInID, pOrder.bstrFullAccount, "OF", out bstrMessage);
 
-        public int CancelOrderBySeqNo(string bstrLogInID, bool bAsyncOrder, string bstrAccount, string bstrSeqNo, out string bstrMessage)
-        {
-            int tCode = SKBroker.Cancel(bstrLogInID, bstrAccount, bstrSeqNo, false, out bstrMessage);
-            if (tCode == SKBroker.SK_SUCCESS && bAsyncOrder)
-            {
-                string tSeqNo = bstrMessage;
-                int tThread = SKBroker.NextThread();
-                bstrMessage = tThread.ToString();
-                SKBroker.Raise(() => OnAsyncOrder?.Invoke(tThread, SKBroker.SK_SUCCESS, tSeqNo));
-            }
-            return tCode;
-        }
+        // 刪單一律同步回覆，回報另以 OnNewData 的 C 列送達
+        public int CancelOrderBySeqNo(string bstrLogInID, bool bAsyncOrder, string bstrAccount, string bstrSeqNo, out string bstrMessage) =>
+            SKBroker.Cancel(bstrLogInID, bstrAccount, bstrSeqNo, false, out bstrMessage);
 
         public int OverSeaCancelOrderBySeqNo(string bstrLogInID, bool bAsyncOrder, string bstrAccount, string bstrSeqNo, out string bstrMessage) =>
             SKBroker.Cancel(bstrLogInID, bstrAccount, bstrSeqNo, true, out bstrMessage);
