@@ -46,6 +46,7 @@ namespace Core.Tests
             }
 
             OrderService = new OrderServiceCapital(Auth);
+            ApiServerHost.EnsureStarted();
             QueryService = new QueryServiceCapital(Auth);
             OrderService.FindTradingProductByKeyWord += QueryService.OnFindTradingProductByKeyWord;
 
@@ -333,6 +334,9 @@ namespace Core.Tests
         public void QueryServiceCapital_FindsAProduct_Subscribes_AndRaisesQuoteUpdatesFromTicks()
         {
             QueryServiceCapital tQueryService = iFixture.QueryService;
+            Assert.Contains(QueryService.iThinProducts, x => x.StockId == "2330" && x.ProductType == ProductType.股票);
+            Assert.Contains(QueryService.iThinProducts, x => x.StockId == "TXFA6" && x.ProductType == ProductType.期貨);
+            Assert.Contains(QueryService.iThinProducts, x => x.StockId == "TXO23000A6" && x.ProductType == ProductType.選擇權);
             TradingProduct tFuture = iFixture.Find("MTX" + OrderService.CurrentMonth(), ProductType.Unknow);
             Assert.Equal(ProductType.期貨, tFuture.ProductType);
 
