@@ -66,9 +66,6 @@ namespace TeldeVio.ViewModels
             StrategiesOut = StrategyOutModel.GetStrategisCollection();
             _selectedStrategiesOut = StrategiesOut.FirstOrDefault(x => x.StrategyIndex == iUIConfig.DefultStrategyOut);
 
-            // 券商回報以商品代號查商品明細
-            iOrderService.FindTradingProductByKeyWord -= iQueryService.OnFindTradingProductByKeyWord;
-            iOrderService.FindTradingProductByKeyWord += iQueryService.OnFindTradingProductByKeyWord;
             iOrderService.OrderResponse += OrderResponseHandle;
             iOrderService.OpenPositionsReadyEvent += OpenPositionsReadyHandle;
             iOrderService.UIMessageOrderEvent += UIMessageOrderHandle;
