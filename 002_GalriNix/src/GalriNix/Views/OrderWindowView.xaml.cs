@@ -14,5 +14,10 @@ namespace TeldeVio.Views
 		{
 			WindowState = WindowState.Minimized;
 		}
+
+		public void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+		{
+			(DataContext as TeldeVio.ViewModels.OrderWindowViewModel)?.WindowClosing();
+		}
 	}
 }
