@@ -117,10 +117,6 @@ namespace Caliburn.Micro
             var tBinding = new Binding(aElement.Name) { Mode = tProperty.CanWrite ? BindingMode.Default : BindingMode.OneWay };
             switch (aElement)
             {
-                case PasswordBox tPasswordBox:
-                    tPasswordBox.Password = tProperty.GetValue(aModel) as string;
-                    tPasswordBox.PasswordChanged += (sender, e) => tProperty.SetValue(aModel, tPasswordBox.Password);
-                    break;
                 case ToggleButton tToggleButton:
                     tToggleButton.SetBinding(ToggleButton.IsCheckedProperty, tBinding);
                     break;
