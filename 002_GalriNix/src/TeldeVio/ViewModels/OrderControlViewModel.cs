@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using Caliburn.Micro;
@@ -84,30 +83,48 @@ namespace TeldeVio.ViewModels
 
         private bool _isSimulate;
         /// <summary>報價為試撮（模擬）時段：市價單改以漲跌停價限價送出</summary>
-        public bool IsSimulate { get => _isSimulate; set => SetValue(ref _isSimulate, value); }
+        public bool IsSimulate
+        {
+            get { return _isSimulate; }
+            set
+            {
+                _isSimulate = value;
+                NotifyOfPropertyChange(() => IsSimulate);
+            }
+        }
 
         private string _up = string.Empty;
         /// <summary>商品查詢關鍵字</summary>
         public string up
         {
-            get => _up;
+            get { return _up; }
             set
             {
-                SetValue(ref _up, value);
+                _up = value;
+                NotifyOfPropertyChange(() => up);
                 StockQueries = QueryService.FindThinProductsByKeyword(value, iQueryProductType) ?? new List<ThinProduct>();
             }
         }
 
         private List<ThinProduct> _stockQueries = new List<ThinProduct>();
-        public List<ThinProduct> StockQueries { get => _stockQueries; private set => SetValue(ref _stockQueries, value); }
+        public List<ThinProduct> StockQueries
+        {
+            get { return _stockQueries; }
+            private set
+            {
+                _stockQueries = value;
+                NotifyOfPropertyChange(() => StockQueries);
+            }
+        }
 
         private ThinProduct _selectedStockQuery;
         public ThinProduct SelectedStockQuery
         {
-            get => _selectedStockQuery;
+            get { return _selectedStockQuery; }
             set
             {
-                SetValue(ref _selectedStockQuery, value);
+                _selectedStockQuery = value;
+                NotifyOfPropertyChange(() => SelectedStockQuery);
                 if (value == null || value.StockId.Equals(_selectedStock.StockId))
                 {
                     return;
@@ -126,10 +143,11 @@ namespace TeldeVio.ViewModels
         /// <summary>此視窗交易的商品：訂閱報價、重設部位、監控與單位</summary>
         public TradingProduct SelectedStock
         {
-            get => _selectedStock;
+            get { return _selectedStock; }
             set
             {
-                SetValue(ref _selectedStock, value);
+                _selectedStock = value;
+                NotifyOfPropertyChange(() => SelectedStock);
                 iQueryService.SubscribingStocks(value, iWindowNo, OnMessage);
                 MarketStockValue = 0;
                 iDayTradingType = QueryService.QueryDayTradingType(value.StockId);
@@ -151,13 +169,21 @@ namespace TeldeVio.ViewModels
         }
 
         private decimal _marketStockValue;
-        public decimal MarketStockValue { get => _marketStockValue; set => SetValue(ref _marketStockValue, value); }
+        public decimal MarketStockValue
+        {
+            get { return _marketStockValue; }
+            set
+            {
+                _marketStockValue = value;
+                NotifyOfPropertyChange(() => MarketStockValue);
+            }
+        }
 
         private bool _marginTradeEnable;
         /// <summary>股票信用交易（資買券賣，由 OrderService 依買賣別決定）</summary>
         public bool MarginTradeEnable
         {
-            get => _marginTradeEnable;
+            get { return _marginTradeEnable; }
             set
             {
                 if (value && _selectedStock.ProductType != ProductType.股票)
@@ -165,7 +191,8 @@ namespace TeldeVio.ViewModels
                     AddStatus("信用交易僅限股票");
                     value = false;
                 }
-                SetValue(ref _marginTradeEnable, value);
+                _marginTradeEnable = value;
+                NotifyOfPropertyChange(() => MarginTradeEnable);
                 if (value)
                 {
                     iOrderService.MarginQtyInfo(_selectedStock, iOrderService.ActiveAccounts);
@@ -176,7 +203,7 @@ namespace TeldeVio.ViewModels
         private bool _dayTradeEnable;
         public bool DayTradeEnable
         {
-            get => _dayTradeEnable;
+            get { return _dayTradeEnable; }
             set
             {
                 if (value && _selectedStock.ProductType == ProductType.股票 && iDayTradingType == DayTradingType.Unavailable)
@@ -184,7 +211,8 @@ namespace TeldeVio.ViewModels
                     AddStatus($"{_selectedStock.DisplayName}不可當沖");
                     value = false;
                 }
-                SetValue(ref _dayTradeEnable, value);
+                _dayTradeEnable = value;
+                NotifyOfPropertyChange(() => DayTradeEnable);
             }
         }
 
@@ -217,7 +245,7 @@ namespace TeldeVio.ViewModels
         /// <summary>預先下單：持倉且無進行中的委託時，先以停利價送出限價平倉單（OrderMotive.PreOrder）</summary>
         public bool PreSendOrderEnable
         {
-            get => _preSendOrderEnable;
+            get { return _preSendOrderEnable; }
             set
             {
                 if (value && !iOrderService.PreOrderSupported())
@@ -225,7 +253,8 @@ namespace TeldeVio.ViewModels
                     AddStatus($"{iOrderService.OrderServiceInfo()}券商不支援預先下單");
                     value = false;
                 }
-                SetValue(ref _preSendOrderEnable, value);
+                _preSendOrderEnable = value;
+                NotifyOfPropertyChange(() => PreSendOrderEnable);
                 SendPreOrder();
             }
         }
@@ -235,18 +264,66 @@ namespace TeldeVio.ViewModels
         private bool _monitorCommondDownBuy;
         private bool _monitorCommondDownSell;
         /// <summary>無部位時，價格漲破上緣（停利值）買進</summary>
-        public bool MonitorCommondUpBuy { get => _monitorCommondUpBuy; set => SetValue(ref _monitorCommondUpBuy, ArmMonitorCommond(value)); }
+        public bool MonitorCommondUpBuy
+        {
+            get { return _monitorCommondUpBuy; }
+            set
+            {
+                _monitorCommondUpBuy = ArmMonitorCommond(value);
+                NotifyOfPropertyChange(() => MonitorCommondUpBuy);
+            }
+        }
         /// <summary>無部位時，價格漲破上緣（停利值）賣出</summary>
-        public bool MonitorCommondUpSell { get => _monitorCommondUpSell; set => SetValue(ref _monitorCommondUpSell, ArmMonitorCommond(value)); }
+        public bool MonitorCommondUpSell
+        {
+            get { return _monitorCommondUpSell; }
+            set
+            {
+                _monitorCommondUpSell = ArmMonitorCommond(value);
+                NotifyOfPropertyChange(() => MonitorCommondUpSell);
+            }
+        }
         /// <summary>無部位時，價格跌破下緣（停損值）買進</summary>
-        public bool MonitorCommondDownBuy { get => _monitorCommondDownBuy; set => SetValue(ref _monitorCommondDownBuy, ArmMonitorCommond(value)); }
+        public bool MonitorCommondDownBuy
+        {
+            get { return _monitorCommondDownBuy; }
+            set
+            {
+                _monitorCommondDownBuy = ArmMonitorCommond(value);
+                NotifyOfPropertyChange(() => MonitorCommondDownBuy);
+            }
+        }
         /// <summary>無部位時，價格跌破下緣（停損值）賣出</summary>
-        public bool MonitorCommondDownSell { get => _monitorCommondDownSell; set => SetValue(ref _monitorCommondDownSell, ArmMonitorCommond(value)); }
+        public bool MonitorCommondDownSell
+        {
+            get { return _monitorCommondDownSell; }
+            set
+            {
+                _monitorCommondDownSell = ArmMonitorCommond(value);
+                NotifyOfPropertyChange(() => MonitorCommondDownSell);
+            }
+        }
 
         private bool _checkMonitorTakeBenefitValue;
         private bool _checkMonitorStopLoseValue;
-        public bool CheckMonitorTakeBenefitValue { get => _checkMonitorTakeBenefitValue; set => SetValue(ref _checkMonitorTakeBenefitValue, value); }
-        public bool CheckMonitorStopLoseValue { get => _checkMonitorStopLoseValue; set => SetValue(ref _checkMonitorStopLoseValue, value); }
+        public bool CheckMonitorTakeBenefitValue
+        {
+            get { return _checkMonitorTakeBenefitValue; }
+            set
+            {
+                _checkMonitorTakeBenefitValue = value;
+                NotifyOfPropertyChange(() => CheckMonitorTakeBenefitValue);
+            }
+        }
+        public bool CheckMonitorStopLoseValue
+        {
+            get { return _checkMonitorStopLoseValue; }
+            set
+            {
+                _checkMonitorStopLoseValue = value;
+                NotifyOfPropertyChange(() => CheckMonitorStopLoseValue);
+            }
+        }
         /// <summary>停利位移（點數或百分比）</summary>
         public decimal MonitorTakeBenefitInput { get => iMonitorTakeBenefit.MonitorShift; set => iMonitorTakeBenefit.MonitorShift = value; }
         /// <summary>停損位移（點數或百分比）</summary>
@@ -282,36 +359,46 @@ namespace TeldeVio.ViewModels
         /// <summary>AI停損：獲利達停損百分比時，停損移至成本價</summary>
         public bool EnableAIStop
         {
-            get => _enableAIStop;
+            get { return _enableAIStop; }
             set
             {
                 iPositionUnit.AiThresholdPercentage = value ? OrderService.StopLosePercentage : 1m;
                 iPositionUnit.AiShiftValuePercentage = value ? OrderService.StopLosePercentage : 0m;
                 AIMessage = value ? $"獲利達{OrderService.StopLosePercentage:P1}時停損移至成本價" : string.Empty;
-                SetValue(ref _enableAIStop, value);
+                _enableAIStop = value;
+                NotifyOfPropertyChange(() => EnableAIStop);
             }
         }
 
         private string _aIMessage = string.Empty;
-        public string AIMessage { get => _aIMessage; set => SetValue(ref _aIMessage, value); }
+        public string AIMessage
+        {
+            get { return _aIMessage; }
+            set
+            {
+                _aIMessage = value;
+                NotifyOfPropertyChange(() => AIMessage);
+            }
+        }
 
         public IList<StrategyInModel> StrategiesIn { get; }
 
         private StrategyInModel _selectedStrategiesIn;
         public StrategyInModel SelectedStrategiesIn
         {
-            get => _selectedStrategiesIn;
+            get { return _selectedStrategiesIn; }
             set
             {
                 StrategiesInEnable = false;
-                SetValue(ref _selectedStrategiesIn, value);
+                _selectedStrategiesIn = value;
+                NotifyOfPropertyChange(() => SelectedStrategiesIn);
             }
         }
 
         private bool _strategiesInEnable;
         public bool StrategiesInEnable
         {
-            get => _strategiesInEnable;
+            get { return _strategiesInEnable; }
             set
             {
                 if (value && string.IsNullOrEmpty(SelectedStrategiesIn?.ID))
@@ -323,7 +410,8 @@ namespace TeldeVio.ViewModels
                     SetStrategyInRule(SelectedStrategiesIn);
                     SelectedStrategiesIn.FunctionEnable = value;
                 }
-                SetValue(ref _strategiesInEnable, value);
+                _strategiesInEnable = value;
+                NotifyOfPropertyChange(() => StrategiesInEnable);
             }
         }
 
@@ -332,11 +420,12 @@ namespace TeldeVio.ViewModels
         private StrategyOutModel _selectedStrategiesOut;
         public StrategyOutModel SelectedStrategiesOut
         {
-            get => _selectedStrategiesOut;
+            get { return _selectedStrategiesOut; }
             set
             {
                 StrategiesOutEnable = false;
-                SetValue(ref _selectedStrategiesOut, value);
+                _selectedStrategiesOut = value;
+                NotifyOfPropertyChange(() => SelectedStrategiesOut);
             }
         }
 
@@ -344,7 +433,7 @@ namespace TeldeVio.ViewModels
         /// <summary>出場策略：報價時間越過策略時間點時市價平倉</summary>
         public bool StrategiesOutEnable
         {
-            get => _strategiesOutEnable;
+            get { return _strategiesOutEnable; }
             set
             {
                 if (value && (SelectedStrategiesOut == null || SelectedStrategiesOut.TimeSpan == TimeSpan.Zero))
@@ -353,41 +442,83 @@ namespace TeldeVio.ViewModels
                     value = false;
                 }
                 iLastTickTime = DateTime.Now.TimeOfDay;
-                SetValue(ref _strategiesOutEnable, value);
+                _strategiesOutEnable = value;
+                NotifyOfPropertyChange(() => StrategiesOutEnable);
             }
         }
 
         private bool _monitorAfterSendOrderSuccess;
         /// <summary>進場單成交後自動開啟停利停損監控</summary>
-        public bool MonitorAfterSendOrderSuccess { get => _monitorAfterSendOrderSuccess; set => SetValue(ref _monitorAfterSendOrderSuccess, value); }
+        public bool MonitorAfterSendOrderSuccess
+        {
+            get { return _monitorAfterSendOrderSuccess; }
+            set
+            {
+                _monitorAfterSendOrderSuccess = value;
+                NotifyOfPropertyChange(() => MonitorAfterSendOrderSuccess);
+            }
+        }
 
         private bool _checkMonitorValuesAllUI;
         public bool CheckMonitorValuesAllUI
         {
-            get => _checkMonitorValuesAllUI;
+            get { return _checkMonitorValuesAllUI; }
             set
             {
                 CheckMonitorTakeBenefitValue = CheckMonitorStopLoseValue = value;
-                SetValue(ref _checkMonitorValuesAllUI, value);
+                _checkMonitorValuesAllUI = value;
+                NotifyOfPropertyChange(() => CheckMonitorValuesAllUI);
             }
         }
 
         private double _buySellIndicator = 50;
         /// <summary>最佳五檔委買量佔委買賣總量的百分比</summary>
-        public double BuySellIndicator { get => _buySellIndicator; set => SetValue(ref _buySellIndicator, value); }
+        public double BuySellIndicator
+        {
+            get { return _buySellIndicator; }
+            set
+            {
+                _buySellIndicator = value;
+                NotifyOfPropertyChange(() => BuySellIndicator);
+            }
+        }
 
         private decimal _tradingFee;
-        public decimal TradingFee { get => _tradingFee; set => SetValue(ref _tradingFee, value); }
+        public decimal TradingFee
+        {
+            get { return _tradingFee; }
+            set
+            {
+                _tradingFee = value;
+                NotifyOfPropertyChange(() => TradingFee);
+            }
+        }
 
         private string _statusContent = string.Empty;
         public string StatusContent => _statusContent;
 
         private List<OrderResultModel> _orderResults = new List<OrderResultModel>();
-        public List<OrderResultModel> OrderResults { get => _orderResults; private set => SetValue(ref _orderResults, value); }
+        public List<OrderResultModel> OrderResults
+        {
+            get { return _orderResults; }
+            private set
+            {
+                _orderResults = value;
+                NotifyOfPropertyChange(() => OrderResults);
+            }
+        }
 
         private int _progressBarIndex;
         /// <summary>最近一筆委託的進度：送出、委託回報、全部成交</summary>
-        public int ProgressBarIndex { get => _progressBarIndex; set => SetValue(ref _progressBarIndex, value); }
+        public int ProgressBarIndex
+        {
+            get { return _progressBarIndex; }
+            set
+            {
+                _progressBarIndex = value;
+                NotifyOfPropertyChange(() => ProgressBarIndex);
+            }
+        }
 
         #endregion
 
@@ -829,12 +960,6 @@ namespace TeldeVio.ViewModels
         #endregion
 
         #region Misc
-
-        private void SetValue<T>(ref T aField, T aValue, [CallerMemberName] string aPropertyName = null)
-        {
-            aField = aValue;
-            NotifyOfPropertyChange(aPropertyName);
-        }
 
         private void AddStatus(string aLine)
         {
