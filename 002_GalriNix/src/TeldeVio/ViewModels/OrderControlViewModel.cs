@@ -548,7 +548,7 @@ namespace TeldeVio.ViewModels
         }
 
         /// <summary>
-        /// 外部程式經命令管道送來的參數：Symbol=;Command=;StrategyInQty=;StrategyInUnit=;TakeBenefit=;StopLoss=;StrategyIn=;StrategyOut=;PreSendOrderEnable=
+        /// 外部程式經命令管道送來的參數：Symbol=;Command=;StrategyInQty=;StrategyInUnit=;TakeBenefit=;StopLoss=;StrategyIn=;StInParameterA=(B、C、D);StrategyOut=;PreSendOrderEnable=
         /// </summary>
         public bool CommandHandler(string parameter)
         {
@@ -586,6 +586,17 @@ namespace TeldeVio.ViewModels
                 if (!string.IsNullOrWhiteSpace(tCommand.StrategyIn))
                 {
                     SelectedStrategiesIn = StrategiesIn.FirstOrDefault(x => tCommand.StrategyIn.Equals(x.ID) || tCommand.StrategyIn.Equals(x.StrategyName));
+                    if (SelectedStrategiesIn != null)
+                    {
+                        decimal.TryParse(tCommand.StInParameterA, out decimal tParameterA);
+                        decimal.TryParse(tCommand.StInParameterB, out decimal tParameterB);
+                        decimal.TryParse(tCommand.StInParameterC, out decimal tParameterC);
+                        decimal.TryParse(tCommand.StInParameterD, out decimal tParameterD);
+                        SelectedStrategiesIn.ParameterA = tParameterA;
+                        SelectedStrategiesIn.ParameterB = tParameterB;
+                        SelectedStrategiesIn.ParameterC = tParameterC;
+                        SelectedStrategiesIn.ParameterD = tParameterD;
+                    }
                     StrategiesInEnable = true;
                 }
                 if (!string.IsNullOrWhiteSpace(tCommand.StrategyOut))
@@ -597,9 +608,9 @@ namespace TeldeVio.ViewModels
                 {
                     PreSendOrderEnable = true;
                 }
-                if (Enum.TryParse(tCommand.Command, out TradingCommand tTradingCommand))
+                if (!string.IsNullOrWhiteSpace(tCommand.Command))
                 {
-                    switch (tTradingCommand)
+                    switch (Enum.TryParse(tCommand.Command, out TradingCommand tTradingCommand) ? tTradingCommand : TradingCommand.Unknow)
                     {
                         case TradingCommand.Long:
                         case TradingCommand.Short:
@@ -607,6 +618,8 @@ namespace TeldeVio.ViewModels
                         case TradingCommand.CoverLong:
                         case TradingCommand.CoverShort:
                             return CoverPosition("命令平倉");
+                        default:
+                            return false;
                     }
                 }
                 return true;
