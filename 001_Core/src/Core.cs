@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Collections;
 using Newtonsoft.Json;
+using Core.Interfaces;
 using NLog;
 
 namespace Core
@@ -93,6 +94,9 @@ namespace Core
 
         public Func<decimal, decimal, decimal, decimal, decimal, TradingCommand> IsMatchFunc;
 
+        //收在策略時間點(名稱的HHMM)、長Frequency的K棒，由報價累積
+        public KBar KBar;
+
         public static StrategyInModel EmptyInstance = new StrategyInModel();
         public StrategyInModel()
             : this(decimal.Zero, decimal.Zero, decimal.Zero, decimal.Zero)
@@ -128,6 +132,29 @@ namespace Core
             return lResult;
         }
 
+        //依報價時間：策略時間點前累積K棒，時間點起才比對；K棒高低點策略未給A、B時以K棒高低為範圍
+        public TradingCommand IsMatch(decimal aCheckValue, TimeSpan aTime)
+        {
+            string tHHMM = new string(StrategyName.Where(char.IsDigit).ToArray());
+            if (tHHMM.Length != 4)
+            {
+                return IsMatch(aCheckValue);
+            }
+            TimeSpan tEnd = TimeSpan.ParseExact(tHHMM, "hhmm", CultureInfo.InvariantCulture);
+            if (aTime < tEnd)
+            {
+                KBar = (aTime < tEnd - Frequency) ? null
+                     : (KBar == null) ? new KBar(aCheckValue, aCheckValue, aCheckValue, aCheckValue, tEnd)
+                     : new KBar(KBar.Open, Math.Max(KBar.High, aCheckValue), Math.Min(KBar.Low, aCheckValue), aCheckValue, tEnd);
+                return TradingCommand.Unknow;
+            }
+            if (ParameterA != 0 || ParameterB != 0 || Frequency == TimeSpan.Zero)
+            {
+                return IsMatch(aCheckValue);
+            }
+            return (this.FunctionEnable && KBar != null && IsMatchFunc != null) ? IsMatchFunc(KBar.High, KBar.Low, ParameterC, ParameterD, aCheckValue) : TradingCommand.Unknow;
+        }
+
         public override string ToString()
         {
             string strDefault = string.Empty;
@@ -150,6 +177,15 @@ namespace Core
                 else if (lStrategyIn.ToString().Contains("三分K")) lFrequency = Frequency3m;
                 else if (lStrategyIn.ToString().Contains("一分K")) lFrequency = Frequency1m;
                 StrategyInModel tSta = new StrategyInModel() { SIndex = i + 1, ID = lIndex, StrategyName = lStrategyIn.ToString(), Frequency=lFrequency };
+                if (lStrategyIn.ToString().StartsWith("尾盤"))
+                {
+                    tSta.ParameterB = MonitorUnit.MAXVALUE_Decimal;
+                    tSta.IsMatchFunc = lStrategyIn.ToString().EndsWith("買進") ? LongInRangeAB : ShortInRangeAB;
+                }
+                else if (lFrequency > TimeSpan.Zero)
+                {
+                    tSta.IsMatchFunc = lStrategyIn.ToString().EndsWith("多") ? HighLongAB : lStrategyIn.ToString().EndsWith("空") ? LowShortAB : lStrategyIn.ToString().EndsWith("反") ? HighLowReverseAB : HighLowAB;
+                }
                 tStrategises.Add(tSta);
             }
             return tStrategises;
@@ -178,6 +214,32 @@ namespace Core
 
             return lResult;
         }
+
+        #region K棒高低點：A、B之大者為高點、小者為低點
+        //到高點做多、到低點做空
+        public static TradingCommand HighLowAB(decimal aParameterA, decimal aParameterB, decimal aParameterC, decimal aParameterD, decimal aCheckValue)
+        {
+            TradingCommand lResult = HighLongAB(aParameterA, aParameterB, aParameterC, aParameterD, aCheckValue);
+            return (lResult == TradingCommand.Unknow) ? LowShortAB(aParameterA, aParameterB, aParameterC, aParameterD, aCheckValue) : lResult;
+        }
+
+        public static TradingCommand HighLongAB(decimal aParameterA, decimal aParameterB, decimal aParameterC, decimal aParameterD, decimal aCheckValue)
+        {
+            return LongInRangeAB(Math.Max(aParameterA, aParameterB), MonitorUnit.MAXVALUE_Decimal, aParameterC, aParameterD, aCheckValue);
+        }
+
+        public static TradingCommand LowShortAB(decimal aParameterA, decimal aParameterB, decimal aParameterC, decimal aParameterD, decimal aCheckValue)
+        {
+            return ShortInRangeAB(decimal.Zero, Math.Min(aParameterA, aParameterB), aParameterC, aParameterD, aCheckValue);
+        }
+
+        //反：到高點做空、到低點做多
+        public static TradingCommand HighLowReverseAB(decimal aParameterA, decimal aParameterB, decimal aParameterC, decimal aParameterD, decimal aCheckValue)
+        {
+            TradingCommand lResult = HighLowAB(aParameterA, aParameterB, aParameterC, aParameterD, aCheckValue);
+            return (lResult == TradingCommand.Long) ? TradingCommand.Short : (lResult == TradingCommand.Short) ? TradingCommand.Long : lResult;
+        }
+        #endregion
     }
 
 

@@ -36,6 +36,38 @@ namespace Core.Tests
             Assert.Equal(aCommand, tModel.IsMatch(aCheck));
         }
 
+        // 如下單控制項：自清單取策略、啟用，逐筆報價以 IsMatch(價, 時間) 比對；K棒前一筆(120)不入K棒，K棒內尚不比對，收盤點起 103 在範圍內
+        [Theory]
+        [InlineData(StrategyIn.五分K高低點0905, "09:05", 0, 0, TradingCommand.Long, TradingCommand.Short)]
+        [InlineData(StrategyIn.五分K高低點0905多, "09:05", 0, 0, TradingCommand.Long, TradingCommand.Unknow)]
+        [InlineData(StrategyIn.五分K高低點0905空, "09:05", 0, 0, TradingCommand.Unknow, TradingCommand.Short)]
+        [InlineData(StrategyIn.五分K高低點0905反, "09:05", 0, 0, TradingCommand.Short, TradingCommand.Long)]
+        [InlineData(StrategyIn.小時K高低點1345, "13:45", 0, 0, TradingCommand.Long, TradingCommand.Short)]
+        [InlineData(StrategyIn.五分K高低點0905, "09:05", 110, 90, TradingCommand.Unknow, TradingCommand.Unknow)]
+        public void KHighLowStrategyAnswersAtTheRangeOfItsBar(StrategyIn aStrategy, string aEnd, int aA, int aB, TradingCommand aAtHigh, TradingCommand aAtLow)
+        {
+            StrategyInModel tModel = StrategyInModel.GetStrategisCollection().Single(x => x.StrategyName == aStrategy.ToString());
+            tModel.FunctionEnable = true;
+            tModel.ParameterA = aA;
+            tModel.ParameterB = aB;
+            TimeSpan tEnd = TimeSpan.Parse(aEnd), tStart = tEnd - tModel.Frequency, tSecond = TimeSpan.FromSeconds(1);
+            var tTicks = new[] { (tStart - tSecond, 120m), (tStart, 100m), (tStart + tSecond, 104m), (tEnd - tSecond, 97m), (tEnd, 103m), (tEnd + tSecond, 104m), (tEnd + tSecond, 97m) };
+
+            TradingCommand tNone = TradingCommand.Unknow;
+            Assert.Equal(new[] { tNone, tNone, tNone, tNone, tNone, aAtHigh, aAtLow }, tTicks.Select(x => tModel.IsMatch(x.Item2, x.Item1)));
+        }
+
+        [Theory]
+        [InlineData(StrategyIn.尾盤1325漲停價買進, TradingCommand.Long)]
+        [InlineData(StrategyIn.尾盤1325跌停價賣出, TradingCommand.Short)]
+        public void CloseStrategyAnswersFrom1325(StrategyIn aStrategy, TradingCommand aCommand)
+        {
+            StrategyInModel tModel = StrategyInModel.GetStrategisCollection().Single(x => x.StrategyName == aStrategy.ToString());
+            tModel.FunctionEnable = true;
+
+            Assert.Equal((TradingCommand.Unknow, aCommand), (tModel.IsMatch(500m, new TimeSpan(13, 24, 59)), tModel.IsMatch(500m, new TimeSpan(13, 25, 0))));
+        }
+
         [Theory]
         [InlineData(StrategyOut.時間平倉1310, 13, 10)]
         [InlineData(StrategyOut.時間平倉0430, 4, 30)]

@@ -662,9 +662,10 @@ namespace TeldeVio.ViewModels
             }
         }
 
-        /// <summary>名稱即規則的兩個進場策略：追漲停（價格到漲停價）市價買、追跌停（價格到跌停價）市價賣</summary>
+        /// <summary>啟用、停用時K棒重新累積；追漲停（價格到漲停價）市價買、追跌停（價格到跌停價）市價賣，其他策略的規則在 StrategyInModel</summary>
         private void SetStrategyInRule(StrategyInModel aStrategy)
         {
+            aStrategy.KBar = null;
             if (aStrategy.StrategyName == nameof(StrategyIn.追漲停市價買) && _selectedStock.UpLimit > 0)
             {
                 aStrategy.IsMatchFunc = StrategyInModel.LongInRangeAB;
@@ -683,7 +684,7 @@ namespace TeldeVio.ViewModels
         {
             if (StrategiesInEnable)
             {
-                TradingCommand tCommand = SelectedStrategiesIn.IsMatch(aPrice);
+                TradingCommand tCommand = SelectedStrategiesIn.IsMatch(aPrice, aTime);
                 if (tCommand == TradingCommand.Long || tCommand == TradingCommand.Short)
                 {
                     AddStatus($"進場策略 {SelectedStrategiesIn}");
