@@ -588,14 +588,10 @@ namespace TeldeVio.ViewModels
                     SelectedStrategiesIn = StrategiesIn.FirstOrDefault(x => tCommand.StrategyIn.Equals(x.ID) || tCommand.StrategyIn.Equals(x.StrategyName));
                     if (SelectedStrategiesIn != null)
                     {
-                        decimal.TryParse(tCommand.StInParameterA, out decimal tParameterA);
-                        decimal.TryParse(tCommand.StInParameterB, out decimal tParameterB);
-                        decimal.TryParse(tCommand.StInParameterC, out decimal tParameterC);
-                        decimal.TryParse(tCommand.StInParameterD, out decimal tParameterD);
-                        SelectedStrategiesIn.ParameterA = tParameterA;
-                        SelectedStrategiesIn.ParameterB = tParameterB;
-                        SelectedStrategiesIn.ParameterC = tParameterC;
-                        SelectedStrategiesIn.ParameterD = tParameterD;
+                        if (decimal.TryParse(tCommand.StInParameterA, out decimal tParameterA)) SelectedStrategiesIn.ParameterA = tParameterA;
+                        if (decimal.TryParse(tCommand.StInParameterB, out decimal tParameterB)) SelectedStrategiesIn.ParameterB = tParameterB;
+                        if (decimal.TryParse(tCommand.StInParameterC, out decimal tParameterC)) SelectedStrategiesIn.ParameterC = tParameterC;
+                        if (decimal.TryParse(tCommand.StInParameterD, out decimal tParameterD)) SelectedStrategiesIn.ParameterD = tParameterD;
                     }
                     StrategiesInEnable = true;
                 }
@@ -833,7 +829,14 @@ namespace TeldeVio.ViewModels
                 {
                     AddStatus($"進場策略 {SelectedStrategiesIn}");
                     StrategiesInEnable = false;
-                    SendMarketOrder(tCommand);
+                    if (SelectedStrategiesIn.StrategyName.StartsWith("尾盤"))
+                    {
+                        SendOrder(tCommand, TradingRestriction.LimitPrice, (tCommand == TradingCommand.Long) ? _selectedStock.UpLimit : _selectedStock.DownLimit, OrderMotive.Ordinary);
+                    }
+                    else
+                    {
+                        SendMarketOrder(tCommand);
+                    }
                 }
             }
             TimeSpan tLastTickTime = iLastTickTime;
