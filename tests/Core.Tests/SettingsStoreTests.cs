@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Core.Tests
@@ -24,6 +25,14 @@ namespace Core.Tests
             Assert.Equal(StrategyOut.時間平倉1250, tRead.DefultStrategyOut);
             Assert.Equal(1.00m, tRead.BrokerConf.GetTradeShiftConf(Broker.Sino, ProductType.期貨).TakeProfit.Value);
             Assert.False(UIConfigUtility.ReadUIConfig("A100000002").DayTradeAlert);
+        }
+
+        [Fact]
+        public void InitQueryStocksGivesEachCustomProductOnceTrimmedThenTheAutomaticEntries()
+        {
+            Encrypt.SaveStringToFile("自定義商品列表", "2330\n 2303 \nTXFB6");
+
+            Assert.Equal(new[] { "2330", "2303", "TXFB6", "MTX" + OrderService.CurrentMonth() }, OrderService.InitQueryStocks().Take(4));
         }
     }
 }

@@ -113,13 +113,14 @@ namespace Core
 
         public static IList<string> InitQueryStocks()
         {
-            List<string> tResult = Encrypt.GetStringListFromFile("自定義商品列表");
+            List<string> tCustoms = Encrypt.GetStringListFromFile("自定義商品列表");
+            List<string> tResult = new List<string>();
             int tCustomLimit = 30;
-            if (tResult.Count > 0)
+            if (tCustoms.Count > 0)
             {
-                for (int tIndex = 0; tIndex < (tResult.Count > tCustomLimit ? tCustomLimit : tResult.Count); tIndex++)
+                for (int tIndex = 0; tIndex < (tCustoms.Count > tCustomLimit ? tCustomLimit : tCustoms.Count); tIndex++)
                 {
-                    tResult.Add(tResult[tIndex].Trim());
+                    tResult.Add(tCustoms[tIndex].Trim());
                 }
             }
 
