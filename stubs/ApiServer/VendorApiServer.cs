@@ -1,7 +1,8 @@
 // Stand-in of the vendor's web API (not the vendor's code): a small HTTP server on 127.0.0.1 that answers
 // the program's web API clients (ApiService and its services) at /api/StockList, /api/FutureList,
 // /api/DayTradeList, /api/GetDeviceSetting, /api/LineNotify and /api/AppAuthV2, from the data files in
-// data/ (copied beside it as ApiServerData/*.json). LineNotify keeps the messages it was sent
+// data/ (copied beside it as ApiServerData/*.json); FutureList's futures and options are those of the day it
+// answers, in the program's own ids (TX{MM}, MTX{MM}). LineNotify keeps the messages it was sent
 // (GET /api/LineNotify lists them). AppAuthV2 is the licence server: it always refuses.
 // Start: dotnet run --project stubs/ApiServer -- <port>
 using System;
@@ -119,10 +120,28 @@ namespace ApiServer
                     tResponse["stockInfos"] = ReadData(aApiName);
                     break;
                 case "FutureList":
+                    // 依回答當日：期貨為近月(當月第三個星期三結算後換下個月)與次月，代號用程式的 TX{MM}、MTX{MM}；
+                    // 選擇權為近月台指選擇權(買權月份碼 A-L，賣權 M-X，加年份末碼)，與群益替身的商品表相同
+                    DateTime tSettle = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15);
+                    while (tSettle.DayOfWeek != DayOfWeek.Wednesday)
+                    {
+                        tSettle = tSettle.AddDays(1);
+                    }
+                    DateTime tNear = DateTime.Today <= tSettle ? DateTime.Today : DateTime.Today.AddMonths(1);
+                    JsonArray tFutures = new JsonArray(), tOptions = new JsonArray();
+                    foreach (string tMonth in new[] { tNear.ToString("MM"), tNear.AddMonths(1).ToString("MM") })
+                    {
+                        tFutures.Add(Info("TX" + tMonth, "台指期" + tMonth));
+                        tFutures.Add(Info("MTX" + tMonth, "小型台指" + tMonth));
+                    }
+                    foreach (int tStrike in new[] { 17900, 18000, 18100 })
+                    {
+                        tOptions.Add(Info($"TXO{tStrike}{(char)('A' + tNear.Month - 1)}{tNear.Year % 10}", $"台選{tNear:MM} {tStrike} 買權"));
+                        tOptions.Add(Info($"TXO{tStrike}{(char)('M' + tNear.Month - 1)}{tNear.Year % 10}", $"台選{tNear:MM} {tStrike} 賣權"));
+                    }
                     tResponse = Response(tVersion, 0, string.Empty);
-                    JsonObject tLists = ReadData(aApiName).AsObject();
-                    tResponse["futureInfos"] = tLists["futureInfos"].DeepClone();
-                    tResponse["optionInfos"] = tLists["optionInfos"].DeepClone();
+                    tResponse["futureInfos"] = tFutures;
+                    tResponse["optionInfos"] = tOptions;
                     break;
                 case "DayTradeList":
                     tResponse = Response(tVersion, 0, string.Empty);
@@ -188,6 +207,11 @@ namespace ApiServer
                 ["errorMessage"] = aErrorMessage,
                 ["statusCode"] = aStatusCode
             };
+        }
+
+        private static JsonObject Info(string aId, string aName)
+        {
+            return new JsonObject { ["id"] = aId, ["name"] = aName };
         }
 
         private JsonNode ReadData(string aApiName)

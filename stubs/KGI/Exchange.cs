@@ -33,7 +33,8 @@ namespace Library.MarketPrice
         private static readonly string[] iTable =
         {
             "2330,台積電,T,1050,X,不限,320", "2317,鴻海,T,180,X,不限,1200", "2603,長榮,T,200,Y,5000,0",
-            "6488,環球晶,O,400,N,800,150", "TXF,臺股期貨,F,22000", "MXF,小型臺指,F,22000",
+            "6488,環球晶,O,400,N,800,150", "0050,元大台灣50,T,140,X,不限,不限", "0056,元大高股息,T,36,X,不限,不限", "2303,聯電,T,50,Y,不限,3000",
+            "TXF,臺股期貨,F,22000", "MXF,小型臺指,F,22000",
         };
 
         private static readonly ConcurrentDictionary<string, Product> iProducts = new ConcurrentDictionary<string, Product>();

@@ -335,8 +335,8 @@ namespace Core.Tests
         {
             QueryServiceCapital tQueryService = iFixture.QueryService;
             Assert.Contains(QueryService.iThinProducts, x => x.StockId == "2330" && x.ProductType == ProductType.股票);
-            Assert.Contains(QueryService.iThinProducts, x => x.StockId == "TXFA6" && x.ProductType == ProductType.期貨);
-            Assert.Contains(QueryService.iThinProducts, x => x.StockId == "TXO23000A6" && x.ProductType == ProductType.選擇權);
+            Assert.Contains(QueryService.iThinProducts, x => x.StockId == "TX" + OrderService.CurrentMonth() && x.ProductType == ProductType.期貨);
+            Assert.All(QueryService.iThinProducts, x => iFixture.Find(x.StockId, x.ProductType));
             TradingProduct tFuture = iFixture.Find("MTX" + OrderService.CurrentMonth(), ProductType.Unknow);
             Assert.Equal(ProductType.期貨, tFuture.ProductType);
 

@@ -24,8 +24,8 @@ namespace Core.Tests
             FutureListService.ResponseJson tResponse = new FutureListService(new FutureListService.RequestJSON { userId = "A123456789", version = "1.0" }, true).Send();
 
             Assert.Equal(0, tResponse.statusCode);
-            Assert.Contains(tResponse.futureInfos, x => x.id == "TXFA6");
-            Assert.Contains(tResponse.optionInfos, x => x.id == "TXO23000A6");
+            Assert.Contains(tResponse.futureInfos, x => x.id == "MTX" + OrderService.CurrentMonth());
+            Assert.Contains(tResponse.optionInfos, x => x.id.StartsWith("TXO"));
         }
 
         [Fact]
