@@ -2,11 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using Microsoft.Win32.SafeHandles;
 using Xunit;
 
 namespace Core.Tests
@@ -19,11 +17,6 @@ namespace Core.Tests
         private const string UserId = "A123456789";
 
         private static readonly TimeSpan iTimeout = TimeSpan.FromSeconds(10);
-
-        static SinoBrokerTests()
-        {
-            SinoEventHost.Attach();
-        }
 
         #region Tests
 
@@ -188,51 +181,5 @@ namespace Core.Tests
         }
 
         #endregion
-    }
-
-    /// <summary>
-    /// On Linux a native library cannot create a CoreCLR wait handle, so the host hands the t4 stand-in the
-    /// two functions it signals LibrarySino with: create an auto-reset event and give its handle away
-    /// (LibrarySino takes it over, as it takes over the real DLL's event), and set an event by its handle.
-    /// </summary>
-    internal static class SinoEventHost
-    {
-        private delegate uint CreateEventHandler();
-
-        private delegate void SetEventHandler(uint aHandle);
-
-        private static readonly CreateEventHandler iCreateEvent = CreateEvent;
-
-        private static readonly SetEventHandler iSetEvent = SetEvent;
-
-        [DllImport("libt4x64.so")]
-        private static extern void t4_standin_event_host(CreateEventHandler aCreateEvent, SetEventHandler aSetEvent);
-
-        public static void Attach()
-        {
-            t4_standin_event_host(iCreateEvent, iSetEvent);
-        }
-
-        private static uint CreateEvent()
-        {
-            var tEvent = new AutoResetEvent(false);
-            uint tHandle = (uint)tEvent.SafeWaitHandle.DangerousGetHandle();
-            tEvent.SafeWaitHandle.SetHandleAsInvalid();
-            return tHandle;
-        }
-
-        private static void SetEvent(uint aHandle)
-        {
-            try
-            {
-                using var tEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
-                using var tOwnHandle = tEvent.SafeWaitHandle;
-                tEvent.SafeWaitHandle = new SafeWaitHandle((IntPtr)aHandle, false);
-                tEvent.Set();
-            }
-            catch (Exception)
-            {
-            }
-        }
     }
 }
