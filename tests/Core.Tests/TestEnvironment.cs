@@ -8,7 +8,8 @@ namespace Core.Tests
 {
     /// <summary>
     /// Set up once for the whole test run: the program's local store (Encrypt.GetAppDataPath, under the
-    /// user's application-data folder) points at a fresh temporary folder, and the brokers' native DLLs,
+    /// user's application-data folder) and the current user's certificate stores (on Linux under $HOME) point at a
+    /// fresh temporary folder, and the brokers' native DLLs,
     /// named by their Windows paths in Core, resolve to the stand-ins built beside the tests.
     /// </summary>
     internal static class TestEnvironment
@@ -21,6 +22,7 @@ namespace Core.Tests
             Directory.CreateDirectory(iAppDataRoot);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", iAppDataRoot);
             Environment.SetEnvironmentVariable("APPDATA", iAppDataRoot);
+            Environment.SetEnvironmentVariable("HOME", iAppDataRoot);
             NativeLibrary.SetDllImportResolver(typeof(OrderService).Assembly, ResolveNativeStandIn);
         }
 
