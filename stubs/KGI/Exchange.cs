@@ -34,26 +34,33 @@ namespace Library.MarketPrice
         {
             "2330,台積電,T,1050,X,不限,320", "2317,鴻海,T,180,X,不限,1200", "2603,長榮,T,200,Y,5000,0",
             "6488,環球晶,O,400,N,800,150", "0050,元大台灣50,T,140,X,不限,不限", "0056,元大高股息,T,36,X,不限,不限", "2303,聯電,T,50,Y,不限,3000",
-            "TXF,臺股期貨,F,22000", "MXF,小型臺指,F,22000",
+            "TXF,臺股期貨,F,22000", "MXF,小型臺指,F,22000", "TXO,臺指選擇權,F,22000",
         };
 
         private static readonly ConcurrentDictionary<string, Product> iProducts = new ConcurrentDictionary<string, Product>();
 
         public static event Action<Product> Matched;
 
-        /// <summary>股票以代號，期貨以契約代號 + 月份字母(A-L) + 年尾數(如 TXFF6)</summary>
+        /// <summary>股票以代號，期貨以契約代號 + 月份字母(A-L) + 年尾數(如 TXFF6)，選擇權以 TXO + 履約價 + 月份字母(買權 A-L、賣權 M-X) + 年尾數</summary>
         public static Product Find(string aSymbol)
         {
             if (string.IsNullOrEmpty(aSymbol)) return null;
             if (iProducts.TryGetValue(aSymbol, out Product tProduct)) return tProduct;
 
             string tCode = aSymbol;
-            if (aSymbol.Length > 2 && aSymbol[aSymbol.Length - 2] >= 'A' && aSymbol[aSymbol.Length - 2] <= 'L' && char.IsDigit(aSymbol[aSymbol.Length - 1]))
-                tCode = aSymbol.Substring(0, aSymbol.Length - 2);
+            bool tOption = IsOption(aSymbol);
+            if (aSymbol.Length > 2 && aSymbol[aSymbol.Length - 2] >= 'A' && aSymbol[aSymbol.Length - 2] <= (tOption ? 'X' : 'L') && char.IsDigit(aSymbol[aSymbol.Length - 1]))
+                tCode = tOption ? "TXO" : aSymbol.Substring(0, aSymbol.Length - 2);
             string[] tRow = iTable.Select(x => x.Split(',')).FirstOrDefault(x => x[0] == tCode && (x[2] == "F") == (tCode != aSymbol));
             if (tRow == null) return null;
 
             decimal tReference = decimal.Parse(tRow[3], CultureInfo.InvariantCulture);
+            if (tOption)
+            {
+                // 權利金 = 內含價值(以台指參考價計) + 100 點
+                if (!decimal.TryParse(aSymbol.Substring(3, aSymbol.Length - 5), NumberStyles.None, CultureInfo.InvariantCulture, out decimal tStrike)) return null;
+                tReference = Math.Max(0, (aSymbol[aSymbol.Length - 2] <= 'L' ? 1 : -1) * (tReference - tStrike)) + 100;
+            }
             return iProducts.GetOrAdd(aSymbol, new Product
             {
                 Id = aSymbol, Name = tRow[1], Kind = tRow[2][0], Reference = tReference, Last = tReference,
@@ -61,11 +68,16 @@ namespace Library.MarketPrice
             });
         }
 
-        /// <summary>期貨商品的到期年月(yyyyMM)</summary>
+        public static bool IsOption(string aSymbol)
+        {
+            return aSymbol.StartsWith("TXO");
+        }
+
+        /// <summary>期貨、選擇權商品的到期年月(yyyyMM)</summary>
         public static string ContractMonth(string aSymbol)
         {
             int tYear = DateTime.Now.Year - DateTime.Now.Year % 10 + (aSymbol[aSymbol.Length - 1] - '0');
-            int tMonth = aSymbol[aSymbol.Length - 2] - 'A' + 1;
+            int tMonth = (aSymbol[aSymbol.Length - 2] - 'A') % 12 + 1;
             if (tYear * 100 + tMonth < DateTime.Now.Year * 100 + DateTime.Now.Month) tYear += 10;
             return (tYear * 100 + tMonth).ToString(CultureInfo.InvariantCulture);
         }

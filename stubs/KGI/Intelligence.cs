@@ -177,7 +177,7 @@ namespace Intelligence
             if (tProduct == null || tProduct.Kind != 'F') return null;
             return new PI20008
             {
-                Market = 'F', Symbol = tProduct.Id, _PROD_NAME = tProduct.Name,
+                Market = Market.IsOption(tProduct.Id) ? 'O' : 'F', Symbol = tProduct.Id, _PROD_NAME = tProduct.Name,
                 _RISE_LIMIT_PRICE1 = tProduct.UpLimit, _FALL_LIMIT_PRICE1 = tProduct.DownLimit, PriceDecimal = 0,
             };
         }

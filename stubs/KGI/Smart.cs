@@ -247,7 +247,7 @@ namespace Smart
             P001616_2[] tRows = tCode != 0 ? new P001616_2[0] : OrderBook.Positions(aBranchId, aAccount)
                 .Select(x => new P001616_2
                 {
-                    BS = x.Qty > 0 ? "B" : "S", ComID = x.Symbol.Substring(0, x.Symbol.Length - 2), ComType = "F",
+                    BS = x.Qty > 0 ? "B" : "S", ComID = Market.IsOption(x.Symbol) ? x.Symbol : x.Symbol.Substring(0, x.Symbol.Length - 2), ComType = Market.IsOption(x.Symbol) ? "O" : "F",
                     ComYM = Market.ContractMonth(x.Symbol), DealPrice = Number(x.Price), OTQty = Number(Math.Abs(x.Qty)),
                 }).ToArray();
             Post(new P001616 { Code = (int)tCode, p001616_2 = tRows });

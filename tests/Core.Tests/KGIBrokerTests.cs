@@ -238,7 +238,7 @@ namespace Core.Tests
         {
             ApiServerHost.EnsureStarted();
             var tQueryService = new QueryServiceKGI(iLogin.iAuth);
-            Assert.All(QueryService.iThinProducts.Where(x => x.ProductType != ProductType.選擇權), x => Assert.NotNull(LibraryKGIQuote.GetTradingProductById(x.StockId, x.ProductType)));
+            Assert.All(QueryService.iThinProducts, x => Assert.NotNull(LibraryKGIQuote.GetTradingProductById(x.StockId, x.ProductType)));
             var tNotifies = new BlockingCollection<TradingPriceNotify>();
             tQueryService.QueryStockUpdateEvent += (aNotify, aTickMode) => { if (aTickMode) tNotifies.Add(aNotify); };
 
