@@ -113,15 +113,15 @@ namespace Core
 
         public static IList<string> InitQueryStocks()
         {
-            List<string> tCustoms = Encrypt.GetStringListFromFile("自定義商品列表");
-            List<string> tResult = new List<string>();
+            List<string> tResult = Encrypt.GetStringListFromFile("自定義商品列表");
             int tCustomLimit = 30;
-            if (tCustoms.Count > 0)
+            if (tResult.Count > 0)
             {
-                for (int tIndex = 0; tIndex < (tCustoms.Count > tCustomLimit ? tCustomLimit : tCustoms.Count); tIndex++)
+                for (int tIndex = 0; tIndex < (tResult.Count > tCustomLimit ? tCustomLimit : tResult.Count); tIndex++)
                 {
-                    tResult.Add(tCustoms[tIndex].Trim());
+                    tResult[tIndex] = tResult[tIndex].Trim();
                 }
+                if (tResult.Count > tCustomLimit) tResult.RemoveRange(tCustomLimit, tResult.Count - tCustomLimit);
             }
 
             // 自動化交易商品辨認規則加入查詢清單
