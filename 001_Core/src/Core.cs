@@ -315,6 +315,7 @@ namespace Core
             System.Timers.Timer timer = new System.Timers.Timer();
             timer.Elapsed += (obj, args) =>
             {
+                timer.Dispose();
                 tcs.TrySetResult(true);
             };
             timer.Interval = milliseconds;
@@ -1154,9 +1155,13 @@ namespace Core
                 if (string.IsNullOrEmpty(lJsonText)) { throw new ArgumentNullException(); }
                 lUIConfig = JsonConvert.DeserializeObject<UIConfig>(lJsonText);
             }
-            catch (Exception){
+            catch (ArgumentNullException){
                 lUIConfig = new UIConfig();
                 WriteUIConfig(aUserId, lUIConfig);
+            }
+            catch (Exception){
+                // 讀不出已存的設定時不覆寫它
+                lUIConfig = new UIConfig();
             }
 
             return lUIConfig;

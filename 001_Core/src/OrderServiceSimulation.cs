@@ -15,6 +15,7 @@ namespace Core
         bool m_bfirst = true;
         bool OrderJustSand;
         Random rnd = new Random();
+        static int iOrderSequence;
 
         object iOrderKeyToken = new object();
         ConcurrentDictionary<String, String> iSoldDictionary = new ConcurrentDictionary<string, string>();
@@ -227,8 +228,9 @@ namespace Core
                     break;
             }
 
-            var oseq_no = "SimulationOseq" + rnd.Next(0, 9999).ToString("0000");
-            String order_No = "SimulationOrder" + rnd.Next(0, 9999).ToString("0000");
+            int tSequence = Interlocked.Increment(ref iOrderSequence);
+            var oseq_no = "SimulationOseq" + tSequence.ToString("0000");
+            String order_No = "SimulationOrder" + tSequence.ToString("0000");
 
             Task.Factory.StartNew(new Action(() =>
             {
@@ -288,7 +290,7 @@ namespace Core
         public override void GetOpenInterest(List<AccountDetail> aTradeAccounts, bool FullPositionsReadyMode = false, UIMessage aUIMessage = null)
         {
             iLogger.Info(GetType().ToString(), m_nCode, "GetOpenInterest");
-            iOpenBalanceTimer = new Timer(OpenBalanceTimeHandle, iOpenBalanceEvent, 500, 500);
+            iOpenBalanceTimer = new Timer(OpenBalanceTimeHandle, iOpenBalanceEvent, 500, Timeout.Infinite);
         }
 
         void OpenBalanceTimeHandle(object stateInfo)

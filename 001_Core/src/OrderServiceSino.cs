@@ -129,7 +129,7 @@ namespace Core
             try
             {
                 var stockBalanceSum = LibrarySino.QueryStockBalance(aTradeAccounts);
-                if (stockBalanceSum != null && stockBalanceSum != null)
+                if (stockBalanceSum != null && stockBalanceSum.ItemList != null)
                 {//股票-現貨、融資、融券}
                     foreach (var stockBalance in stockBalanceSum.ItemList)
                     {
@@ -141,7 +141,7 @@ namespace Core
                         {
                             var stInfo = OnFindStockChineseNameById(stockBalance.stock);
                             if (stInfo == null)
-                                throw new NullReferenceException();
+                                continue;
 
                             decimal decimalRealQty = Math.Round(decimal.Parse(stockBalance.real_qty) / new decimal(1000), 0);
                             int productQty = Math.Abs((int)decimalRealQty);
@@ -194,7 +194,7 @@ namespace Core
 
                         var stInfo = OnFindStockChineseNameById(futureBalance.code);
                         if (stInfo == null)
-                            throw new NullReferenceException();
+                            continue;
 
                         int productQty = (int)decimal.Parse(futureBalance.vol);
                         TradingWay tradingWay = futureBalance.ord_bs.Equals("B") ? TradingWay.Buy : TradingWay.Sell;
@@ -227,6 +227,9 @@ namespace Core
 
         public override void Dispose()
         {
+            LibrarySino.OrderResponse -= OnOrderResponseHandler;
+            iOpenBalanceEvent.Dispose();
+            iResultReplyEvent.Dispose();
             LibrarySino.Dispose();
         }
     }

@@ -249,6 +249,28 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void ReplyRow_OfAnOddLot_IsReportedInWholeLots()
+        {
+            string[] tFields = Enumerable.Repeat(string.Empty, 48).ToArray();
+            tFields[0] = tFields[47] = "ODD0001";
+            tFields[1] = "TS";
+            tFields[2] = tFields[3] = "N";
+            tFields[6] = "B";
+            tFields[8] = "2330";
+            tFields[11] = "600";
+            tFields[20] = "500";
+            tFields[23] = tFields[29] = DateTime.Today.ToString("yyyyMMdd");
+            tFields[24] = "09:00:00";
+            List<OrderResultModel> tReports = new List<OrderResultModel>();
+            Action<OrderResultModel, OrderRespondType, TradingResponse> tOnReply = (x, y, z) => tReports.Add(x);
+            LibraryCapital.SKReplyHandler.OrderResponse += tOnReply;
+            LibraryCapital.SKReplyHandler.OnNewDataHandler(CapitalBrokerFixture.UserId, string.Join(",", tFields));
+            LibraryCapital.SKReplyHandler.OrderResponse -= tOnReply;
+
+            Assert.Equal(("2330", 0), (Assert.Single(tReports).StockId, tReports[0].Quantity));
+        }
+
+        [Fact]
         public void CancelOrderByKeyNo_BringsCancel_AndRefusesWhatItCannotCancel()
         {
             TradingProduct tProduct = iFixture.Find("2317", ProductType.股票);
@@ -346,6 +368,14 @@ namespace Core.Tests
             Assert.Equal(1, tProduct.MarketNo);
             Assert.True(tProduct.DownLimit < tProduct.UpLimit);
             Assert.Same(tProduct, QueryService.FindTradingProductByStockId("6488", ProductType.Unknow));
+
+            // 別的市場有同序號的商品；此商品的序號已歸零(如 RequestTick)：以市場與序號找回此商品
+            TradingProduct tOther = new TradingProduct { StockId = "ZZ6488", Index = tProduct.Index, MarketNo = 9 };
+            QueryService.iTradingProducts[tOther.StockId] = tOther;
+            short tIndex = tProduct.Index;
+            tProduct.Index = 0;
+            Assert.Same(tProduct, LibraryCapital.GetTradingProduct(tProduct.MarketNo, tIndex));
+            QueryService.iTradingProducts.TryRemove(tOther.StockId, out _);
 
             BlockingCollection<Tuple<TradingPriceNotify, bool>> tUpdates = new BlockingCollection<Tuple<TradingPriceNotify, bool>>();
             BlockingCollection<TradingBest5> tBest5s = new BlockingCollection<TradingBest5>();

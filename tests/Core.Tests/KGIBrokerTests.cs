@@ -2,10 +2,13 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using Core.Interfaces;
+using Package;
 using Xunit;
 
 namespace Core.Tests
@@ -124,6 +127,11 @@ namespace Core.Tests
             Assert.All(iService.AccountInfoList, x => Assert.Equal((Broker.KGI, KGILogin.AccountNo), (x.Broker, x.AccountNo)));
             Assert.Equal(iService.AccountInfoList[0].BranchID, LibraryKGI.StockBranchID);
             Assert.NotEqual(iService.AccountInfoList[0].BranchID, iService.AccountInfoList[1].BranchID);
+
+            // 報價登入狀態在登入完成後才到(如重新連線)：報價元件的回呼照常處理
+            object tQuoteCom = typeof(LibraryKGIQuote).GetField("iQuoteCom", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            typeof(LibraryKGIQuote).GetMethod("OnQuoteGetStatus", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new[] { tQuoteCom, Intelligence.COM_STATUS.LOGIN_READY, Encoding.UTF8.GetBytes(KGILogin.UserId) });
         }
 
         [Fact]
@@ -143,12 +151,17 @@ namespace Core.Tests
         [Fact]
         public void StockOrderIsAcceptedThenSoldAndMergedIntoPositions()
         {
+            // 委託回報的處理較慢時，成交回報仍在其後
+            iService.OrderResponse -= iResponses.Enqueue;
+            iService.OrderResponse += aArgs => { if (aArgs.OrderRespondType == OrderRespondType.Accept) Thread.Sleep(300); };
+            iService.OrderResponse += iResponses.Enqueue;
             TradingResponse tResponse = iService.SendOrder(Order("2330", ProductType.股票, TradingWay.Buy, 1055m, 2), iService.ActiveAccounts);
             Assert.Equal(0, tResponse.StatusCode);
 
             OrderResponseArgs tAccept = WaitFor(OrderRespondType.Accept, "2330");
             OrderResponseArgs tSold = WaitFor(OrderRespondType.Sold, "2330");
             Assert.Equal(tAccept.OrderResultModel.OrderKey, tSold.OrderResultModel.OrderKey);
+            Assert.True(Array.IndexOf(iResponses.ToArray(), tAccept) < Array.IndexOf(iResponses.ToArray(), tSold));
             Assert.True(SpinWait.SpinUntil(() => iService.iOrderResponseQueue.FindKeyNo(tSold.OrderResultModel.OrderKey) == tResponse.SeqNumber, iTimeout));
             Assert.Equal((TradingWay.Buy, 2, 1055m, KGILogin.AccountNo), (tSold.OrderResultModel.TradingWay, tSold.OrderResultModel.Quantity, tSold.OrderResultModel.Price, tSold.OrderResultModel.AccountNo));
 
@@ -181,6 +194,12 @@ namespace Core.Tests
                 string tSeqNo = iService.SendOrder(tOrder, iService.ActiveAccounts).SeqNumber;
                 OrderResponseArgs tAccept = WaitFor(OrderRespondType.Accept, tStockId);
                 Assert.True(SpinWait.SpinUntil(() => iService.iOrderResponseQueue.FindRequestNo(tSeqNo) != null, iTimeout));
+
+                // 券商拒絕的刪單(帳號不符)帶回券商的代碼與訊息
+                List<AccountDetail> tOtherAccounts = iService.ActiveAccounts.Select(x => (AccountDetail)x.Clone()).ToList();
+                tOtherAccounts.ForEach(x => x.AccountNo = "0000000");
+                TradingResponse tRefused = iService.CancelOrderByKeyNo(tOrder, tSeqNo, tOtherAccounts);
+                Assert.Equal((12, "刪單失敗無此帳號"), (tRefused.StatusCode, tRefused.StatusMessage));
 
                 Assert.Equal(0, iService.CancelOrderByKeyNo(tOrder, tSeqNo, iService.ActiveAccounts).StatusCode);
                 OrderResponseArgs tCancel = WaitFor(OrderRespondType.Cancel, tStockId);
@@ -259,6 +278,36 @@ namespace Core.Tests
             iService.SendOrder(Order("6488", ProductType.股票, TradingWay.Buy, 398m, 4), iService.ActiveAccounts);
             WaitFor(OrderRespondType.Sold, "6488");
             Assert.False(tNotifies.TryTake(out _, TimeSpan.FromMilliseconds(300)));
+
+            // 查無商品的股票成交與最新價不通知
+            int tUnknown = 0;
+            tQueryService.QueryStockUpdateEvent += (aNotify, aTickMode) => { if (aNotify.Product == null) tUnknown++; };
+            tQueryService.OnTickReceiving(new PI31001(31001) { StockNo = "9999", Match_Time = uint.Parse(DateTime.Now.ToString("HHmmssfff")), Status = 1 });
+            tQueryService.OnTickReceiving(new PI30026 { StockNo = "9999" });
+            Assert.Equal(0, tUnknown);
+        }
+
+        [Fact]
+        public void TicksReachTheQuoteHandlersInTheOrderTheyCame()
+        {
+            var tSeen = new ConcurrentQueue<uint>();
+            Action<PackageBase> tOnTick = aPackage =>
+            {
+                if (aPackage is PI20020 tTick && tTick.InfoSeq > 900000)
+                {
+                    if (tTick.InfoSeq == 900001) Thread.Sleep(300);
+                    tSeen.Enqueue(tTick.InfoSeq);
+                }
+            };
+            LibraryKGIQuote.TickReceiving += tOnTick;
+            string tSymbol = KGIIdToCapitalIdConverter.StockIdConvert(FutureId("TX"));
+            uint tTime = uint.Parse(DateTime.Now.ToString("HHmmssff"));
+            LibraryKGIQuote.OnTickReceiving(new PI20020 { Market = 'F', Symbol = tSymbol, MatchTime = tTime, InfoSeq = 900001, Price = 22000m, MatchQuantity = 1 });
+            LibraryKGIQuote.OnTickReceiving(new PI20020 { Market = 'F', Symbol = tSymbol, MatchTime = tTime, InfoSeq = 900002, Price = 22001m, MatchQuantity = 1 });
+
+            Assert.True(SpinWait.SpinUntil(() => tSeen.Count == 2, iTimeout));
+            LibraryKGIQuote.TickReceiving -= tOnTick;
+            Assert.Equal(new uint[] { 900001, 900002 }, tSeen);
         }
     }
 }

@@ -37,6 +37,9 @@ namespace Core.Tests
                 tUpdate(tMinute, 10.3m, 10.3m, 10.3m, 10.3m, 1);
             }
             Assert.Equal((5, 5), (tKLines.closeKQueue.Count, tKLines.closeKQueuePart2.Count));
+
+            Assert.Equal(4, tKLines.During5MinsAfter0900(DateTime.Today.AddHours(4)));
+            Assert.Equal(0, tKLines.During5MinsAfter0900(DateTime.Today.AddHours(7).AddMinutes(58)));
         }
     }
 }

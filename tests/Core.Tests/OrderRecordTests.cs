@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Core.Tests
@@ -67,6 +68,8 @@ namespace Core.Tests
             Assert.Null(tRecorder.Find(new OrderResultModel { OrderNo = "N0001" }));
             Assert.Empty(tRecorder.FindOrderKeyList(OrderMotive.PreOrder));
             Assert.False(tRecorder.Remove("K1", out tRemoved));
+            Assert.True(Task.Run(() => tRecorder.Add("K1", tOrder, () => 2)).Wait(5000));
+            Assert.Equal(2, tRecorder.ExecPostOrderStorage("K1"));
             Assert.True(tRecorder.AddKeyPair("K1", "N0001"));
         }
     }

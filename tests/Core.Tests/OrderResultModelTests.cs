@@ -61,7 +61,7 @@ namespace Core.Tests
         [InlineData("TXO17000L4", false, 10.7, 0.5, 10.5)]
         [InlineData("TX117000L4", false, 50.5, 1, 50)]
         [InlineData("TXO17000L4", false, 507, 5, 505)]
-        [InlineData("TXO17000L4", false, 1003, 0, 1003)]
+        [InlineData("TXO17000L4", false, 1003, 10, 1000)]
         [InlineData("TX12", false, 20000.5, 1, 20000)]
         public void IncrementAndRoundValueFollowThePriceBands(string aStockId, bool aNoLimit, double aValue, double aIncrement, double aRounded)
         {
@@ -75,6 +75,7 @@ namespace Core.Tests
         [InlineData("2330", 200, 1, 471)]
         [InlineData("2330", 10, 1, 55)]
         [InlineData("TX12", 20000, 2, 241)]
+        [InlineData("TXFL4", 20000, 2, 241)]
         public void TradingFeeAddsTaxAndCommission(string aStockId, int aPrice, int aQty, int aFee)
         {
             Assert.Equal(aFee, OrderResultModel.TradingFee(aStockId, TradingWay.Buy, aPrice, aPrice, aQty));
@@ -85,6 +86,8 @@ namespace Core.Tests
         [InlineData(ProductType.股票, "2330", TradingWay.Sell, 105, 100, 2, -10000)]
         [InlineData(ProductType.期貨, "TX12", TradingWay.Sell, 19990, 20000, 1, 2000)]
         [InlineData(ProductType.期貨, "MTX12", TradingWay.Buy, 20010, 20000, 1, 500)]
+        [InlineData(ProductType.期貨, "TXFL4", TradingWay.Buy, 20010, 20000, 1, 2000)]
+        [InlineData(ProductType.期貨, "MXFL4", TradingWay.Buy, 20010, 20000, 1, 500)]
         [InlineData(ProductType.期貨, "CDFL4", TradingWay.Buy, 101, 100, 1, 2000)]
         [InlineData(ProductType.選擇權, "TXO17000L4", TradingWay.Buy, 110, 100, 1, 500)]
         public void AccountBalanceIsPointsTimesUnitValueTimesQuantity(ProductType aType, string aStockId, TradingWay aWay, int aMarket, int aOpen, int aQty, int aBalance)

@@ -52,7 +52,7 @@ namespace Core.Tests
         public void FutureBalanceSumReadsHeaderThenEveryWholeRecord()
         {
             string tText = Record(FutureQueryHeader.OrderArray, FutureQueryHeader.SizeArray, ("flag", "0000"), ("vol_total", "3"), ("count", "2"))
-                + Record(FutureQueryRecord.OrderArray, FutureQueryRecord.SizeArray, ("code", "MXFA5"), ("ord_bs", "S"), ("vol", "2"), ("avg_price", "17890.5"))
+                + Record(FutureQueryRecord.OrderArray, FutureQueryRecord.SizeArray, ("code", "MXFA5"), ("ord_bs", "S"), ("ord_type", "新"), ("vol", "2"), ("avg_price", "17890.5"), ("mtamt", "1234567890.12345"))
                 + Record(FutureQueryRecord.OrderArray, FutureQueryRecord.SizeArray, ("code", "TXO17000L4"), ("ord_bs", "B"), ("vol", "1"), ("avg_price", "120"))
                 + "partial";
 
@@ -61,6 +61,7 @@ namespace Core.Tests
             Assert.Equal(("3", "2"), (tSum.FutureQueryHeader.vol_total, tSum.FutureQueryHeader.count));
             Assert.Equal(new[] { ("MTX01", "S", "2", "17890.5"), ("TXO17000L4", "B", "1", "120") },
                 tSum.FutureQueryRecordList.Select(x => (x.code, x.ord_bs, x.vol, x.avg_price)));
+            Assert.Equal("1234567890.12345", tSum.FutureQueryRecordList[0].mtamt);
         }
 
         [Fact]
@@ -83,6 +84,7 @@ namespace Core.Tests
 
             var tDetail = new StockBalanceDetail(tDetailText);
             Assert.Equal((2000, 105m, "20240102", "0", "OK"), (tDetail.Qty, tDetail.AvePrice, tDetail.ItemList[0].tdate, tDetail.statusCode, tDetail.statusMessage));
+            Assert.Equal(1500.25m, new StockBalanceDetail(string.Join(",", "[1]", Row(tDetailNames, ("bqty", "2000000"), ("mamt", "-3000500000")), "0", "OK")).AvePrice);
         }
 
         [Fact]

@@ -49,11 +49,19 @@ namespace Core.Tests
         {
             var tService = Login(UserId);
             string tFuture = "TX" + OrderService.CurrentMonth();
+            // 委託回報的處理較慢時，成交回報仍在其後
+            tService.OrderResponse += aArgs => { if (aArgs.OrderRespondType == OrderRespondType.Accept) Thread.Sleep(300); };
+            var tReports = Reports(tService);
 
             BuyStockSellFuture(tService, "2330", 600m, 2, tFuture, 17000m, 1);
 
             AssertPosition(tService.iOrderResults["2330"], ProductType.股票, TradingWay.Buy, 2, 600m);
             AssertPosition(tService.iOrderResults[tFuture], ProductType.期貨, TradingWay.Sell, 1, 17000m);
+            var tOrder = tReports.Where(x => x.OrderResultModel.StockId.Trim() == "2330").Select(x => x.OrderRespondType).ToList();
+            Assert.True(tOrder.IndexOf(OrderRespondType.Accept) < tOrder.IndexOf(OrderRespondType.Sold));
+
+            var tRejected = tService.SendOrder(Order(tFuture, ProductType.期貨, TradingWay.Buy, 0m, 1), tService.AccountInfoList);
+            Assert.Equal((9999, "委託價格錯誤"), (tRejected.StatusCode, tRejected.StatusMessage));
         }
 
         [Fact]
@@ -85,7 +93,11 @@ namespace Core.Tests
             var tService = Login(UserId);
             string tFuture = "MTX" + OrderService.CurrentMonth();
             BuyStockSellFuture(tService, "2317", 100m, 3, tFuture, 17000m, 2);
-            tService.FindTradingProductByKeyWord += (aStockId, aProductType) => new TradingProduct
+            // 商品表查不到的持股略過，其餘部位照列
+            var tReports = Reports(tService);
+            var tUnknown = tService.SendOrder(Order("2603", ProductType.股票, TradingWay.Buy, 200m, 1), tService.AccountInfoList);
+            WaitFor(tReports, tUnknown.SeqNumber, OrderRespondType.Sold);
+            tService.FindTradingProductByKeyWord += (aStockId, aProductType) => aStockId == "2603" ? null : new TradingProduct
             {
                 StockId = aStockId,
                 DisplayName = aStockId,
@@ -99,6 +111,7 @@ namespace Core.Tests
             Assert.True(tReady.Wait(iTimeout));
             AssertPosition(tService.iOrderResults["2317"], ProductType.股票, TradingWay.Buy, 3, 100m);
             AssertPosition(tService.iOrderResults[tFuture], ProductType.期貨, TradingWay.Sell, 2, 17000m);
+            Assert.False(tService.iOrderResults.ContainsKey("2603"));
         }
 
         #endregion

@@ -89,6 +89,7 @@ namespace Core.Tests
             Assert.False(tProduct.Equals(new ThinProduct { DisplayName = "台積電", StockId = "2330" }));
             Assert.False(tProduct.Equals(new ThinProduct { StockId = "2317", Margin = Margin.MarginTrading }));
             Assert.False(tProduct.Equals("2330"));
+            Assert.Contains(new ThinProduct { DisplayName = "TSMC", StockId = "2330", Margin = Margin.MarginTrading }, new HashSet<ThinProduct> { tProduct });
         }
     }
 }

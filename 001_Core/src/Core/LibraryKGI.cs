@@ -257,9 +257,8 @@ namespace Core
 
             switch (staus)
             {
-                case COM_STATUS.CS_CONNECT_SUCCESS: // TCP 連接成功.
+                case COM_STATUS.CS_CONNECT_SUCCESS: // TCP 連接成功，等登入回應 (1503).
                     {
-                        Interlocked.Increment(ref iStatusCounter);
                         break;
                     }
                 case COM_STATUS.CS_CONNECT_ERROR: // 與Server斷線.
@@ -308,8 +307,11 @@ namespace Core
 
         private static void OnRcvMessage(object sender, PackageBase package)
         {
-            //收到各類回報訊息
-            Task.Factory.StartNew(() => { OnRcvMessageCore(sender, package); }, TaskCreationOptions.LongRunning);
+            //收到各類回報訊息，依收到的順序處理
+            lock (iFutureLocker)
+            {
+                iEventTask = (iEventTask ?? Task.CompletedTask).ContinueWith(t => { OnRcvMessageCore(sender, package); });
+            }
         }
         public static Task iEventTask = null;
 
@@ -333,11 +335,13 @@ namespace Core
                     if (p1503.Code != 0)
                     {
                         iLogger.Info("登入失敗 CODE = " + p1503.Code + " " + iTaiFexComStock.GetMessageMap(p1503.Code));
+                        iAPIMessages.Enqueue("凱基登入失敗 " + iTaiFexComStock.GetMessageMap(p1503.Code));
                     }
                     else
                     {
                         iLogger.Info("登入成功 ");
                     }
+                    Interlocked.Increment(ref iStatusCounter);
                     break;
                 case DT.p002002: // 期貨委託(251) 回應
                     PT02002 p2002 = (PT02002)(package);
@@ -541,7 +545,7 @@ namespace Core
                             }
                             catch (Exception e1)
                             {
-                                Equals(iLogger, e1);
+                                iLogger.Error("刪單回報查無委託書號 " + p4010.OrderNo + " " + e1.Message);
                             }
 
                             break;
@@ -1189,7 +1193,7 @@ namespace Core
             TradingOrder aTradingOrder;
             if (iTradingOrderBookKeeper.TryGetValue(aRequestNo, out aTradingOrder))
             {
-                SendOrder(aTradingOrder, aTradeAccounts, strSeqNo);
+                aTradingResponse = SendOrder(aTradingOrder, aTradeAccounts, strSeqNo);
             }
             else
             {

@@ -596,6 +596,7 @@ namespace Core
                         hEvent.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle((IntPtr)nEvt_handle, true);
 
                         WaitHandle[] nWaitHandles = new WaitHandle[] { hEvent, token.WaitHandle };
+                        Task tEventTask = Task.CompletedTask;
 
                         while (!IsDisposed)
                         {
@@ -607,7 +608,8 @@ namespace Core
                                 {
                                     string sCond = timer_response_log();
 
-                                    Task.Factory.StartNew(() =>
+                                    // 依收到的順序通知
+                                    tEventTask = tEventTask.ContinueWith(t =>
                                     {
                                         MessageEvent?.Invoke(sCond);
                                     });
@@ -627,6 +629,8 @@ namespace Core
                 {
                     do_register(0);
                     log_out();
+                    IsDisposed = true;
+                    iCancellationTokenSource.Cancel();
                     throw new Exception("永豐登入錯誤，請確認已開通永豐API權限");
                 }
                 else
@@ -982,7 +986,8 @@ namespace Core
                                 para[8]);
                         }
                         var resp = SinoResponseFuture.Parse(strCloseResult);
-                        tTradingResponse.StatusCode = 0;
+                        tTradingResponse.StatusCode = int.TryParse(resp.err_code, out int tErrCode) ? tErrCode : 999;
+                        tTradingResponse.StatusMessage = Encrypt.RemoveAnySpace(resp.msg);
                         tTradingResponse.SeqNumber = resp.ord_seq;
                         iFutureBookKeeper.TryAdd(resp.ord_seq, resp);
                     }
@@ -1041,7 +1046,8 @@ namespace Core
                            " ",
                            " ");
                         var resp = SinoResponseFuture.Parse(strCloseResult);
-                        tTradingResponse.StatusCode = 0;
+                        tTradingResponse.StatusCode = int.TryParse(resp.err_code, out int tErrCode) ? tErrCode : 999;
+                        tTradingResponse.StatusMessage = Encrypt.RemoveAnySpace(resp.msg);
                         tTradingResponse.SeqNumber = resp.ord_seq;
                         iFutureBookKeeper.TryAdd(resp.ord_seq, resp);
                     }
@@ -1324,8 +1330,9 @@ namespace Core
 
                 OrderResponse?.Invoke(tOrderResult, tOrder, tResult);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                iLogger.Error("MessageEventHandler " + ex.Message + " " + aString);
             }
         }
 

@@ -54,7 +54,7 @@ namespace Core
                 }
                 catch (Exception ex)
                 {
-                    iLogger.Error($"OpenPositionsReadyEventHandlerCore Exception");
+                    iLogger.Error($"OpenPositionsReadyEventHandlerCore Exception {ex.Message}");
                 }
                 finally
                 {
@@ -87,7 +87,7 @@ namespace Core
                         iTradingProductDetail tStockVerbose = this.OnFindStockChineseNameById(tPT040308In4308.Symbol);
                         if (tStockVerbose == null)
                         {
-                            throw new NullReferenceException();
+                            continue;
                         }
 
                         int tVolume = Math.Abs((int)Math.Round(Decimal.Parse(tPT040308In4308.QTY) / 1000, 0));
@@ -132,7 +132,7 @@ namespace Core
                         iTradingProductDetail tStockVerbose = this.OnFindStockChineseNameById(tStockId);
                         if (tStockVerbose == null)
                         {
-                            throw new NullReferenceException();
+                            continue;
                         }
 
                         int tVolume = Math.Abs(int.Parse(tPT041618In1618.OTQty));
@@ -239,7 +239,7 @@ namespace Core
             }
 
             var tResponse = LibraryKGI.CancelOrderByKeyNo(aTradingProduct, strSeqNo, tRequestNo, aTradeAccounts);
-            UpdateTradingResponseOfCancel(0, string.Empty, ref tResponse);
+            UpdateTradingResponseOfCancel(tResponse.StatusCode, tResponse.StatusCode == 0 ? string.Empty : tResponse.StatusMessage, ref tResponse);
             iLogger.Info("刪單：");
             return tResponse;
         }

@@ -46,7 +46,7 @@ namespace Core
         {
             int during = 0;
             TimeSpan x = new TimeSpan(03, 56, 00);
-            during = checkDate.TimeOfDay.Subtract(x).Minutes;
+            during = (int)checkDate.TimeOfDay.Subtract(x).TotalMinutes;
             if (during>5)  //在一定时间内
                during = 0;
             if (during <= 0) //不在一定时间内

@@ -67,9 +67,9 @@ namespace TeldeVio.Models
 				}
 				iLogger.Trace(string.Format("TimePicker|{0}|{1}", aTitle, aContent));
 			}
-			catch
+			catch (Exception exx)
 			{
-				iLogger.Error(string.Format("TimePicker|{0}|{1}", aTitle, aContent));
+				iLogger.Error(string.Format("TimePicker|{0}|{1}|{2}", aTitle, aContent, exx.Message));
 			}
 			return aResult;
 		}

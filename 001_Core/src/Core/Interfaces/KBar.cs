@@ -38,7 +38,7 @@ namespace Core.Interfaces
 
         public override int GetHashCode()
         {
-            return (int)Math.Round(this.Open + this.High + this.Low + this.Close + (decimal)this.TimeSpan.TotalSeconds);
+            return (int)Math.Round(this.Open + this.High + this.Low + this.Close + this.TimeSpan.Hours * 3600 + this.TimeSpan.Minutes * 60 + this.TimeSpan.Seconds);
         }
     }
 }

@@ -61,6 +61,9 @@ namespace Core
         {
             if (this.OrderNoDictionary.ContainsKey(aOrderNo) && this.OrderKeyDictionary.ContainsKey(aKey)) return false;
 
+            this.RemoveKeyPair(aKey);
+            string tOldKey;
+            if (this.OrderNoDictionary.TryRemove(aOrderNo, out tOldKey)) this.RemoveKeyPair(tOldKey);
             this.OrderNoDictionary[aOrderNo] = aKey;
             this.OrderKeyDictionary[aKey] = aOrderNo;
 
@@ -94,6 +97,8 @@ namespace Core
 
                 this.PreOrderDictionary[aTradingOrderRecord.Motive].TryRemove(aKey, out tObject); ;
 
+                Func<object> tFunc = null;
+                this.PostOrderStorage.TryRemove(aKey, out tFunc);
 
                 this.RemoveKeyPair(aKey);
 
@@ -107,9 +112,9 @@ namespace Core
 
         public TradingOrderRecord Find(string aKey)
         {
-            if (this.RecordDictionary.ContainsKey(aKey))
+            TradingOrderRecord tTradingOrderRecord;
+            if (this.RecordDictionary.TryGetValue(aKey, out tTradingOrderRecord))
             {
-                TradingOrderRecord tTradingOrderRecord = this.RecordDictionary[aKey];
                 return tTradingOrderRecord;
             }
 
@@ -119,9 +124,10 @@ namespace Core
         public TradingOrderRecord Find(OrderResultModel tOrderResultModel)
         {
             string tOrderNo = tOrderResultModel.OrderNo;
-            if (!String.IsNullOrEmpty(tOrderNo) && this.OrderNoDictionary.ContainsKey(tOrderNo))
+            string tKey;
+            if (!String.IsNullOrEmpty(tOrderNo) && this.OrderNoDictionary.TryGetValue(tOrderNo, out tKey))
             {
-                return this.Find(this.OrderNoDictionary[tOrderNo]);
+                return this.Find(tKey);
             }
 
             return null;

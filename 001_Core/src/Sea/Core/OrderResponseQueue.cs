@@ -35,7 +35,7 @@ namespace Core
             {
                 this.OrderQueueSet.TryAdd(tOrderKey, new ConcurrentQueue<OrderResponseArgs>());
             }
-            this.OrderQueueSet[tOrderKey].Enqueue(aOrderResponseArgs);
+            this.OrderQueueSet.GetOrAdd(tOrderKey, new ConcurrentQueue<OrderResponseArgs>()).Enqueue(aOrderResponseArgs);
 
             return true;
         }

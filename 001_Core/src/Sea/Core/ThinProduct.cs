@@ -20,8 +20,7 @@ namespace Core
 
         public override int GetHashCode()
         {
-            return this.DisplayName.GetHashCode() ^
-                   this.StockId.GetHashCode() ^
+            return this.StockId.GetHashCode() ^
                    this.Margin.GetHashCode();
         }
 

@@ -398,7 +398,7 @@ namespace Core
             iFullPositionsReadyMode = aFullPositionsReadyMode;
             Task.Factory.StartNew(() =>
             {                
-                if (Monitor.TryEnter(iGetOpenInterestLocker))
+                if (Monitor.TryEnter(iGetOpenInterestLocker, 1000))
                 {
                     try
                     {
@@ -407,7 +407,7 @@ namespace Core
                             var tToken = tCts.Token;
 
                             if (Task.Factory.StartNew(()=> {
-                                GetOpenInterestCore(ActiveAccounts);
+                                GetOpenInterestCore(ActiveAccounts, tToken);
                                 if (tToken.IsCancellationRequested)
                                 {
                                     iLogger.Info("IsCancellationRequested");
@@ -435,7 +435,7 @@ namespace Core
             });
         }
 
-        public void GetOpenInterestCore(List<AccountDetail> aTradeAccounts)
+        public void GetOpenInterestCore(List<AccountDetail> aTradeAccounts, CancellationToken aToken = default(CancellationToken))
         {
             iOrderResultsTemp.Clear();
 
@@ -452,6 +452,7 @@ namespace Core
                 var tReturnCode = 999;
                 do
                 {
+                    aToken.ThrowIfCancellationRequested();
                     iAutoResetEvent.Reset();
                     tReturnCode = LibraryCapital.SKOrderLib.GetOpenInterest(PersonalID, tAccountDetail.AccountNo);
                     iLogger.Info(string.Format("GetOpenInterest [{0}]", tReturnCode));
@@ -475,6 +476,7 @@ namespace Core
                 var tReturnCode = 999;
                 do
                 {
+                    aToken.ThrowIfCancellationRequested();
                     iAutoResetEvent.Reset();
 
                     TSPROFITLOSSGWQUERY tQuery;
@@ -500,6 +502,7 @@ namespace Core
                 tReturnCode = 999;
                 do
                 {
+                    aToken.ThrowIfCancellationRequested();
                     iAutoResetEvent.Reset();
                     tReturnCode = LibraryCapital.SKOrderLib.GetRealBalanceReport(PersonalID, tAccountDetail.AccountNo);
                     iLogger.Info(string.Format("GetRealBalanceReport [{0}]", tReturnCode));
@@ -523,6 +526,7 @@ namespace Core
                 var tReturnCode = 999;
                 do
                 {
+                    aToken.ThrowIfCancellationRequested();
                     iAutoResetEvent.Reset();
                     tReturnCode = LibraryCapital.SKOrderLib.GetOverseaFutureOpenInterest(PersonalID, tAccountDetail.AccountNo);
                     iLogger.Info(string.Format("GetOverseaFutureOpenInterest [{0}]", tReturnCode));
@@ -638,7 +642,7 @@ namespace Core
                     break;
             }
 
-            tPrice = Decimal.Parse(tPack[12])/1000 / tQuantity;
+            tPrice = Decimal.Parse(tPack[12]) / Math.Abs(Decimal.Parse(tPack[4]));
 
             var tCol = new OrderResultModel(tTradingProductDetail);
             tCol.TradingWay = tTradingWay;

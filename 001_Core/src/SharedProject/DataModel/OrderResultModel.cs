@@ -369,12 +369,12 @@ namespace Core
 
 		public static Boolean IsOptionOrFuture(string stockNo)
 		{
-			return (stockNo.Contains("TX"));
+			return (stockNo.Contains("TX") || stockNo.StartsWith("MXF"));
 		}
 		public static Boolean IsStockFuture(string stockNo)
 		{
 			if (stockNo.Length == 5 
-				&& stockNo.Substring(2, 1).Equals("F"))
+				&& stockNo.Substring(2, 1).Equals("F") && !stockNo.StartsWith("TX") && !stockNo.StartsWith("MX"))
 			{
 				return true;
 			}
@@ -530,7 +530,7 @@ namespace Core
 					{
 						wealthOfTick = 200;
 					}
-					else if (aTradingProduct.StockId.StartsWith("MTX"))
+					else if (aTradingProduct.StockId.StartsWith("MTX") || aTradingProduct.StockId.StartsWith("MXF"))
 					{
 						wealthOfTick = 50;
 					}
@@ -632,7 +632,7 @@ namespace Core
 				}
 				else
 				{
-					aReturnIncrement = 0m;
+					aReturnIncrement = 10m;
 				}
 			}
 			else

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Core.SinoModels
 {
@@ -33,7 +34,8 @@ namespace Core.SinoModels
             record = record.Substring(parseTextLength, record.Length - parseTextLength);
             while (record.Length >= FutureQueryRecord.GetTextLength())
             {
-                FutureQueryRecord record1 = FutureQueryRecord.Parse(record, out parseTextLength);
+                // record 已補寬，交給 Parse 前去掉補上的空白，免得 Parse 再補一次
+                FutureQueryRecord record1 = FutureQueryRecord.Parse(Regex.Replace(record, @"([^\x00-\x80]) ", "$1"), out parseTextLength);
                 record1.code = SinoIdToCapitalIdConverter.StockIdConvertBack(record1.code);
                 FutureQueryRecordList.Add(record1);
                 record = record.Substring(parseTextLength, record.Length - parseTextLength);

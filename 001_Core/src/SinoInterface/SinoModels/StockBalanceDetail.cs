@@ -46,7 +46,7 @@ namespace Core.SinoModels
                     ++index;
                 }
                 aStockBalanceDetail.ItemList.Add(item);
-                totalMamt += Int32.Parse(item.mamt);
+                totalMamt += Decimal.Parse(item.mamt);
                 aStockBalanceDetail.Qty += Int32.Parse(item.bqty);
                 count -= StockBalanceDetailItem.iOrderArray.Length;
             }

@@ -283,7 +283,7 @@ namespace Core
 
         public static TradingProduct GetTradingProduct(short sMarketNo, short aIndex)
         {
-            TradingProduct tStockQuery = QueryService.iTradingProducts.Values.FirstOrDefault(x => x.Index == aIndex);
+            TradingProduct tStockQuery = QueryService.iTradingProducts.Values.FirstOrDefault(x => aIndex != 0 && x.Index == aIndex && x.MarketNo == sMarketNo);
 
             if (tStockQuery == null)
             {
@@ -1091,6 +1091,7 @@ namespace Core
                         sResult = SKQuoteLib.SKQuoteLib_RequestLiveTick(ref tPageNumber, aTradingProduct.StockId);
                     }
 
+                    if (sResult != (int)ReturnCodeEnumeration.SK_SUCCESS) iPegeNumberStackTW.Push(tPageNumber);
                     aTradingProduct.Index = 0;
                 }
             }
@@ -1099,6 +1100,7 @@ namespace Core
                 if (iPegeNumberStackOS.TryPop(out tPageNumber))
                 {
                     sResult = SKOSQuoteLib.SKOSQuoteLib_RequestLiveTick(ref tPageNumber, aTradingProduct.StockExchange + "," + aTradingProduct.StockId);
+                    if (sResult != (int)ReturnCodeEnumeration.SK_SUCCESS) iPegeNumberStackOS.Push(tPageNumber);
                     aTradingProduct.Index = 0;
                 }
             }
@@ -1154,7 +1156,7 @@ namespace Core
 
             if (sResult == (int)ReturnCodeEnumeration.SK_SUCCESS)
             {
-                if (iPagesDictionary.TryGetValue(aTradingProduct.StockId, out tPageNumber))
+                if (iPagesDictionary.TryRemove(aTradingProduct.StockId, out tPageNumber))
                 {
                     if (aTradingProduct.StockExchange.Contains("TW"))
                     {
@@ -1658,7 +1660,7 @@ namespace Core
                         case "TA":
                         case "TL":
                             tProductType = ProductType.股票;
-                            iQty = ((decimal.Parse(sPostData[20]) / 1000)).ToString();
+                            iQty = ((int)(decimal.Parse(sPostData[20]) / 1000)).ToString();
                             break;
 
                         case "TF":

@@ -90,8 +90,11 @@ namespace Core
                         }, true);
 
                     tResponseJson = tStockListService.Send<StockListService.ResponseJson>();
-                    JObject item = (JObject)JToken.FromObject(tResponseJson, ApiService.iJsonSerializer);
-                    Encrypt.SaveDataForControlItem("StockInfos", item.ToString());
+                    if (tResponseJson.statusCode == 0)
+                    {
+                        JObject item = (JObject)JToken.FromObject(tResponseJson, ApiService.iJsonSerializer);
+                        Encrypt.SaveDataForControlItem("StockInfos", item.ToString());
+                    }
                 }
                 else
                 {
@@ -113,8 +116,9 @@ namespace Core
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                iLogger.Error("StockList " + ex.Message);
             }
 
             try
@@ -159,8 +163,9 @@ namespace Core
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                iLogger.Error("FutureList " + ex.Message);
             }
         }
 
@@ -217,8 +222,11 @@ namespace Core
 
                 item = iDayTradeListService.Send<DayTradeListService.ResponseJson>();
 
-                iDayTradeInfos.Clear();
-                iDayTradeInfos.AddRange(item.dayTradeInfo);
+                if (item.dayTradeInfo != null)
+                {
+                    iDayTradeInfos.Clear();
+                    iDayTradeInfos.AddRange(item.dayTradeInfo);
+                }
                 var tJSON = (JObject)JToken.FromObject(item, ApiService.iJsonSerializer);
             }
             catch (Exception)

@@ -144,6 +144,11 @@ namespace Core
                     tProductType = ProductType.股票;
 
                     tSubStock = OnFindTradingProductByKeyWord(tPI31001.StockNo, tProductType);
+                    if (tSubStock == null)
+                    {
+                        iLogger.Info("OnNotifyTicks No Match");
+                        break;
+                    }
 
                     tTradingPriceNotify = new TradingPriceNotify
                     {
@@ -185,6 +190,11 @@ namespace Core
                     tProductType = ProductType.股票;
 
                     tSubStock = OnFindTradingProductByKeyWord(tPI30026.StockNo, tProductType);
+                    if (tSubStock == null)
+                    {
+                        iLogger.Info("OnNotifyTicks No Match");
+                        break;
+                    }
 
                     tTradingPriceNotify = new TradingPriceNotify
                     {

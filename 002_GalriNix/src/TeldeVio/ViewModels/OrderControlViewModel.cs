@@ -697,12 +697,19 @@ namespace TeldeVio.ViewModels
             {
                 foreach (string eleKey in tPreOrderKeys)
                 {
-                    AddStatus($"刪單 {eleKey} {iOrderService.CancelOrderByKeyNo(_selectedStock, eleKey, iOrderService.ActiveAccounts)?.StatusMessage}");
+                    TradingResponse tCancel = iOrderService.CancelOrderByKeyNo(_selectedStock, eleKey, iOrderService.ActiveAccounts);
+                    AddStatus($"刪單 {eleKey} {tCancel?.StatusMessage}");
+                    if (tCancel != null && tCancel.StatusCode != 0)
+                    {
+                        throw tCancel;
+                    }
                 }
             }
             catch (TradingResponse tr)
             {
+                // 刪單失敗不會有刪單回報：平倉單現在送出，不留給之後別的刪單
                 OnMessage(tr.StatusMessage, "刪單失敗");
+                iTradingOrderRecorder.ExecPostCancelStorage();
             }
             return true;
         }

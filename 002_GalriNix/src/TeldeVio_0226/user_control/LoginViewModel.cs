@@ -304,6 +304,8 @@ namespace TeldeVio.ViewModels {
 
                 if (this.SavingAccountEnable) {
                     Encrypt.SaveDataForControlItem(string.Format("{0}_Account", this.GetType()), this.UserId);
+                    Encrypt.SaveDataForControlItem(string.Format("{0}_AccountSino", this.GetType()), this.UserIdSino);
+                    Encrypt.SaveDataForControlItem(string.Format("{0}_AccountKGI", this.GetType()), this.UserIdKGI);
                     Encrypt.SaveDataForControlItem(string.Format("{0}_SavingAccountEnable", this.GetType()),
                         this.SavingAccountEnable.ToString());
                 }
@@ -375,7 +377,7 @@ namespace TeldeVio.ViewModels {
             if (context.EventArgs is KeyEventArgs) {
                 var keyArgs = context.EventArgs as KeyEventArgs;
                 if (keyArgs.Key == Key.Return && ButtonEnable) {
-                    this.LoginHandler(true);
+                    this.LoginButtonClick();
                 }
             }
         }

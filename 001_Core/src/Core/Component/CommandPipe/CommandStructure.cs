@@ -68,7 +68,7 @@ namespace Core
                 {
                     string tKey = tKeyValue.Substring(0, tIndex);
                     string tValue = tKeyValue.Substring(tIndex + 1, tKeyValue.Length - tIndex - 1);
-                    tJObject.Add(tKey, tValue);
+                    tJObject[tKey] = tValue;
                 }
             }
 

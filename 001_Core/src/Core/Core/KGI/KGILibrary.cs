@@ -16,6 +16,8 @@ namespace Core
         private static Intelligence.QuoteCom iQuoteCom;
         private static AutoResetEvent iAutoResetEvent;
         private static object iLoseConnectLocker;
+        private static object iTickLocker = new object();
+        private static Task iTickTask = Task.CompletedTask;
         public static event Action QueryServiceReady;
         public static event Action<TradingBest5> Best5UpdateEvent;
         public static event Action<TradingPriceNotify, bool> QueryStockUpdateEvent;
@@ -79,7 +81,8 @@ namespace Core
         {
             iLogger.Info("KGI ConnectServer Start");
 
-            using (iAutoResetEvent = new AutoResetEvent(false))
+            // 不釋放：登入逾時或已登入後，元件仍可能送來登入狀態
+            iAutoResetEvent = new AutoResetEvent(false);
             {
                 Task.Factory.StartNew(() =>
                 {
@@ -337,10 +340,13 @@ namespace Core
         /// <summary> 行情異動 </summary>
         public static void OnTickReceiving(PackageBase aPackage)
         {
-            Task.Factory.StartNew(() =>
+            lock (iTickLocker)
             {
-                TickReceiving?.Invoke(aPackage);
-            });
+                iTickTask = iTickTask.ContinueWith(t =>
+                {
+                    TickReceiving?.Invoke(aPackage);
+                });
+            }
         }
 
         private static void OnRecoverStatus(object sender, string Topic, Intelligence.RECOVER_STATUS status, uint RecoverCount)

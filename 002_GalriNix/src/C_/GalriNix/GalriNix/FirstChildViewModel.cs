@@ -291,7 +291,7 @@ namespace TeldeVio.ViewModels
 				default:
 					break;
 			}
-			Core.AccountDetail tAccountDetail = iOrderServiceList.Find(x => x.Broker == tBroker).AccountInfoList.Find(x => x.AccountNo.EndsWith(aCommandStructure.Account));
+			Core.AccountDetail tAccountDetail = iOrderServiceList.Find(x => x.Broker == tBroker)?.AccountInfoList.Find(x => x.AccountNo.EndsWith(aCommandStructure.Account));
 			if(tAccountDetail == null)
 			{
 				throw new Exception("Account not exist");
@@ -449,7 +449,7 @@ namespace TeldeVio.ViewModels
 							case 1:
 								tAccountDetailList.Add(tAccountDetailStock[0]);
 								break;
-							case 2:
+							default:
 								if( ! string.IsNullOrWhiteSpace(Core.OrderService.DefaultStockAccount))
 								{
 									bool tFindAccount = false;
@@ -488,12 +488,12 @@ namespace TeldeVio.ViewModels
 						        }
 								break;
 							case 0:
-							default:
 								break;
 						}
 					}
-					catch
+					catch (Exception ex)
 					{
+						iLogger.Info("SetTradingAccount " + ex.Message);
 					}
 
 					// Future / Option
@@ -510,7 +510,7 @@ namespace TeldeVio.ViewModels
 								tFutureAccount.ProductType = Core.ProductType.選擇權;
 								tAccountDetailList.Add(tFutureAccount);
 								break;
-							case 2:
+							default:
 								if( ! string.IsNullOrWhiteSpace(Core.OrderService.DefaultFutureAccount))
 								{
 									bool tFindAccount = false;
@@ -558,12 +558,12 @@ namespace TeldeVio.ViewModels
 							    }							
 								break;
 							case 0:
-							default:
 								break;
 						}
 					}
-					catch
+					catch (Exception ex)
 					{
+						iLogger.Info("SetTradingAccount " + ex.Message);
 					}
 					// Bond5
 					try
@@ -574,7 +574,7 @@ namespace TeldeVio.ViewModels
 							case 1:
 								tAccountDetailList.Add(tAccountDetailBond5[0]);
 								break;
-							case 2:
+							default:
 								for (int i = 0; i < tAccountDetailBond5.Count; i++)
 						        {
 						            Core.AccountDetail eleStockAccount = tAccountDetailBond5[i];
@@ -595,12 +595,12 @@ namespace TeldeVio.ViewModels
 						        }
 								break;
 							case 0:
-							default:
 								break;
 						}
 					}
-					catch
+					catch (Exception ex)
 					{
+						iLogger.Info("SetTradingAccount " + ex.Message);
 					}
 					eleOrderService.ActiveAccounts.Clear();
 					eleOrderService.ActiveAccounts.AddRange(tAccountDetailList);
@@ -764,6 +764,10 @@ namespace TeldeVio.ViewModels
 				try
 				{
 					iWPFProcessHost.Publish(tCommandPipe);
+				}
+				catch (Exception e)
+				{
+					iLogger.Error("iWPFProcessHost " + e.Message + " in Dispose");
 				}
 				finally
 				{

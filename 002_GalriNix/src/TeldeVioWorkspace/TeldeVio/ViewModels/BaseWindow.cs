@@ -184,7 +184,7 @@ namespace TeldeVio.ViewModels
         }
         public Screen NextScreen(Screen aScreen)
         {
-            if (aScreen == null) return null;
+            if (aScreen == null) return PrimaryScreen;
             var screens = new List<Screen>(AllScreens);
             var screensOrderByLocation = new List<Screen>(AllScreens.OrderBy(x => x.WorkingArea.X));
             for (int i = 0; i < screensOrderByLocation.Count; i++)

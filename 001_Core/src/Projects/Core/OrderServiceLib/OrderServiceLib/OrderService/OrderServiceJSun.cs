@@ -226,7 +226,8 @@ namespace Core
                                         TradingWay = keyValues["交易別"].Contains("買") ? TradingWay.Buy : TradingWay.Sell,
                                         OrderNo = keyValues["委託編號"],
                                     };
-                                    var PriorResult = iTransactionResults.FirstOrDefault(x => x.OrderNo.EndsWith(tOrderResultModel.OrderNo));
+                                    OrderResultModel PriorResult;
+                                    lock (iTransactionResults) PriorResult = iTransactionResults.FirstOrDefault(x => x.OrderNo.EndsWith(tOrderResultModel.OrderNo));
                                     if (PriorResult != null)
                                     {
                                         PriorResult.Quantity = tOrderResultModel.Quantity;
@@ -239,7 +240,7 @@ namespace Core
                                             StatusMessage = string.Empty
                                         });
                                         iLogger.Info($"[OrderRespondType.Sold]{PriorResult.ToString()}");
-                                        iTransactionResults.Remove(PriorResult);
+                                        lock (iTransactionResults) iTransactionResults.Remove(PriorResult);
                                     }
 
                                     if (iOrderResultsTemp.ContainsKey(stockId))
@@ -651,7 +652,7 @@ namespace Core
                                 OrderResultModel tOrderResultModel = tTradingResponse.ResponseObject as OrderResultModel;
                                 if (tOrderResultModel != null)
                                 {
-                                    iTransactionResults.Add(tOrderResultModel);
+                                    lock (iTransactionResults) iTransactionResults.Add(tOrderResultModel);
                                 }
                             }
                             else
@@ -698,7 +699,8 @@ namespace Core
                 string statusMessage = "";
                 var tOutput = string.Empty;
                 Dictionary<string, string> keyValues = new Dictionary<string, string>();
-                OrderResultModel tOrderResultModel = iTransactionResults.FirstOrDefault(x => x.OrderKey.Equals(strSeqNo));
+                OrderResultModel tOrderResultModel;
+                lock (iTransactionResults) tOrderResultModel = iTransactionResults.FirstOrDefault(x => x.OrderKey.Equals(strSeqNo));
                 if (tOrderResultModel == null)
                 {
                     statusMessage = "查無委託紀錄！";
@@ -760,9 +762,9 @@ namespace Core
 
                             var tTask = Task<TradingResponse>.Factory.StartNew(() =>
                             {
-                                HTSOrderMinus(tOutput);
                                 iTradingResponse.StatusCode = -999;
                                 iTradingResponse.ResponseObject = null;
+                                HTSOrderMinus(tOutput);
                                 while (true)
                                 {
                                     Thread.Sleep(200);
@@ -788,7 +790,7 @@ namespace Core
                                 statusCode = tTradingResponse.StatusCode;
                                 if (statusCode == 0)
                                 {
-                                    iTransactionResults.Remove(tOrderResultModel);
+                                    lock (iTransactionResults) iTransactionResults.Remove(tOrderResultModel);
                                 }
                             }
                             else
