@@ -31,10 +31,6 @@ namespace Core
         {
             string tOrderKey = aOrderResponseArgs.OrderResultModel.OrderKey;
 
-            if (!this.OrderQueueSet.ContainsKey(tOrderKey))
-            {
-                this.OrderQueueSet.TryAdd(tOrderKey, new ConcurrentQueue<OrderResponseArgs>());
-            }
             this.OrderQueueSet.GetOrAdd(tOrderKey, new ConcurrentQueue<OrderResponseArgs>()).Enqueue(aOrderResponseArgs);
 
             return true;
