@@ -2,7 +2,7 @@
 // SKQuoteLib and SKOSQuoteLib with the members and events that the project calls, written from its call
 // sites. They act as a small in-process broker (SKBroker.cs): login, accounts, orders with their reply
 // rows, cancels, positions, margin limits and quotes, each built from the request; nothing connects to a
-// host. The interop's own structs and delegates come from 001_Core/src/Package/SKCOMAPI/SKCOMAPI.cs,
+// host. The interop's own structs and delegates come from 001_Core/src/SKCOMLib/SKCOMAPI.cs,
 // compiled into this assembly where it lies.
 #pragma warning disable CS0067 // events of the API that this stand-in never raises
 using System;
