@@ -58,7 +58,7 @@ namespace Core
 
         #endregion 聲明欄位
 
-        #region 洛杉磯
+        #region 登入與報價連線
 
         //https://activex.ewtrade.net/download/group_product/QuoteCOM_BETA/FUTURE_OPTION/OSQuoteLib.htm
         //此處請記得一定要用賬號所屬身份證 API_ID , API_PASSWORD 登入步驟尚未完成呼叫此 function 會發生預期外的錯誤唷
@@ -83,11 +83,11 @@ namespace Core
             }
         }
 
-        public static void InitialSKCenterLib(string aAccount, string aPassword, bool aEueryEnable = false)
+        public static void InitialSKCenterLib(string aAccount, string aPassword, bool aQueryEnable = false)
         {
             PersonalID = aAccount;
             PersonalToken = aPassword;
-            iQueryEnable = aEueryEnable;
+            iQueryEnable = aQueryEnable;
             Login(aAccount, aPassword);
         }
 
@@ -121,7 +121,7 @@ namespace Core
             }
         }
 
-        #endregion 洛杉磯
+        #endregion 登入與報價連線
 
         #region SkCenterLib
 
@@ -288,8 +288,7 @@ namespace Core
             if (tStockQuery == null)
             {
                 SKCOMLib.SKSTOCK pSKStock = new SKCOMLib.SKSTOCK();
-                int code;
-                if ((code = SKQuoteLib.SKQuoteLib_GetStockByIndex(sMarketNo, aIndex, ref pSKStock)) == 0)
+                if (SKQuoteLib.SKQuoteLib_GetStockByIndex(sMarketNo, aIndex, ref pSKStock) == (int)ReturnCodeEnumeration.SK_SUCCESS)
                 {
                     tStockQuery = GetTradingProduct(pSKStock.bstrStockNo);
                     if (tStockQuery != null)
@@ -600,8 +599,6 @@ namespace Core
             string[] lObject = bstrData.Split(new char[] { ',' });
 
             DateTime ldtQuoteTime = DateTime.Parse(lObject[0]).AddMinutes(-1);
-            TimeSpan timeSpan = DateTime.Today.Subtract(ldtQuoteTime);
-            int timeSpanDay = (int)timeSpan.TotalDays;
         }
 
         #endregion SKQuoterLibSinalNotify
@@ -715,10 +712,9 @@ namespace Core
         private static void WaitStockListTerminat(short aListNumber)
         {
             TimeSpan tTimeOut = TimeSpan.FromSeconds(3);
-            int Code = -1;
-            Code = SKQuoteLib.SKQuoteLib_RequestStockList(aListNumber);
+            int Code = SKQuoteLib.SKQuoteLib_RequestStockList(aListNumber);
             iLogger.Info($"SKQuoteLib Code:{Code} RequestStockList({aListNumber})");
-            if (Code == 0)
+            if (Code == (int)ReturnCodeEnumeration.SK_SUCCESS)
             {
                 if (iStockListTerminated.WaitOne(tTimeOut))
                 {
@@ -1141,7 +1137,7 @@ namespace Core
         {
             int sResult = 999;
             bool sIsOk = false;
-            short l = 50;
+            short tCancelPageNumber = 50;
             short tPageNumber = 0;
             if (aTradingProduct.StockExchange.Contains("TW"))
             {
@@ -1150,7 +1146,7 @@ namespace Core
             }
             else
             {
-                sResult = SKOSQuoteLib.SKOSQuoteLib_RequestLiveTick(ref l, aTradingProduct.StockExchange + "," + aTradingProduct.StockId);
+                sResult = SKOSQuoteLib.SKOSQuoteLib_RequestLiveTick(ref tCancelPageNumber, aTradingProduct.StockExchange + "," + aTradingProduct.StockId);
                 aTradingProduct.Index = 0;
             }
 
@@ -1195,14 +1191,14 @@ namespace Core
 
         #endregion
 
-        #region 葷程式
+        #region 日內沖銷通知
 
         public static void OnDayTradingTypeNotify(DayTradingTypeNotify aDayTradingTypeNotify)
         {
             DayTradingTypeNotify?.Invoke(aDayTradingTypeNotify);
         }
 
-        #endregion 葷程式
+        #endregion 日內沖銷通知
 
         #region 私密的
 
@@ -1292,7 +1288,7 @@ namespace Core
             using (TaskPackage tTaskPackage = new TaskPackage(aFunc))
             {
                 iCollection.Add(tTaskPackage);
-                bool isSignalled = tTaskPackage.AutoResetEvent.WaitOne(TimeOut);
+                tTaskPackage.AutoResetEvent.WaitOne(TimeOut);
                 return tTaskPackage.Result;
             }
         }
@@ -1327,8 +1323,8 @@ namespace Core
                 case (int)ReturnCodeEnumeration.SK_SUCCESS:
                 case (int)ReturnCodeEnumeration.SK_WARNING_LOGIN_ALREADY:
                     {
-                        string item = SKCenterLib.SKCenterLib_GetSKAPIVersionAndBit(bstrUserID);
-                        iLogger.Info("ApiVersion: " + item);
+                        string tApiVersion = SKCenterLib.SKCenterLib_GetSKAPIVersionAndBit(bstrUserID);
+                        iLogger.Info("ApiVersion: " + tApiVersion);
                         StartOrderService();
                     }
                     break;
@@ -1340,12 +1336,12 @@ namespace Core
 
         public static string GetReturnCodeMessage(int aReturnCode)
         {
-            string GetReturnCodeMessage = "發生未知的錯誤，請確認網路連線是否正常";
+            string tMessage = "發生未知的錯誤，請確認網路連線是否正常";
 
             //優先使用本地端的返回碼列表提高執行性能
             if (iReturnCodeDictionary.ContainsKey(aReturnCode))
             {
-                GetReturnCodeMessage = iReturnCodeDictionary[aReturnCode].FriendlyMessage;
+                tMessage = iReturnCodeDictionary[aReturnCode].FriendlyMessage;
             }
             else
             {
@@ -1364,15 +1360,15 @@ namespace Core
 
                 if (task.Wait(timespan))
                 {
-                    GetReturnCodeMessage = task.Result;
+                    tMessage = task.Result;
                 }
                 else
                 {
-                    GetReturnCodeMessage = "The timeout interval elapsed.";
+                    tMessage = "The timeout interval elapsed.";
                 }
             }
 
-            return GetReturnCodeMessage;
+            return tMessage;
         }
 
         /// <summary>
@@ -1617,9 +1613,9 @@ namespace Core
 
                 if (sPostData.Length >= 48)
                 {
-                    string rpErrNo = sPostData[2];
+                    string tReportType = sPostData[2];
                     string fKEY;
-                    if (rpErrNo.Equals("C"))
+                    if (tReportType.Equals("C"))
                     {
                         fKEY = sPostData[0];
                     }
@@ -1627,16 +1623,16 @@ namespace Core
                     {
                         fKEY = sPostData[47];
                     }
-                    string ErrMsg = sPostData[3];
+                    string tOrderErr = sPostData[3];
                     string Account = sPostData[5];
 
-                    TradingWay tradingWay = (TradingWay)(sPostData[6].Contains("B") == true ? 0 : 1);
+                    TradingWay tradingWay = sPostData[6].Contains("B") == true ? TradingWay.Buy : TradingWay.Sell;
 
-                    char[] z = sPostData[6].ToCharArray();
+                    char[] tBuySellChars = sPostData[6].ToCharArray();
                     Margin tMargin = Margin.None;
-                    if (z.Length >= 3 && z[1] == '0')
+                    if (tBuySellChars.Length >= 3 && tBuySellChars[1] == '0')
                     {
-                        switch (z[2])
+                        switch (tBuySellChars[2])
                         {
                             case '3':
                                 tMargin = Margin.MarginTrading;
@@ -1651,7 +1647,7 @@ namespace Core
                     }
                     string sStockNo = sPostData[8];
                     string sPrice = sPostData[11];
-                    string Ptr = sPostData[10];
+                    string tOrderNo = sPostData[10];
                     string iQty = sPostData[20];
                     ProductType tProductType = ProductType.Unknow;
                     switch (sPostData[1])
@@ -1684,11 +1680,11 @@ namespace Core
                     DateTime dtTradeDate = DateTime.ParseExact(sPostData[29] ?? "", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                     string Agent = sPostData[28];
                     string ErrorCode = sPostData[30];
-                    string c4 = sPostData[38];
+                    string tExecutionNo = sPostData[38];
 
                     OrderRespondType tOrderRespondType = OrderRespondType.Error;
 
-                    switch (rpErrNo)
+                    switch (tReportType)
                     {
                         case "N": //狀態查詢
                             tOrderRespondType = OrderRespondType.Accept;
@@ -1711,7 +1707,7 @@ namespace Core
                         ProductType = tProductType,
                         StockId = sStockNo,
                         OrderKey = fKEY,
-                        OrderNo = Ptr,
+                        OrderNo = tOrderNo,
                         Quantity = int.Parse(iQty),
                         Price = decimal.Parse(sPrice),
                         TradingWay = tradingWay,
@@ -1720,7 +1716,7 @@ namespace Core
                         CreateTime = dtTime,
                         TradeDate = dtTradeDate,
                         MsgNo = ErrorCode,
-                        ExecutionNo = c4,
+                        ExecutionNo = tExecutionNo,
                         RespondType = tOrderRespondType,
                         Agent = Agent
                     };
@@ -1732,7 +1728,7 @@ namespace Core
                         StatusMessage = string.Empty
                     };
 
-                    switch (ErrMsg)
+                    switch (tOrderErr)
                     {
                         case "N": //狀態查詢
                             tTradingResponse = new TradingResponse(string.Empty, 999)
@@ -1745,11 +1741,11 @@ namespace Core
                         case "Y": //確認回覆
                         case "T": //逾時回覆
                         default:
-                            string c31 = sPostData[44];
-                            string c32 = sPostData[45];
-                            string c33 = sPostData[46];
+                            string tErrorMsg = sPostData[44];
+                            string tCancelOrderMarkByExchange = sPostData[45];
+                            string tExchangeTandemMsg = sPostData[46];
 
-                            tTradingResponse = new TradingResponse($"{c31} {c32}{c33}", 999)
+                            tTradingResponse = new TradingResponse($"{tErrorMsg} {tCancelOrderMarkByExchange}{tExchangeTandemMsg}", 999)
                             {
                                 SeqNumber = fKEY,
                                 StatusCode = 999

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using SKCOMLib;
 using Core;
 using Core.Interfaces;
-using Currency = Core.Currency;
 
 namespace Core
 {
@@ -349,7 +348,7 @@ namespace Core
             {
                 return aTradingResponse;
             }
-            var pNo = string.Empty;
+            var tMessage = string.Empty;
             var requestKey = iOrderResponseQueue.FindRequestNo(strSeqNo);
 
             if (string.IsNullOrWhiteSpace(requestKey))
@@ -362,18 +361,18 @@ namespace Core
                 case ProductType.股票:
                 case ProductType.期貨:
                 case ProductType.選擇權:
-                    iReturnCode = LibraryCapital.CancelOrderBySeqNo(PersonalID, false, tAccountDetail.AccountNo, requestKey, out pNo);
+                    iReturnCode = LibraryCapital.CancelOrderBySeqNo(PersonalID, false, tAccountDetail.AccountNo, requestKey, out tMessage);
                     break;
                 case ProductType.海期:
-                    iReturnCode = LibraryCapital.OverSeaCancelOrderBySeqNo(PersonalID, false, tAccountDetail.AccountNo, requestKey, out pNo);
+                    iReturnCode = LibraryCapital.OverSeaCancelOrderBySeqNo(PersonalID, false, tAccountDetail.AccountNo, requestKey, out tMessage);
                     break;
                 default:
                     iReturnCode = 999;
-                    pNo = "失敗，未支援刪單商品。";
+                    tMessage = "失敗，未支援刪單商品。";
                     break;
             }
-            UpdateTradingResponseOfCancel(iReturnCode, pNo, ref aTradingResponse);
-            iLogger.Info(string.Format("刪單：[{0}]：{1}", iReturnCode, pNo));
+            UpdateTradingResponseOfCancel(iReturnCode, tMessage, ref aTradingResponse);
+            iLogger.Info(string.Format("刪單：[{0}]：{1}", iReturnCode, tMessage));
 
             return aTradingResponse;
         }
@@ -588,7 +587,7 @@ namespace Core
             var tMargin = Margin.None;
             var tPrice = default(decimal);
             var tQuantity = 0;
-            var tProfitLoss = 0;
+            var tSignedQuantity = 0;
 
             if (aResultString.StartsWith("##"))
             {
@@ -609,7 +608,7 @@ namespace Core
 
             tStockId = tPack[1].Trim();
 
-            tProfitLoss = (int)Decimal.Parse(tPack[4]) / 1000;
+            tSignedQuantity = (int)Decimal.Parse(tPack[4]) / 1000;
 
             var tTradingProductDetail = OnFindStockChineseNameById(tStockId);
 
@@ -618,7 +617,7 @@ namespace Core
                 return;
             }
              
-            tQuantity = Math.Abs(tProfitLoss);
+            tQuantity = Math.Abs(tSignedQuantity);
 
             switch (Int32.Parse(tPack[26]))
             {
@@ -631,7 +630,7 @@ namespace Core
                     tMargin = Margin.ShortSelling;
                     break;
                 default:
-                    if (tProfitLoss > 0)
+                    if (tSignedQuantity > 0)
                     {
                         tTradingWay = TradingWay.Buy;
                     }
@@ -644,15 +643,15 @@ namespace Core
 
             tPrice = Decimal.Parse(tPack[12]) / Math.Abs(Decimal.Parse(tPack[4]));
 
-            var tCol = new OrderResultModel(tTradingProductDetail);
-            tCol.TradingWay = tTradingWay;
-            tCol.Price = tPrice;
-            tCol.Quantity = tQuantity;
-            tCol.Margin = tMargin;
-            tCol.CreateTime = DateTime.Today.AddDays(-1);
-            tCol.TradeDate = DateTime.Today.AddDays(-1);
+            var tOrderResult = new OrderResultModel(tTradingProductDetail);
+            tOrderResult.TradingWay = tTradingWay;
+            tOrderResult.Price = tPrice;
+            tOrderResult.Quantity = tQuantity;
+            tOrderResult.Margin = tMargin;
+            tOrderResult.CreateTime = DateTime.Today.AddDays(-1);
+            tOrderResult.TradeDate = DateTime.Today.AddDays(-1);
 
-            iOrderResultsTemp.Add(tCol);
+            iOrderResultsTemp.Add(tOrderResult);
             iStockCount++;
         }
 
@@ -815,12 +814,12 @@ namespace Core
             {
                 return;
             }
-            var tCol = new OrderResultModel(new TradingProduct(aTradingProductDetail));
-            tCol.TradingWay = tTradingWay;
-            tCol.Price = tPrice;
-            tCol.Quantity = tQuantity;
+            var tOrderResult = new OrderResultModel(new TradingProduct(aTradingProductDetail));
+            tOrderResult.TradingWay = tTradingWay;
+            tOrderResult.Price = tPrice;
+            tOrderResult.Quantity = tQuantity;
 
-            iOrderResultsTemp.Add(tCol);
+            iOrderResultsTemp.Add(tOrderResult);
         }
 
         void OnOverseaFutureOpenInterest(string Results)
@@ -901,15 +900,15 @@ namespace Core
         
         void OnOverseaFuture(string bstrData)
         {
-            var s = bstrData.Split(';');
-            if (s.Length > 8)
+            var tFields = bstrData.Split(';');
+            if (tFields.Length > 8)
             {
                 OrderService.iOverseaTradingProducts.Add(new TradingProduct()
                 {
-                    DisplayName = s[3],
-                    StockId = string.Format("{0}{1}", s[2], s[4].Substring(2, 4)),
-                    StockExchange = s[0],
-                    TickSize = decimal.Parse(s[5]),
+                    DisplayName = tFields[3],
+                    StockId = string.Format("{0}{1}", tFields[2], tFields[4].Substring(2, 4)),
+                    StockExchange = tFields[0],
+                    TickSize = decimal.Parse(tFields[5]),
                     Currency = Currency.USD,
                     ProductType = ProductType.海期
                 });

@@ -66,9 +66,7 @@ namespace Core
 
         public void SubscribingStock(string aStockId)
         {
-            TradingProduct item = LibraryCapital.GetTradingProduct(aStockId);
-
-            SubscribingStock(item);
+            SubscribingStock(LibraryCapital.GetTradingProduct(aStockId));
         }
 
         public override void SubscribingStock(TradingProduct aTradingProduct)
@@ -230,11 +228,11 @@ namespace Core
         public static string StockIdConvertBack(string aStockId)
         {
             string tResult = aStockId;
-            string[] tRes_ = aStockId.Split('.');
+            string[] tIdParts = aStockId.Split('.');
 
-            if (tRes_.Length >= 2)
+            if (tIdParts.Length >= 2)
             {
-                tResult = tRes_[1];
+                tResult = tIdParts[1];
             }
 
             if (!OrderResultModel.IsOption(tResult))
