@@ -237,8 +237,8 @@ namespace Core
 
             if (sender is TaiFexCom)
             {
-                TaiFexCom aObj = sender as TaiFexCom;
-                if (aObj.ServerHost.Contains("api"))
+                TaiFexCom tTaiFexCom = sender as TaiFexCom;
+                if (tTaiFexCom.ServerHost.Contains("api"))
                 {
                     retVal = ProductType.股票;
                 }
@@ -318,7 +318,6 @@ namespace Core
         private static void OnRcvMessageCore(object sender, PackageBase package)
         {
             DT aRspType = (DT)package.DT;
-            string strMsg = string.Empty;
             string orderKey = string.Empty;
             System.DateTime aMsgTime;
 
@@ -326,7 +325,6 @@ namespace Core
             TradingResponse aTradingResponse = null;
             OrderResultModel orderResult = null;
             OrderRespondType aRespondType = OrderRespondType.Cancel;
-            StringBuilder aStringBuilder = new StringBuilder();
 
             switch (aRspType)
             {
@@ -1024,7 +1022,6 @@ namespace Core
             ORDER_TYPE aOrderType = ORDER_TYPE.ORDER_TYPE_NEW;  //委託類型
             string strAccount = string.Empty;  //外期帳號注意事項， 是否可以為空字串? 依公司而定， 此處不需使用。 
             string OrderNo = string.Empty;               //原始委託書號, 改刪才需要填值
-            string Account = string.Empty; //大小寫及長度, 改刪才需要填值, 永豐在下新單時擲回的 Key Value 也要包進來.
             iRequestId = iTaiFexComFuture.GetRequestId();
             aTradingResponse.SeqNumber = iRequestId.ToString();
             
@@ -1111,8 +1108,8 @@ namespace Core
                 case ProductType.股票:
                     accountDetail = AccountDetail.GetAccountByType(aTradeAccounts, aTradingProduct.ProductType);
                     if (accountDetail == null)  break; // 查無此股票帳號
-                    long addResult = iTaiFexComStock.RetrieveTSECreditInfo(accountDetail.BranchID, CreditQType.CreditTradable, aTradingProduct.StockId);
-                    switch (addResult - (long)TrdBuyRq.TRDORDER_DEALORDER_OK)
+                    long tCreditResult = iTaiFexComStock.RetrieveTSECreditInfo(accountDetail.BranchID, CreditQType.CreditTradable, aTradingProduct.StockId);
+                    switch (tCreditResult - (long)TrdBuyRq.TRDORDER_DEALORDER_OK)
                     {
                         case (long)TrdBuyRq.TRDORDER_RESTICTED_STOCK:
                         case (long)TrdBuyRq.TRDORDER_DEALORDER_REJECT:
@@ -1143,12 +1140,12 @@ namespace Core
                 return;
             }
             
-            long addResult;
+            long tCreditResult;
             switch (aTradingProduct.ProductType)
             {
                 case ProductType.股票:
-                    addResult = iTaiFexComStock.RetrieveTSECreditInfo(StockBranchID, CreditQType.CreditTradable, aTradingProduct.StockId);
-                    switch (addResult - (long)TrdBuyRq.TRDORDER_DEALORDER_OK)
+                    tCreditResult = iTaiFexComStock.RetrieveTSECreditInfo(StockBranchID, CreditQType.CreditTradable, aTradingProduct.StockId);
+                    switch (tCreditResult - (long)TrdBuyRq.TRDORDER_DEALORDER_OK)
                     {
                         case (long)TrdBuyRq.TRDORDER_RESTICTED_STOCK:
                         case (long)TrdBuyRq.TRDORDER_DEALORDER_REJECT:
@@ -1167,7 +1164,6 @@ namespace Core
 
         public static TradingResponse SendOrder(TradingOrder aTradingOrder, List<AccountDetail> aTradeAccounts, string aCancelKey = "")
         {
-            TradingResponse aTradingResponse = null;
             switch (aTradingOrder.ProductType)
             {
                 case ProductType.股票: return SendOrderStock(aTradingOrder, aTradeAccounts, aCancelKey);
@@ -1181,14 +1177,13 @@ namespace Core
             }
 
 
-            return aTradingResponse;
+            return null;
         }
 
         public static TradingResponse CancelOrderByKeyNo(iTradingProduct aTradingProduct, string aRequestNo, string strSeqNo, List<AccountDetail> aTradeAccounts)
         {
             //aRequestNo = SendOrder 回來的 OrderKey (RetCode很長的那一串，不是99~0)
             //strSeqNo = 下單回報的 SeqNo
-            string strResult = string.Empty;
             TradingResponse aTradingResponse = new TradingResponse();
             TradingOrder aTradingOrder;
             if (iTradingOrderBookKeeper.TryGetValue(aRequestNo, out aTradingOrder))
@@ -1328,7 +1323,7 @@ namespace Core
 
         public static string NumberLookup(int aNumber)
         {
-            Dictionary<int, string> retVal = new Dictionary<int, string>()
+            Dictionary<int, string> tMessages = new Dictionary<int, string>()
             {
                 { -7, "HTS Result TX Timeout" },
                 { 2, "輸入錯誤，請重新輸入！" },
@@ -1397,7 +1392,7 @@ namespace Core
                 { 999, "處理異常"  },
             };
 
-            if(retVal.TryGetValue(aNumber, out var result))
+            if(tMessages.TryGetValue(aNumber, out var result))
             {
                 return result;
             }

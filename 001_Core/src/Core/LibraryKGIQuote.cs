@@ -87,7 +87,7 @@ namespace Core
                 Task.Factory.StartNew(() =>
                 {
                     string retMsg = "";
-                    int ret = iQuoteCom.Connect2Quote(HOST_ADDR, 8000, UserId, Password, ' ', retMsg);
+                    iQuoteCom.Connect2Quote(HOST_ADDR, 8000, UserId, Password, ' ', retMsg);
                 },
                     TaskCreationOptions.LongRunning);
 
@@ -95,12 +95,12 @@ namespace Core
                 {
                     if (iAPIMessages.Count > 0)
                     {
-                        string thisCommand = string.Empty;
+                        string errMsg = string.Empty;
                         string message = string.Empty;
-                        if (iAPIMessages.TryDequeue(out thisCommand))
+                        if (iAPIMessages.TryDequeue(out errMsg))
                         {
                             while (iAPIMessages.TryDequeue(out message)) ;
-                            throw new Exception(thisCommand);
+                            throw new Exception(errMsg);
                         }
 
                         throw new Exception("凱基登入錯誤");
@@ -285,7 +285,7 @@ namespace Core
                         break;
                     case ProductType.期貨:
                     case ProductType.選擇權:
-                        ProductType tmp = ProductType.Unknow;
+                        ProductType tProductType = ProductType.Unknow;
                         id = KGIIdToCapitalIdConverter.StockIdConvert(id);
                         PI20008 future = iQuoteCom.GetProdcutBase(id);
                         if (future == null) break;
@@ -295,11 +295,11 @@ namespace Core
                         {
                             case 'F':
                                 displayName = future._PROD_NAME + KGIIdToCapitalIdConverter.ParseFutureMonthStr(future.Symbol);
-                                tmp = ProductType.期貨;
+                                tProductType = ProductType.期貨;
                                 break;
                             case 'O':
                                 displayName = future._PROD_NAME + future.Symbol;
-                                tmp = ProductType.選擇權;
+                                tProductType = ProductType.選擇權;
                                 break;
                         }
                         result = new TradingProduct
@@ -307,7 +307,7 @@ namespace Core
                             DisplayName = displayName,
                             StockId = KGIIdToCapitalIdConverter.StockIdConvertBack(future.Symbol),
                             StockExchange = "TW",
-                            ProductType = tmp,
+                            ProductType = tProductType,
                             DownLimit = future._FALL_LIMIT_PRICE1,
                             UpLimit = future._RISE_LIMIT_PRICE1,
                             Currency = Currency.NTD,

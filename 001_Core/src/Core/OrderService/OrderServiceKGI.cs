@@ -80,21 +80,21 @@ namespace Core
                 case DT.p004308:
 
                     this.iOpenInterestReportTime++;
-                    foreach (PT04308_1 tPT040308In4308 in LibraryKGI.list4308)
+                    foreach (PT04308_1 tStockPosition in LibraryKGI.list4308)
                     {
-                        DateTime tResponseTime = TCommonUtility.ParseDateTime(tPT040308In4308.TradeDate, string.Empty);
-                        iLogger.Info($"{this.GetType()}-{"GetOpenInterest"}-ID[{tPT040308In4308.Symbol}]");
-                        iTradingProductDetail tStockVerbose = this.OnFindStockChineseNameById(tPT040308In4308.Symbol);
+                        DateTime tResponseTime = TCommonUtility.ParseDateTime(tStockPosition.TradeDate, string.Empty);
+                        iLogger.Info($"{this.GetType()}-{"GetOpenInterest"}-ID[{tStockPosition.Symbol}]");
+                        iTradingProductDetail tStockVerbose = this.OnFindStockChineseNameById(tStockPosition.Symbol);
                         if (tStockVerbose == null)
                         {
                             continue;
                         }
 
-                        int tVolume = Math.Abs((int)Math.Round(Decimal.Parse(tPT040308In4308.QTY) / 1000, 0));
+                        int tVolume = Math.Abs((int)Math.Round(Decimal.Parse(tStockPosition.QTY) / 1000, 0));
                         Margin tMargin = Margin.None;
                         TradingWay tTradingWay = TradingWay.Buy;
-                        decimal tLastPrice = Decimal.Parse(tPT040308In4308.PRICE);
-                        switch (tPT040308In4308.ordClass)
+                        decimal tLastPrice = Decimal.Parse(tStockPosition.PRICE);
+                        switch (tStockPosition.ordClass)
                         {
                             case "S":
                                 tTradingWay = TradingWay.Sell;
@@ -125,9 +125,9 @@ namespace Core
                     break;
                 case DT.p001616:
                     this.iOpenInterestReportTime++;
-                    foreach (P001616_2 tPT041618In1618 in LibraryKGI.list1616)
+                    foreach (P001616_2 tFuturePosition in LibraryKGI.list1616)
                     {
-                        tStockId = KGIIdToCapitalIdConverter.StockIdConvertBack(tPT041618In1618.ComID, tPT041618In1618.ComYM, tPT041618In1618.ComType);
+                        tStockId = KGIIdToCapitalIdConverter.StockIdConvertBack(tFuturePosition.ComID, tFuturePosition.ComYM, tFuturePosition.ComType);
                         iLogger.Info($"{this.GetType()}-{"GetOpenInterest"}-ID[{tStockId}]");
                         iTradingProductDetail tStockVerbose = this.OnFindStockChineseNameById(tStockId);
                         if (tStockVerbose == null)
@@ -135,16 +135,16 @@ namespace Core
                             continue;
                         }
 
-                        int tVolume = Math.Abs(int.Parse(tPT041618In1618.OTQty));
+                        int tVolume = Math.Abs(int.Parse(tFuturePosition.OTQty));
                         Margin tMargin = Margin.MarginTrading;
                         TradingWay tTradingWay = TradingWay.Buy;
-                        decimal tLastPrice = Decimal.Parse(tPT041618In1618.DealPrice);
+                        decimal tLastPrice = Decimal.Parse(tFuturePosition.DealPrice);
 
-                        if (tPT041618In1618.BS.Equals("S"))
+                        if (tFuturePosition.BS.Equals("S"))
                         {
                             tTradingWay = TradingWay.Sell;
 
-                            tLastPrice = Decimal.Parse(tPT041618In1618.DealPrice);
+                            tLastPrice = Decimal.Parse(tFuturePosition.DealPrice);
                         }
 
                         OrderResultModel tOrderResultModel = new OrderResultModel(tStockVerbose);
@@ -166,23 +166,23 @@ namespace Core
 
         public void TEST_A()
         {
-            var ttt = new TradingResponse("", 999);
-            ttt.SeqNumber = "2020032398";
-            ttt.StatusCode = 0;
+            var tTradingResponse = new TradingResponse("", 999);
+            tTradingResponse.SeqNumber = "2020032398";
+            tTradingResponse.StatusCode = 0;
             var t1Order = new OrderResultModel() { StockId = "2603", OrderKey = "2020032398", OrderNo = "Y00OC", Quantity = 8, Price = 138, TradingWay = TradingWay.Buy, Margin = Margin.None, AccountNo = "1234567", CreateTime = new DateTime(2022, 1, 7, 9, 15, 01), TradeDate = new DateTime(2022, 1, 7), MsgNo = "20220107091501284", ExecutionNo = "Y00OC", RespondType = OrderRespondType.Accept, Agent = "827", ProductType = ProductType.股票 };
-            OnOrderResponseHandler(t1Order, t1Order.RespondType, ttt);
+            OnOrderResponseHandler(t1Order, t1Order.RespondType, tTradingResponse);
 
-            ttt = new TradingResponse("", 999);
-            ttt.SeqNumber = "2020032398";
-            ttt.StatusCode = 0;
+            tTradingResponse = new TradingResponse("", 999);
+            tTradingResponse.SeqNumber = "2020032398";
+            tTradingResponse.StatusCode = 0;
             var t2Order = new OrderResultModel() { StockId = "2603", OrderKey = "2020032398", OrderNo = "Y00OC", Quantity = 4, Price = 138, TradingWay = TradingWay.Buy, Margin = Margin.None, AccountNo = "1234567", CreateTime = new DateTime(2022, 1, 7, 9, 15, 02), TradeDate = new DateTime(2022, 1, 7), MsgNo = "20220107091501315", ExecutionNo = "Y00OC", RespondType = OrderRespondType.Sold, Agent = "827", ProductType = ProductType.股票 };
-            OnOrderResponseHandler(t2Order, t2Order.RespondType, ttt);
+            OnOrderResponseHandler(t2Order, t2Order.RespondType, tTradingResponse);
 
-            ttt = new TradingResponse("", 999);
-            ttt.SeqNumber = "2020032398";
-            ttt.StatusCode = 0;
+            tTradingResponse = new TradingResponse("", 999);
+            tTradingResponse.SeqNumber = "2020032398";
+            tTradingResponse.StatusCode = 0;
             var t3Order = new OrderResultModel() { StockId = "2603", OrderKey = "2020032398", OrderNo = "Y00OC", Quantity = 4, Price = 138, TradingWay = TradingWay.Buy, Margin = Margin.None, AccountNo = "1234567", CreateTime = new DateTime(2022, 1, 7, 9, 15, 03), TradeDate = new DateTime(2022, 1, 7), MsgNo = "20220107091501316", ExecutionNo = "Y00OC", RespondType = OrderRespondType.Sold, Agent = "827", ProductType = ProductType.股票 };
-            OnOrderResponseHandler(t3Order, t3Order.RespondType, ttt);
+            OnOrderResponseHandler(t3Order, t3Order.RespondType, tTradingResponse);
         }
 
         public override bool CheckingStatus()
@@ -262,14 +262,13 @@ namespace Core
         public override void GetOpenInterest(List<AccountDetail> aTradeAccounts, bool aFullPositionsReadyMode = false, UIMessage aUIMessage = null)
         {
             this.iOpenInterestReportTime = 0;
-            UIMessage tUIMessage = aUIMessage;
             Task.Factory.StartNew(() =>
             {
                 try
                 {
                     LibraryKGI.QueryStockBalance(this.ActiveAccounts);
                     LibraryKGI.QueryFutureBalance(this.ActiveAccounts);
-                    OnUIMessageOrder(new UIMessageOrder(tUIMessage)
+                    OnUIMessageOrder(new UIMessageOrder(aUIMessage)
                     {
                         Content = "查詢成功",
                         Id = 0,
@@ -277,7 +276,7 @@ namespace Core
                 }
                 catch (Exception ex)
                 {
-                    OnUIMessageOrder(new UIMessageOrder(tUIMessage)
+                    OnUIMessageOrder(new UIMessageOrder(aUIMessage)
                     {
                         Content = ex.Message,
                         Id = 0,
