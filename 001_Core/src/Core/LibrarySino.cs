@@ -1069,7 +1069,6 @@ namespace Core
             string strSeqNo,
             List<AccountDetail> aTradeAccounts)
         {
-            string strCloseResult = string.Empty;
             string[] para = null;
             var tTradingResponse = new TradingResponse();
 
@@ -1200,10 +1199,9 @@ namespace Core
             try
             {
                 var iEvent = SinoResponseEvent.Parse(aString);
-                object iLock = iFutureLocker;
 
                 SinoResponseFuture tSinoResponse;
-                lock (iLock)
+                lock (iFutureLocker)
                 {
                     if (iFutureBookKeeper.TryGetValue(iEvent.OrderSenq, out tSinoResponse))
                     {
@@ -1228,7 +1226,7 @@ namespace Core
                     iEvent.Code = SinoIdToCapitalIdConverter.StockIdConvertBack(iEvent.Code);
                 }
 
-                OrderRespondType tOrder = OrderRespondType.Accept;
+                OrderRespondType tRespondType = OrderRespondType.Accept;
 
                 switch (iEvent.ErrorCode)
                 {
@@ -1255,14 +1253,14 @@ namespace Core
                     case "02":
                     case "1":
                     case "2":
-                        tOrder = OrderRespondType.Accept;
+                        tRespondType = OrderRespondType.Accept;
                         break;
                     case "04":
                     case "CXL":
-                        tOrder = OrderRespondType.Cancel;
+                        tRespondType = OrderRespondType.Cancel;
                         break;
                     default:
-                        tOrder = OrderRespondType.Sold;
+                        tRespondType = OrderRespondType.Sold;
                         break;
                 }
 
@@ -1323,12 +1321,12 @@ namespace Core
                     TradeDate = DateTime.Now,
                     MsgNo = iEvent.Seqnence,
                     ExecutionNo = iEvent.OrderSenq,
-                    RespondType = tOrder,
+                    RespondType = tRespondType,
                     Agent = iEvent.Web_id,
                     ProductType = tProductType,
                 };
 
-                OrderResponse?.Invoke(tOrderResult, tOrder, tResult);
+                OrderResponse?.Invoke(tOrderResult, tRespondType, tResult);
             }
             catch (Exception ex)
             {

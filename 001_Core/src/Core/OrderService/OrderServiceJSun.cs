@@ -218,8 +218,7 @@ namespace Core
                                     {
                                         throw new TradingResponse("tProductDetail == null", 999);
                                     }
-                                    TradingProduct tTradingProduct = new TradingProduct(tProductDetail);
-                                    var tOrderResultModel = new OrderResultModel(tTradingProduct)
+                                    var tOrderResultModel = new OrderResultModel(new TradingProduct(tProductDetail))
                                     {
                                         Price = decimal.Parse(keyValues["成交均價"]),
                                         Quantity = int.Parse(keyValues["已成交量"]),
@@ -916,7 +915,6 @@ namespace Core
 
         private void OpenBalanceTimeHandle(object stateInfo)
         {
-            AutoResetEvent tAutoEvent = (AutoResetEvent)stateInfo;
             try
             {
                 AccountDetail tOrderAccount;

@@ -144,7 +144,6 @@ namespace Core
                                 continue;
 
                             decimal decimalRealQty = Math.Round(decimal.Parse(stockBalance.real_qty) / new decimal(1000), 0);
-                            int productQty = Math.Abs((int)decimalRealQty);
 
                             Core.SinoModels.ttypename tradingWayEnum = (Core.SinoModels.ttypename)int.Parse(stockBalance.ttype);
                             TradingWay tradingWay = TradingWay.Buy;

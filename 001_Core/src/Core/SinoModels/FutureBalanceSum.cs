@@ -35,9 +35,9 @@ namespace Core.SinoModels
             while (record.Length >= FutureQueryRecord.GetTextLength())
             {
                 // record 已補寬，交給 Parse 前去掉補上的空白，免得 Parse 再補一次
-                FutureQueryRecord record1 = FutureQueryRecord.Parse(Regex.Replace(record, @"([^\x00-\x80]) ", "$1"), out parseTextLength);
-                record1.code = SinoIdToCapitalIdConverter.StockIdConvertBack(record1.code);
-                FutureQueryRecordList.Add(record1);
+                FutureQueryRecord queryRecord = FutureQueryRecord.Parse(Regex.Replace(record, @"([^\x00-\x80]) ", "$1"), out parseTextLength);
+                queryRecord.code = SinoIdToCapitalIdConverter.StockIdConvertBack(queryRecord.code);
+                FutureQueryRecordList.Add(queryRecord);
                 record = record.Substring(parseTextLength, record.Length - parseTextLength);
             }
         }

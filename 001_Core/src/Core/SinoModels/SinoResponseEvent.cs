@@ -87,13 +87,13 @@ namespace Core.SinoModels
             }
             else
             {
-                SinoResponseEvent responeStock = new SinoResponseEvent();
+                SinoResponseEvent responseEvent = new SinoResponseEvent();
                 for (int i = 0; i < OrderArray.Length; i++)
                 {
-                    responeStock.GetType().GetProperty(OrderArray[i]).SetValue(responeStock, record.Substring(index, SizeArray[i]).Trim(), null);
+                    responseEvent.GetType().GetProperty(OrderArray[i]).SetValue(responseEvent, record.Substring(index, SizeArray[i]).Trim(), null);
                     index = index + SizeArray[i];
                 }
-                return responeStock;
+                return responseEvent;
             }
         }
     }

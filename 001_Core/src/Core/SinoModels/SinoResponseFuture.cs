@@ -59,13 +59,13 @@ namespace Core.SinoModels
             }
             else
             {
-                SinoResponseFuture responeStock = new SinoResponseFuture();
+                SinoResponseFuture responseFuture = new SinoResponseFuture();
                 for (int i = 0; i < OrderArray.Length; i++)
                 {
-                    responeStock.GetType().GetProperty(OrderArray[i]).SetValue(responeStock, record.Substring(index, SizeArray[i]), null);
+                    responseFuture.GetType().GetProperty(OrderArray[i]).SetValue(responseFuture, record.Substring(index, SizeArray[i]), null);
                     index = index + SizeArray[i];
                 }
-                return responeStock;
+                return responseFuture;
             }
         }
     }
