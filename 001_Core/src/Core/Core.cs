@@ -157,7 +157,6 @@ namespace Core
 
         public override string ToString()
         {
-            string strDefault = string.Empty;
             return this.SIndex > 0 ? string.Format("{0}.{1}", SIndex, this.StrategyName) : (StrategyName ?? "");
         }
         #endregion //end of IsMatch
@@ -828,19 +827,19 @@ namespace Core
 
         public static bool IsSimulateTime(ProductType aProductType)
         {
-            TimeSpan iDayStart;
-            TimeSpan iDayEnd;
+            TimeSpan tStart;
+            TimeSpan tEnd;
             TimeSpan tNow = DateTime.Now.TimeOfDay;
             if (aProductType == ProductType.股票)
             {
-                iDayStart = new TimeSpan(08, 45, 00);
-                iDayEnd = new TimeSpan(09, 00, 00);
-                if (IsTimeBetween(tNow, iDayStart, iDayEnd))
+                tStart = new TimeSpan(08, 45, 00);
+                tEnd = new TimeSpan(09, 00, 00);
+                if (IsTimeBetween(tNow, tStart, tEnd))
                     return true;
 
-                iDayStart = new TimeSpan(13, 25, 00);
-                iDayEnd = new TimeSpan(13, 30, 00);
-                if (IsTimeBetween(tNow, iDayStart, iDayEnd))
+                tStart = new TimeSpan(13, 25, 00);
+                tEnd = new TimeSpan(13, 30, 00);
+                if (IsTimeBetween(tNow, tStart, tEnd))
                     return true;
                 
                 return false;

@@ -395,19 +395,19 @@ namespace Core
 			return "1" + yearStr;
 		}
 
-		public static string numberToMonth(string stockNo)
+		public static string numberToMonth(string aLetter)
 		{
-			string israeliNo = string.Empty;			
-			int c = (int)stockNo[0];
-			if (c < (int)'M')
+			string tMonthText = string.Empty;			
+			int c = aLetter[0];
+			if (c < 'M')
 			{
-				israeliNo = israeliNo + ((int)(c - (int)'A' + 1)).ToString() + "月 ";
+				tMonthText = tMonthText + (c - 'A' + 1).ToString() + "月 ";
 			}
 			else
 			{
-				israeliNo = israeliNo + ((int)(c - (int)'M' + 1)).ToString() + "月 ";
+				tMonthText = tMonthText + (c - 'M' + 1).ToString() + "月 ";
 			}
-			return israeliNo;
+			return tMonthText;
 		}
 
 		/// <summary>
@@ -417,39 +417,39 @@ namespace Core
 		/// <returns></returns>
 		public static int LetterToMonth(string aLetter)
 		{
-			string israeliNo = string.Empty;
-			int c = (int)aLetter[0];
-			if (c < (int)'M')
+			string tMonthText = string.Empty;
+			int c = aLetter[0];
+			if (c < 'M')
 			{
-				israeliNo += ((int)(c - (int)'A' + 1)).ToString();
+				tMonthText += (c - 'A' + 1).ToString();
 			}
 			else
 			{
-				israeliNo += ((int)(c - (int)'M' + 1)).ToString();
+				tMonthText += (c - 'M' + 1).ToString();
 			}
-			return Int32.Parse(israeliNo);
+			return Int32.Parse(tMonthText);
 		}
 
 		public static string numberToMonthYuanta(string strMonth)
 		{
-			string israeliNo = string.Empty;
+			string tMonthCode = string.Empty;
 			int intMonth= Int32.Parse(strMonth);
-			return israeliNo + ((char)(intMonth + (int)'A' - 1)); 
+			return tMonthCode + ((char)(intMonth + 'A' - 1)); 
 		}
 
 
-		public static String numberToCallPut(string stockNo)
+		public static String numberToCallPut(string aLetter)
 		{
-			string israeliNo = string.Empty;
-			if (stockNo[0] < 'M')
+			string tCallPut = string.Empty;
+			if (aLetter[0] < 'M')
 			{
-				israeliNo = "Call ";
+				tCallPut = "Call ";
 			}
 			else
 			{
-				israeliNo = "Put  ";
+				tCallPut = "Put  ";
 			}
-			return israeliNo;
+			return tCallPut;
 		}
 
 		public static decimal AccountBalance(iTradingProduct aTradingProduct, TradingWay tradingWay, decimal marketValue, decimal openIntrestValue, decimal qtyOfOpenIntrest)
@@ -677,8 +677,7 @@ namespace Core
 			int[] bits = decimal.GetBits(aIncrement);
 			// is a 1 byte value that represents the sign and scale. 
 			// The number of digits to the right of the decimal point is specified by the scale.
-			var b = BitConverter.GetBytes(bits[3])[2];
-			return b;
+			return BitConverter.GetBytes(bits[3])[2];
 		}
 
 		public static string GetFormatString(decimal aIncrement)
@@ -694,7 +693,7 @@ namespace Core
 		{
 			decimal aValue;
 			decimal aIncrement = OrderResultModel.GetIncrement(aTradingProduct, aBaseValue);
-			int a = GetDecimalPlaces(aIncrement);
+			int tDecimalPlaces = GetDecimalPlaces(aIncrement);
 			if (aIncrement != 0)
 			{
 				aValue = (aTargetValue - (aTargetValue % aIncrement));
@@ -704,13 +703,13 @@ namespace Core
 				aValue = aTargetValue;
 			}
 
-			return Math.Round(aValue, a);
+			return Math.Round(aValue, tDecimalPlaces);
 		}
 
 		public static decimal GetRoundValue(decimal aIncrement, decimal aTargetValue)
 		{
 			decimal aValue;
-			byte a = BitConverter.GetBytes(decimal.GetBits(aIncrement)[3])[2];
+			byte tDecimalPlaces = BitConverter.GetBytes(decimal.GetBits(aIncrement)[3])[2];
 			if (aIncrement != 0)
 			{
 				aValue = (aTargetValue - (aTargetValue % aIncrement));
@@ -719,7 +718,7 @@ namespace Core
 			{
 				aValue = aTargetValue;
 			}
-			return Math.Round(aValue, a);
+			return Math.Round(aValue, tDecimalPlaces);
 		}
 
 		public static decimal TradingFee(string aStockNo, TradingWay aTradingWay, decimal aMarketValue,decimal aOpenIntrestValue, decimal aQtyOfOpenIntrest)
@@ -731,7 +730,7 @@ namespace Core
 			//股票手續費
 			if (IsStock(aStockNo))
 			{
-				intstFee =orgMarketPrice  * (decimal)1.5M ;
+				intstFee =orgMarketPrice  * 1.5M ;
 
 				tradingFee = orgMarketPrice * 1.425m * 0.6m;
 				if (tradingFee < 40)
@@ -742,42 +741,42 @@ namespace Core
 			//股期
 			else if (IsStockFuture(aStockNo))
 			{
-				intstFee = orgMarketPrice * (decimal)0.001M;  
+				intstFee = orgMarketPrice * 0.001M;  
 				tradingFee = aQtyOfOpenIntrest * 70;
 			}
 			// 大小台
 			else if (aStockNo.StartsWith("TXO"))
 			{
-				intstFee =orgMarketPrice * (decimal)0.001M;
-				tradingFee = aQtyOfOpenIntrest * (decimal)40 ;
+				intstFee =orgMarketPrice * 0.001M;
+				tradingFee = aQtyOfOpenIntrest * 40 ;
 			}
 			else if (aStockNo.StartsWith("TXF"))
 			{
-				intstFee = orgMarketPrice * (decimal)0.00002M;
-				tradingFee = aQtyOfOpenIntrest * (decimal)120;
+				intstFee = orgMarketPrice * 0.00002M;
+				tradingFee = aQtyOfOpenIntrest * 120;
 			}
 			else if (aStockNo.StartsWith("TX"))
 			{
 				if (aStockNo.Length <= 5)
 				{
-					intstFee =orgMarketPrice * (decimal)0.00002M ;
+					intstFee =orgMarketPrice * 0.00002M ;
 					tradingFee = aQtyOfOpenIntrest * 120;
 				}
 				else
 				{
-					intstFee = orgMarketPrice * (decimal)0.00002M;
-					tradingFee = aQtyOfOpenIntrest * (decimal)50;
+					intstFee = orgMarketPrice * 0.00002M;
+					tradingFee = aQtyOfOpenIntrest * 50;
 				}
 			}
 			else if (aStockNo.StartsWith("MTX"))
 			{
-				intstFee = orgMarketPrice * (decimal)0.00002M;
-				tradingFee = aQtyOfOpenIntrest * (decimal)50;
+				intstFee = orgMarketPrice * 0.00002M;
+				tradingFee = aQtyOfOpenIntrest * 50;
 			}
 			else if (aStockNo.StartsWith("MXF"))
 			{
-				intstFee = orgMarketPrice * (decimal)0.00002M;
-				tradingFee = aQtyOfOpenIntrest * (decimal)50;
+				intstFee = orgMarketPrice * 0.00002M;
+				tradingFee = aQtyOfOpenIntrest * 50;
 			}
 
 			return Math.Round(intstFee + tradingFee , 0);
@@ -785,9 +784,7 @@ namespace Core
 
 		public static string Decimal2ToString(decimal aDecimal)
 		{
-			string aResult = string.Empty;
-			aResult = aDecimal.ToString("0.##");
-			return aResult;
+			return aDecimal.ToString("0.##");
 		}
 
 		#region ICloneable 成員

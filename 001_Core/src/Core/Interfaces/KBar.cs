@@ -21,12 +21,12 @@ namespace Core.Interfaces
 
         public override bool Equals(object aIKBar)
         {
-            var obj = aIKBar as iKBar;
-            if (obj != null)
+            var tKBar = aIKBar as iKBar;
+            if (tKBar != null)
             {
-                if (obj.Open == this.Open && obj.High == this.High && obj.Low == this.Low && obj.Close == this.Close)
+                if (tKBar.Open == this.Open && tKBar.High == this.High && tKBar.Low == this.Low && tKBar.Close == this.Close)
                 {
-                    if (obj.TimeSpan.Hours == this.TimeSpan.Hours && obj.TimeSpan.Minutes == this.TimeSpan.Minutes && obj.TimeSpan.Seconds == this.TimeSpan.Seconds)
+                    if (tKBar.TimeSpan.Hours == this.TimeSpan.Hours && tKBar.TimeSpan.Minutes == this.TimeSpan.Minutes && tKBar.TimeSpan.Seconds == this.TimeSpan.Seconds)
                     {
                         return true;
                     }

@@ -45,8 +45,8 @@ namespace Core
         public virtual int During5MinsAfter0900(DateTime checkDate)
         {
             int during = 0;
-            TimeSpan x = new TimeSpan(03, 56, 00);
-            during = (int)checkDate.TimeOfDay.Subtract(x).TotalMinutes;
+            TimeSpan tStart = new TimeSpan(03, 56, 00);
+            during = (int)checkDate.TimeOfDay.Subtract(tStart).TotalMinutes;
             if (during>5)  //在一定时间内
                during = 0;
             if (during <= 0) //不在一定时间内

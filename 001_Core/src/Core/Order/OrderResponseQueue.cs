@@ -64,10 +64,10 @@ namespace Core
                     ConcurrentQueue<OrderResponseArgs> tQueue = this.OrderQueueSet[tRequestNo];
                     while (tQueue.Count > 0)
                     {
-                        OrderResponseArgs f;
-                        if (tQueue.TryDequeue(out f))
+                        OrderResponseArgs tResponseArgs;
+                        if (tQueue.TryDequeue(out tResponseArgs))
                         {
-                            OrderResultResponse?.Invoke(f);
+                            OrderResultResponse?.Invoke(tResponseArgs);
                         }
                     }
                 }
@@ -90,20 +90,20 @@ namespace Core
 
         public string FindRequestNo(string aKeyNo)//註置條碼回查
         {
-            string f_value = string.Empty;
-            if (iKeyNoBookKeeper.TryGetValue(aKeyNo, out f_value))
+            string tRequestNo = string.Empty;
+            if (iKeyNoBookKeeper.TryGetValue(aKeyNo, out tRequestNo))
             {
-                return f_value;
+                return tRequestNo;
             }
             else { return null; }
         }
 
         public string FindKeyNo(string aRequestNo)//交易指令回查
         {
-            string f_value = string.Empty;
-            if (iRequestBookKeeper.TryGetValue(aRequestNo, out f_value))
+            string tKeyNo = string.Empty;
+            if (iRequestBookKeeper.TryGetValue(aRequestNo, out tKeyNo))
             {
-                return f_value;
+                return tKeyNo;
             }
             else { return null; }
         }

@@ -131,31 +131,31 @@ namespace Core
             {
             }
 
-            int tCount;
+            int tMonthOffset;
             if (tToday <= tStartDay)
             {
-                tCount = 0;
+                tMonthOffset = 0;
             }
             else
             {
-                tCount = 1;
+                tMonthOffset = 1;
             }
 
-            for (int tIndex = tCount; tIndex < tCount + 2; tIndex++)
+            for (int tIndex = tMonthOffset; tIndex < tMonthOffset + 2; tIndex++)
             {
                 string tMonth = tToday.AddMonths(tIndex).ToString("MM");
                 tResult.Add($"MTX{tMonth}");
             }
 
-            for (int tIndex = tCount; tIndex < tCount + 2; tIndex++)
+            for (int tIndex = tMonthOffset; tIndex < tMonthOffset + 2; tIndex++)
             {
                 string tMonth = tToday.AddMonths(tIndex).ToString("MM");
                 tResult.Add($"TX{tMonth}");
             }
 
-            foreach (string tStatus in new string[] { "O", "1", "2", "4", "5" })
+            foreach (string tOptionSuffix in new string[] { "O", "1", "2", "4", "5" })
             {
-                List<ThinProduct> tThinProducts = QueryService.FindThinProductsByKeyword("TX" + tStatus, ProductType.選擇權);
+                List<ThinProduct> tThinProducts = QueryService.FindThinProductsByKeyword("TX" + tOptionSuffix, ProductType.選擇權);
                 if (tThinProducts != null && tThinProducts.Count >= 2)
                 {
                     tResult.Add(tThinProducts[0]?.StockId);
@@ -174,17 +174,17 @@ namespace Core
             {
             }
 
-            int tCount;
+            int tMonthOffset;
             if (tToday <= tStartDay)
             {
-                tCount = 0;
+                tMonthOffset = 0;
             }
             else
             {
-                tCount = 1;
+                tMonthOffset = 1;
             }
 
-            return tToday.AddMonths(tCount).ToString("MM");
+            return tToday.AddMonths(tMonthOffset).ToString("MM");
         }
 
         public static TradingProduct FindOverseaProductByNo(string keyword)
@@ -337,11 +337,11 @@ namespace Core
                 tStorage = Encrypt.GetStringListFromFile(tKey).Find(str => !string.IsNullOrWhiteSpace(str));
                 if (tStorage != null)
                 {
-                    Array tArray = Enum.GetNames(typeof(StrategyOut));
+                    Array tNames = Enum.GetNames(typeof(StrategyOut));
                     bool tIsSuccess = false;
-                    for (int i = 0; i < tArray.Length; i++)
+                    for (int i = 0; i < tNames.Length; i++)
                     {
-                        if (tArray.GetValue(i).Equals(tStorage))
+                        if (tNames.GetValue(i).Equals(tStorage))
                         {
                             OrderService.DefultStrategyOut = (StrategyOut)i;
                             tIsSuccess = true;

@@ -74,7 +74,7 @@ namespace Core
                     Random rndTW = new Random();
                     tQty = rndTW.Next(1, tQtyLeft);
                     tQtyLeft -= tQty;
-                    int tQtyPtr = tQty;
+                    int tFillQty = tQty;
 
                     TaskDelayModel.DelayAndWait(50);
 
@@ -107,7 +107,7 @@ namespace Core
                             ExecutionNo = aOrderNo,
                             RespondType = OrderRespondType.Sold,
                             Agent = "GalriNix",
-                            Quantity = tQtyPtr
+                            Quantity = tFillQty
                         };
                         OnOrderResponseCheck(Osold);
                     }), TaskCreationOptions.LongRunning);
@@ -295,7 +295,6 @@ namespace Core
 
         void OpenBalanceTimeHandle(object stateInfo)
         {
-            AutoResetEvent tAutoResetEvent = (AutoResetEvent)stateInfo;
             iOpenBalanceTimer.Dispose();
             OnOpenPositionsReadyEvent(PositionPriority.Normal);
         }

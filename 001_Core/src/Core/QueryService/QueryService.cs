@@ -149,12 +149,12 @@ namespace Core
 
                     if (tResponseJson.optionInfos != null)
                     {
-                        foreach (var itemFutureInfo in tResponseJson.optionInfos)
+                        foreach (var itemOptionInfo in tResponseJson.optionInfos)
                         {
                             ThinProduct item = new ThinProduct
                             {
-                                DisplayName = itemFutureInfo.name,
-                                StockId = itemFutureInfo.id,
+                                DisplayName = itemOptionInfo.name,
+                                StockId = itemOptionInfo.id,
                                 StockExchange = "TW",
                                 ProductType = ProductType.選擇權
                             };
@@ -211,7 +211,7 @@ namespace Core
         {
             try
             {
-                DayTradeListService.ResponseJson item = null;
+                DayTradeListService.ResponseJson tResponseJson = null;
 
                 DayTradeListService iDayTradeListService = new DayTradeListService(
                     new DayTradeListService.RequestJSON()
@@ -220,14 +220,13 @@ namespace Core
                         version = "1.0"
                     }, true);
 
-                item = iDayTradeListService.Send<DayTradeListService.ResponseJson>();
+                tResponseJson = iDayTradeListService.Send<DayTradeListService.ResponseJson>();
 
-                if (item.dayTradeInfo != null)
+                if (tResponseJson.dayTradeInfo != null)
                 {
                     iDayTradeInfos.Clear();
-                    iDayTradeInfos.AddRange(item.dayTradeInfo);
+                    iDayTradeInfos.AddRange(tResponseJson.dayTradeInfo);
                 }
-                var tJSON = (JObject)JToken.FromObject(item, ApiService.iJsonSerializer);
             }
             catch (Exception)
             {
