@@ -51,7 +51,7 @@ namespace TeldeVio
 
             var resourceDictionary = new ResourceDictionary()
             {
-                Source = new Uri("/" + "MyAssemblyName" + ";component/" + "Styles/Styles.xaml", UriKind.RelativeOrAbsolute) // 開啟element host需要這個
+                Source = new Uri("/" + "GalriNix" + ";component/" + "Styles/Styles.xaml", UriKind.RelativeOrAbsolute) // 開啟element host需要這個
             };
 
             dictionaryList.Add(resourceDictionary);

@@ -157,17 +157,17 @@ namespace GalriNix.Models
         {
             if (msg == WM_SYSCOMMAND)
             {
-                var item = Items.FirstOrDefault(d => (IntPtr)d.ID == wParam);
+                var item = Items.FirstOrDefault(d => d.ID == wParam);
                 if (item != null)
                 {
                     item.OnClick.Invoke();
                     handled = true;
-                    return (IntPtr)0;
+                    return IntPtr.Zero;
 
                 }
             }
 
-            return (IntPtr)0;
+            return IntPtr.Zero;
         }
 
         class MenuItem

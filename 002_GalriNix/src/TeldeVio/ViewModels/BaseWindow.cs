@@ -21,9 +21,9 @@ namespace TeldeVio.ViewModels
         private string _title = string.Empty;
         private double _windowsTop;
         private double _windowsLeft;
-        private readonly double _defaultWeight;
-        private double _windowWeight;
         private readonly double _defaultHeight;
+        private double _windowWidth;
+        private readonly double _defaultWidth;
         private double _windowHeight;
         protected event Action<string, string> Message;
 
@@ -54,10 +54,10 @@ namespace TeldeVio.ViewModels
 
         public BaseWindow(double aHeight, double aWidth, bool aInCenter = false) : this()
         {
-            this._defaultWeight = aHeight * DP_SIZE;
-            this._defaultHeight = aWidth * DP_SIZE;
-            this.WindowHeight = this._defaultWeight;
-            this.WindowWidth = this._defaultHeight;
+            this._defaultHeight = aHeight * DP_SIZE;
+            this._defaultWidth = aWidth * DP_SIZE;
+            this.WindowHeight = this._defaultHeight;
+            this.WindowWidth = this._defaultWidth;
             if (aInCenter)
                 Center();
         }
@@ -104,10 +104,10 @@ namespace TeldeVio.ViewModels
         }
         public double WindowWidth
         {
-            get { return this._windowWeight; }
+            get { return this._windowWidth; }
             set
             {
-                this._windowWeight = value;
+                this._windowWidth = value;
                 NotifyOfPropertyChange(() => WindowWidth);
             }
         }
@@ -129,7 +129,6 @@ namespace TeldeVio.ViewModels
         {
             WindowLeft = PrimaryScreen.WorkingArea.Left + (PrimaryScreen.WorkingArea.Width - WindowWidth) / 2;
             WindowTop = PrimaryScreen.WorkingArea.Top + (PrimaryScreen.WorkingArea.Height - WindowHeight) / 2;
-            var ratio = Math.Max(PrimaryScreen.WorkingArea.Width / SystemParameters.PrimaryScreenWidth, PrimaryScreen.WorkingArea.Height / SystemParameters.PrimaryScreenHeight);
             return true;
         }
         public bool LeftOf(BaseWindow aBaseWindow)
@@ -185,7 +184,6 @@ namespace TeldeVio.ViewModels
         public Screen NextScreen(Screen aScreen)
         {
             if (aScreen == null) return PrimaryScreen;
-            var screens = new List<Screen>(AllScreens);
             var screensOrderByLocation = new List<Screen>(AllScreens.OrderBy(x => x.WorkingArea.X));
             for (int i = 0; i < screensOrderByLocation.Count; i++)
             {
@@ -233,10 +231,10 @@ namespace TeldeVio.ViewModels
                 this.WindowLeft = lastScreen.WorkingArea.Left;
             }
 
-            if (this._defaultWeight != 0)
+            if (this._defaultHeight != 0)
             {
-                this.WindowHeight = this._defaultWeight;
-                this.WindowWidth = this._defaultHeight;
+                this.WindowHeight = this._defaultHeight;
+                this.WindowWidth = this._defaultWidth;
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Dynamic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -8,12 +7,7 @@ using System.Windows;
 using System.Windows.Input;
 using Caliburn.Micro;
 using Core;
-using Microsoft.CSharp.RuntimeBinder;
 using TeldeVio.Models;
-using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
-using CSharpArgumentInfo = Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo;
-using CSharpArgumentInfoFlags = Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags;
-using CSharpBinderFlags = Microsoft.CSharp.RuntimeBinder.CSharpBinderFlags;
 
 // ReSharper disable once CheckNamespace
 namespace TeldeVio.ViewModels {
@@ -315,16 +309,13 @@ namespace TeldeVio.ViewModels {
                     Encrypt.DeleteSaveDataForControlItem(string.Format("{0}_AccountKGI", this.GetType()));
                     Encrypt.DeleteSaveDataForControlItem(string.Format("{0}_SavingAccountEnable", this.GetType()));
                 }
-                var tTemp = Broker.Capital;
+                var tQueryBroker = Broker.Capital;
                 if (EnableQueryKGI) {
-                    tTemp = Broker.KGI;
+                    tQueryBroker = Broker.KGI;
                 }
 
                 Execute.OnUIThread(() => {
-                    dynamic exo = new ExpandoObject();
-                    exo.ResizeMode = ResizeMode.CanResize;
-                    exo.SizeToContent = SizeToContent.Manual;
-                    this.iWindowManager.ShowWindow(new ShellViewModel(this.iWindowManager, tAuthInformation, tTemp));
+                    this.iWindowManager.ShowWindow(new ShellViewModel(this.iWindowManager, tAuthInformation, tQueryBroker));
                     LibraryCapital.Message -= this.OnMessage;
                     this.TryClose();
                 });
@@ -382,7 +373,7 @@ namespace TeldeVio.ViewModels {
             }
         }
 
-        #region move
+        #region Logger
 
         private static NLog.Logger iLogger = NLog.LogManager.GetLogger("Login");
 

@@ -38,7 +38,7 @@ namespace TeldeVio.ViewModels
             {
                 Index = 0,
                 Time = DateTime.Now,
-                Product = (iTradingProductDetail)SelectedStock,
+                Product = SelectedStock,
                 Close = ManipulationPrice,
                 Quantity = 0,
                 Simulative = IsSimulate
@@ -49,7 +49,7 @@ namespace TeldeVio.ViewModels
         public override void QueryStockUpdateHandle(TradingPriceNotify aTradingPriceNotify, bool aTickMode)
         {
             base.QueryStockUpdateHandle(aTradingPriceNotify, aTickMode);
-            if (((ThinProduct)SelectedStock).StockId.Equals(((iTradingProduct)aTradingPriceNotify.Product).StockId))
+            if (SelectedStock.StockId.Equals(aTradingPriceNotify.Product.StockId))
             {
                 this.ManipulationPrice = aTradingPriceNotify.Close;
             }

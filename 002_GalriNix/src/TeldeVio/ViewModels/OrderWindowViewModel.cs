@@ -41,7 +41,7 @@ namespace TeldeVio.ViewModels
 		public string ProjectId { get; set;}
 
 		public string MsgSuffix {get; set;}
-		public int DpSize => 1; 
+		public int DpSize => DP_SIZE; 
 		#endregion
 		
 		#region - Constructor -

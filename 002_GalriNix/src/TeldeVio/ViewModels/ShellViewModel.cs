@@ -328,7 +328,6 @@ namespace TeldeVio.ViewModels
 		{
 			var tOrderResult = aOrderResponseArgs.OrderResultModel;
 			var tOrderRespondType = aOrderResponseArgs.OrderRespondType;
-			var tTradingResponse = aOrderResponseArgs.TradingResponse;
 			if(iNamePipeVerify)
 			{
         			Core.CommandPipe tCommandPipe = new Core.CommandPipe();
@@ -362,8 +361,6 @@ namespace TeldeVio.ViewModels
 		private void RecordOrderResponse(Core.Broker aBroker, Core.OrderResponseArgs aOrderResponseArgs)
 		{
 			var tOrderResult = aOrderResponseArgs.OrderResultModel;
-			var tOrderRespondType = aOrderResponseArgs.OrderRespondType;
-			var tTradingResponse = aOrderResponseArgs.TradingResponse;
 			iLogger.Info(string.Format("{0} {1}", aBroker, tOrderResult));
 		}
 		#endregion
@@ -565,31 +562,31 @@ namespace TeldeVio.ViewModels
 					{
 						iLogger.Info("SetTradingAccount " + ex.Message);
 					}
-					// Bond5
+					// Oversea Future
 					try
 					{
-						List<Core.AccountDetail> tAccountDetailBond5 = eleOrderService.AccountInfoList.FindAll(x => x.Broker == Core.Broker.Capital && x.ProductType == Core.ProductType.海期);
-						switch (tAccountDetailBond5.Count)
+						List<Core.AccountDetail> tAccountDetailOverseaFuture = eleOrderService.AccountInfoList.FindAll(x => x.Broker == Core.Broker.Capital && x.ProductType == Core.ProductType.海期);
+						switch (tAccountDetailOverseaFuture.Count)
 						{
 							case 1:
-								tAccountDetailList.Add(tAccountDetailBond5[0]);
+								tAccountDetailList.Add(tAccountDetailOverseaFuture[0]);
 								break;
 							default:
-								for (int i = 0; i < tAccountDetailBond5.Count; i++)
+								for (int i = 0; i < tAccountDetailOverseaFuture.Count; i++)
 						        {
-						            Core.AccountDetail eleStockAccount = tAccountDetailBond5[i];
-						            if (i < (tAccountDetailBond5.Count-1))
+						            Core.AccountDetail eleOverseaAccount = tAccountDetailOverseaFuture[i];
+						            if (i < (tAccountDetailOverseaFuture.Count-1))
 						            {
-						                if(Dialog($"使用{eleStockAccount.ProductType}帳號 {eleStockAccount.AccountNo} ?", $"{eleStockAccount.ProductType}"))
+						                if(Dialog($"使用{eleOverseaAccount.ProductType}帳號 {eleOverseaAccount.AccountNo} ?", $"{eleOverseaAccount.ProductType}"))
 						                {
-						                    tAccountDetailList.Add(eleStockAccount);
+						                    tAccountDetailList.Add(eleOverseaAccount);
 						                    break;
 						                }
 						            }
 						            else
 						            {
-						                OnMessage($"使用{eleStockAccount.ProductType}帳號 {eleStockAccount.AccountNo}", $"{eleStockAccount.ProductType}");
-						                tAccountDetailList.Add(eleStockAccount);
+						                OnMessage($"使用{eleOverseaAccount.ProductType}帳號 {eleOverseaAccount.AccountNo}", $"{eleOverseaAccount.ProductType}");
+						                tAccountDetailList.Add(eleOverseaAccount);
 						                break;
 						            }
 						        }
@@ -613,7 +610,7 @@ namespace TeldeVio.ViewModels
 		{
 			try
 			{
-				aOrderService.GetOpenInterest(aTradeAccounts, FullPositionsReadyMode, new Core.UIMessage(){Id = 0});
+				aOrderService.GetOpenInterest(aTradeAccounts, FullPositionsReadyMode, new Core.UIMessage(){Id = Core.UIMessage.Broadcast});
 				iLogger.Info($"Shell {aOrderService.Broker} 倉位查詢");
 			}
 			catch (Core.TradingResponse tr)
